@@ -116,9 +116,9 @@ public partial class FeedbackPanel : UserControl
     {
         var player = _module.Player;
         if (player == null) { ActionText.Text = "Voice is off because EnableV2Pipeline is false."; return; }
-        _pendingTest = new FeedbackMessage("test:phrase", FeedbackTopic.GearAdvice, FeedbackPriority.Normal,
+        _pendingTest = new FeedbackMessage("test:phrase", FeedbackTopic.System, FeedbackPriority.Advice,
             true, -1, 0, TestPhrase, TestPhrase, 0, 60000,
-            FeedbackWindow.CornerEntryState, Earcon.None, true);
+            FeedbackWindow.Any, Earcon.None, true);
         _pendingTestSinceUtc = DateTime.UtcNow;
         player.Prepare(_pendingTest);
         ActionText.Text = "Rendering the test phrase, it plays as soon as it is ready.";
@@ -135,7 +135,7 @@ public partial class FeedbackPanel : UserControl
             _pendingTest = null;
             double duration = player.DurationMs(message);
             var receipt = player.PlayWithReceipt(message);
-            ActionText.Text = receipt.Submitted && receipt.Mode == FeedbackDeliveryMode.WindowsSpeech
+            ActionText.Text = receipt.Submitted && receipt.Mode == FeedbackDeliveryMode.Speech
                 ? "Speech submitted: \"" + message.SpokenText + "\" (" + (duration / 1000.0).ToString("0.0", CultureInfo.InvariantCulture) + " s)."
                 : "No speech submitted: " + receipt.Status + ".";
             return;
@@ -156,7 +156,7 @@ public partial class FeedbackPanel : UserControl
         if (!(_ctx.Beeps.Inner is IVoiceLane)) { ActionText.Text = "Earcons need the WASAPI mixer (" + player.StatusText + ")."; return; }
         if (player.Earcons.LoadedCount == 0) { ActionText.Text = "No earcon files found in the sounds folder."; return; }
 
-        var order = new[] { Earcon.HarderDownhillShift, Earcon.EasierUphillShift, Earcon.ChangeDown6 };
+        var order = new[] { Earcon.OnTarget, Earcon.TargetMoved, Earcon.Attention };
         int next = 0;
         if (_earconTimer != null) _earconTimer.Stop();
         _earconTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(900) };
@@ -193,9 +193,9 @@ public partial class FeedbackPanel : UserControl
         }
         _timing = new TimingCheck
         {
-            Phrase = new FeedbackMessage("test:timing", FeedbackTopic.GearAdvice, FeedbackPriority.Normal,
+            Phrase = new FeedbackMessage("test:timing", FeedbackTopic.System, FeedbackPriority.Advice,
                 true, -1, 0, TimingPhrase, TimingPhrase, 0, 60000,
-                FeedbackWindow.CornerEntryState, Earcon.None, true),
+                FeedbackWindow.Any, Earcon.None, true),
             Timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) }
         };
         // Prepare ahead of the run so the first talking beep never waits on TTS.
@@ -229,7 +229,7 @@ public partial class FeedbackPanel : UserControl
         }
         if (check.QuietBeeps < 6)
         {
-            _ctx.Beeps.Play(Cue.CountTick);
+            _ctx.Beeps.Play(Cue.Short);
             check.QuietBeeps++;
             check.AwaitingMeasure = true;
             check.MeasureTalking = false;
@@ -244,7 +244,7 @@ public partial class FeedbackPanel : UserControl
             }
             player.DurationMs(check.Phrase);
             var receipt = player.PlayWithReceipt(check.Phrase);
-            if (!receipt.Submitted || receipt.Mode != FeedbackDeliveryMode.WindowsSpeech)
+            if (!receipt.Submitted || receipt.Mode != FeedbackDeliveryMode.Speech)
             {
                 FinishTiming("Timing speech not submitted: " + receipt.Status);
                 return;
@@ -255,7 +255,7 @@ public partial class FeedbackPanel : UserControl
         if (check.TalkingBeeps < 6)
         {
             bool busy = mix.VoiceBusy;
-            _ctx.Beeps.Play(Cue.CountTick);
+            _ctx.Beeps.Play(Cue.Short);
             check.TalkingBeeps++;
             check.AwaitingMeasure = busy;
             check.MeasureTalking = true;

@@ -5,7 +5,7 @@ namespace SyvoNor.Core
     public static class AdaptiveContract{public const int SchemaVersion=1;}
     public enum AdaptiveDecisionKind{CandidateObserved,TestStarted,Retained,Reverted,Suspended,ContextChanged,ManualRevert,Reset}
     public enum AdaptiveUnitState{Observing,Testing,Retained,Reverted,Suspended}
-    public enum AdviceConfidence{Low,Medium,High}
+    public enum AdviceConfidence{Low,Medium,High,NotApplicable}
     public enum AdviceStatus{Proposed,Applied,Skipped,Verifying,Improved,NoChange,Worse,Reverted}
     public enum AssistLevel{Unknown,Off,Weak,Strong}
     public enum AssistToggle{Unknown,Off,On}
@@ -16,7 +16,7 @@ namespace SyvoNor.Core
     internal struct CornerBalancePoint{public int CornerId;public SpeedClass Class;public double ApexSpeedMs;public double BalanceDeg;}
     public enum CornerDirection{Left,Right}
     public enum CornerPhase{Unknown,Straight,Braking,Entry,Mid,Exit}
-    public enum CornerType{Brake,Lift,Flat,Kink}
+    public enum CornerType{Brake,Lift,Flat,Kink,Unknown}
     public enum Cue{Short,Long}
     public enum CueAssociationKind{Unknown,Attributed,Ambiguous}
     public enum CueAudioState{Unknown,Scheduled,Requested,Delivered,NotPlayed,Failed}
@@ -28,13 +28,13 @@ namespace SyvoNor.Core
     public enum Earcon{None,OnTarget,TargetMoved,Attention}
     public enum EvidenceConfidence{None,Low,Medium,High}
     public enum EvidenceKind{Recommendation,Decision}
-    public enum EvidenceProducer{AdaptiveBraking,Corner,Throttle,BrakeTechnique,Other,BrakeGrade,Practice}
-    public enum EvidenceSupport{Supported,Insufficient,Unsupported,Withheld}
+    public enum EvidenceProducer{AdaptiveBraking,Corner,Throttle,BrakeTechnique,Other,BrakeGrade,Practice,None}
+    public enum EvidenceSupport{Supported,Insufficient,Unsupported,Withheld,Uncontrolled,NotProduced,NotApplicable}
     public enum FeedbackDeliveryMode{None,DisplayOnly,Speech,Earcon}
     public enum FeedbackDeliveryState{Produced,Queued,Suppressed,Expired,Displayed,PlaybackStarted,PlaybackCompleted,PlaybackFailed,PlaybackInterrupted,PlaybackUnobserved}
     public struct FeedbackGate{public bool InBlackout;public double MsUntilBlackout;public bool Stationary;public bool Driving;public string Reason;}
     public enum FeedbackPriority{Correction,Advice,Info,Praise}
-    public enum FeedbackTopic{BrakePoint,CornerEntry,CornerExit,Throttle,BrakeTechnique,Setup,Reference,System}
+    public enum FeedbackTopic{BrakePoint,BrakeTechnique,Throttle,CornerEntry,CornerExit,Setup,Reference,System,Guidance}
     public enum FeedbackVerbosity{Off,KeyCorrections,All,Medium}
     public enum FeedbackWindow{DrivingGap,Stationary,Any}
 
@@ -64,15 +64,14 @@ namespace SyvoNor.Core
     public enum JournalIdentitySource{Telemetry,Driver}
     public enum JournalSessionState{Open,Closed,Incomplete}
     public enum OnsetCueMode{Full,LongOnly}
-    public enum PersonalityLevel{Low,Balanced,High}
+    public enum PersonalityLevel{Low,Balanced,High,Off}
     internal struct PhaseBalance{public int Samples;public double MedianExcessRad;public double RobustT;public double LongestUndersteerS;public double LongestOversteerS;}
     public enum PhraseTarget{None,Corner,BrakePoint,CornerCount}
-    public enum PhraseUnit{None,Metres,Tenths,Kmh}
-    public enum PracticeFamily{BrakeTargetConsistency,BrakeReleaseSmoothness,ThrottlePickupConsistency}
+    public enum PracticeFamily{BrakeTargetConsistency,BrakeReleaseSmoothness,ThrottlePickupConsistency,CornerEntrySpeedVariability,None}
     public enum PracticeState{Idle,CollectingBaseline,Ready,Active,Paused,Reviewing,Completed,Cancelled}
     public enum ReferenceKind{OwnBest,Composite,Captured}
     public enum ReferencePick{Auto,OwnBest,Composite,Captured,Imported}
-    public enum RegulationNeed{Free,BrakeBalance,InRace}
+    public enum RegulationNeed{Free,BrakeBalance,InRace,Gearing}
     public enum SetupDirection{Increase,Decrease,Forward,Rearward,MoreToeIn,MoreToeOut,Longer,Shorter,Experiment}
     public enum SetupPhase{Any,Entry,Mid,Exit,Braking,Straight}
     public enum SetupRegulation{Auto,Free,BrakeBalanceOnly,Fixed,SuspensionDiffBrakeBalance}
@@ -90,7 +89,7 @@ namespace SyvoNor.Core
         EntryUndersteer,MidUndersteer,ExitUndersteerInsideSpin,ExitUndersteerPush,EntryOversteer,MidOversteer,
         PowerOversteer,BrakingInstability,LiftOffOversteer,SnapOversteer,Bottoming,Wheelspin,LockupFront,LockupRear,
         RevLimiterOnStraight,TopGearTooLong,GearTooLongOnExit,UpshiftBeforeBraking,HighSpeedUndersteer,HighSpeedOversteer,
-        DownforceTrimCandidate,DownforceAddCandidate,RevDropTooLarge,CornerBetweenGears
+        DownforceTrimCandidate,DownforceAddCandidate,RevDropTooLarge,CornerBetweenGears,Understeer
     }
     public enum ShareImportOutcome{Added,AlreadyImported}
 
@@ -129,6 +128,6 @@ namespace SyvoNor.Core
 
     public enum SpeedBand{Any,Low,Medium,High}
     public enum SpeedClass{Low,Medium,High}
-    public enum SynthesisFailure{Other,Auth,Credits,RateLimited,BadRequest,Network,DailyLimit}
+    public enum SynthesisFailure{Other,Auth,Credits,RateLimited,BadRequest,Network,DailyLimit,PolicyDisabled}
     public enum VoiceMatch{UserChoice,Persona,EnglishFallback,SystemDefault}
 }

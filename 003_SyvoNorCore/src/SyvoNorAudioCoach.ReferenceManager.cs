@@ -58,7 +58,7 @@ namespace SyvoNor.Core
         private volatile CarIdentity _car = CarIdentity.Unknown; // effective car
         private volatile StatusBoard _board;
         private volatile FeedbackChannel _feedback;
-        private long _wallMs;
+        private double _wallMs;
 
         // The reference paths and the console surface share _gate.
         private readonly object _gate = new object();

@@ -4,9 +4,9 @@ namespace SyvoNor.Core
 {
     public enum SurfaceType : byte{Unknown,Tarmac,Kerb,Dirt,Grass,Sand,Snow}
     public enum CarCategory{Unknown,Gr1,Gr2,Gr3,Gr4,GrB,GrN,GrX}
-    public enum TelemetryTier{Unknown,A,B,Tilde,C,MembersMissing}
+    public enum TelemetryTier{Unknown,A,B,Tilde,C,MembersMissing,Reduced}
     public enum FrameVerdict{First,Fresh,Duplicate,Gap,Reset}
-    public enum SessionState{Unknown,Driving,Paused,Loading,ReplayOrDemo,Menu}
+    public enum SessionState{Unknown,Driving,Paused,Loading,ReplayOrDemo,Menu,InvalidNoSector}
     public enum DrivenAxle{Unknown,Front,Rear,All}
     public enum LapTimeSource{Unknown,Game,GameLapClock,PacketClock,Stopwatch}
     public enum LapTimingClass{Unresolved,GameTime,PluginClock}
@@ -22,7 +22,7 @@ namespace SyvoNor.Core
         TyreRadius=1ul<<15, SuspHeight=1ul<<16, TyreTemp=1ul<<17, BodyHeight=1ul<<18, RoadPlane=1ul<<19,
         AlertRpm=1ul<<20, CalculatedMaxSpeed=1ul<<21, GearRatios=1ul<<22, CarCode=1ul<<23, LapsInRace=1ul<<24,
         TransmissionTopSpeed=1ul<<25, Steering=1ul<<26, Accel=1ul<<27, Surface=1ul<<28, CurrentLapTime=1ul<<29,
-        WheelSteer=1ul<<30, Wheelbase=1ul<<31, Category=1ul<<32, AbsActive=1ul<<33, HostReplayFlags=1ul<<34,
+        WheelSteer=1ul<<30, Wheelbase=1ul<<31, Category=1ul<<32, AbsActive=1ul<<33, HostReplayFlags=1ul<<34, Brake=1ul<<35, Position=1ul<<36,
         TierAChannels=(TransmissionTopSpeed<<1)-1&~TierTildeChannels,
         TierBChannels=Steering|Accel,
         TierTildeChannels=ThrottleInput|BrakeOutput,

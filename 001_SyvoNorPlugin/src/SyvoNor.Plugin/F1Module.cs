@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using SyvoNor.Core;
-using SyvoNor.Core.Cues;
 using SyvoNor.Core.Games.F1;
 using SyvoNor.Plugin.Games.F1;
 using GameReaderCommon;
@@ -82,10 +81,10 @@ namespace SyvoNor.Plugin
             {
                 var sample = _sample;
                 if (sample == null) return;
-                ((FeedbackChannel)_queue).Enqueue(new FeedbackMessage("f1:lap:" + message.SourceLapId, FeedbackTopic.PaceText,
-                    message.NewReference ? FeedbackPriority.Warning : FeedbackPriority.Advisory,
+                ((FeedbackChannel)_queue).Enqueue(new FeedbackMessage("f1:lap:" + message.SourceLapId, FeedbackTopic.Reference,
+                    message.NewReference ? FeedbackPriority.Correction : FeedbackPriority.Advice,
                     message.NewReference, -1, message.Lap, message.Text, message.Text,
-                    sample.ArrivalMs, ctx.Settings.MessageMaxAgeMs, FeedbackWindow.Always, Earcon.None, true, _runtime.Generation, message.SourceLapId));
+                    sample.ArrivalMs, ctx.Settings.MessageMaxAgeMs, FeedbackWindow.Any, Earcon.None, true, _runtime.Generation, message.SourceLapId));
             };
         }
 
@@ -219,7 +218,7 @@ namespace SyvoNor.Plugin
             var profile = (ctx.Settings.F1 ?? new F1SourceProfile()).Snapshot();
             var enable = new CheckBox { Content = "Enable this experimental F1 source", IsChecked = profile.Enabled, Margin = new Thickness(0, 6, 0, 6) };
             panel.Children.Add(enable);
-            var format = new ComboBox { ItemsSource = new[] { F1UdpProfile.Auto2025, F1UdpProfile.Legacy2026 }, SelectedItem = profile.UdpProfile, Margin = new Thickness(0, 3, 0, 8) };
+            var format = new ComboBox { ItemsSource = new[] { F1UdpProfile.F1_2025, F1UdpProfile.SeasonPack_2026 }, SelectedItem = profile.UdpProfile, Margin = new Thickness(0, 3, 0, 8) };
             panel.Children.Add(format);
 
             var boxes = new Dictionary<string, TextBox>();

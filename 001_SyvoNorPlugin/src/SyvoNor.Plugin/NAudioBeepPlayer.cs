@@ -4,6 +4,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using SimHub.Logging;
 using SyvoNor.Core;
+using Cue = SyvoNor.Core.Cue;
 
 namespace SyvoNor.Plugin
 {

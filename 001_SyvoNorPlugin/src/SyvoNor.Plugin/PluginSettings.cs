@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using SyvoNor.Core;
+using Cue = SyvoNor.Core.Cue;
 using NAudio.Wave;
 
 namespace SyvoNor.Plugin
@@ -173,7 +174,7 @@ namespace SyvoNor.Plugin
 
                     // Idle accounting follows the analyzer: the clock runs whenever no forwarded
                     // capture session is armed and active.
-                    if (_analyzer.ArmedSource == ReplayCaptureSource.Forwarded
+                    if (_analyzer.ArmedSource == ReplayCaptureSource.UdpForward
                         && ReplayCaptureSession.IsActive(_analyzer.State))
                     {
                         silentSince = double.NaN;

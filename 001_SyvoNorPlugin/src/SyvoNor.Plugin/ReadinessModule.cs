@@ -34,7 +34,7 @@ namespace SyvoNor.Plugin
         {
             // The cue observer only records the time of an unmuted corner cue.
             // It never performs speech or storage work on its hot engine thread.
-            ctx.Quick.CueObserver=(Action<Cue,bool>)Delegate.Combine(ctx.Quick.CueObserver, new Action<Cue,bool>((cue,muted)=>{ if(cue==Cue.Corner && !muted) Interlocked.Exchange(ref _cueTicks, DateTime.UtcNow.Ticks); }));
+            ctx.Quick.CueObserver=(Action<Cue,bool>)Delegate.Combine(ctx.Quick.CueObserver, new Action<Cue,bool>((cue,muted)=>{ if(cue==Cue.Long && !muted) Interlocked.Exchange(ref _cueTicks, DateTime.UtcNow.Ticks); }));
         }
         public override void BeforeEngineUpdate(PluginContext ctx, GameData data) { _running=data.GameRunning && data.NewData!=null; if(!_running) _moving=false; }
         int _packet=int.MinValue;
@@ -42,7 +42,7 @@ namespace SyvoNor.Plugin
         {
             // A new packet, or a frame without scalar channel flags, refreshes the freshness stamp.
             _moving=f.OnTrack && !f.Paused && !f.GameInMenu && !f.GameReplay && f.SpeedMs>1.0;
-            if((f.Channels & TelemetryChannels.Scalars)==0 || f.PacketId!=_packet) Interlocked.Exchange(ref _freshTicks, DateTime.UtcNow.Ticks);
+            if((f.Channels & TelemetryChannels.TierAChannels)==0 || f.PacketId!=_packet) Interlocked.Exchange(ref _freshTicks, DateTime.UtcNow.Ticks);
             _packet=f.PacketId;
         }
         public override UserControl CreatePanel(PluginContext ctx)
@@ -78,7 +78,7 @@ namespace SyvoNor.Plugin
                 if(person==null){ outcome.Text="Speech requires the v2 pipeline."; return; }
                 speech.IsEnabled=false;
                 try{
-                    var message=new FeedbackMessage("test:setup", FeedbackTopicValue.TrackMap, FeedbackPriority.Normal, false, -1, 0, "Turn 3: brake 10 metres earlier.", "Speech test", 0, 10000, FeedbackWindow.Approach, Earcon.None, true, 0, "");
+                    var message=new FeedbackMessage("test:setup", FeedbackTopicValue.System, FeedbackPriority.Advice, false, -1, 0, "Turn 3: brake 10 metres earlier.", "Speech test", 0, 10000, FeedbackWindow.Any, Earcon.None, true, 0, "");
                     person.Prepare(message);
                     // Wait off the dispatcher for the prepared message, then
                     // give up if the car started moving meanwhile.

@@ -112,10 +112,10 @@ namespace SyvoNor.Plugin
         {
             switch (pick)
             {
-                case ReferencePick.AlwaysLatest: return ReferencePick.Position;
-                case ReferencePick.Position: return ReferencePick.FastestRecent;
-                case ReferencePick.FastestRecent: return ReferencePick.AllTimeFastest;
-                default: return ReferencePick.AlwaysLatest;
+                case ReferencePick.Auto: return ReferencePick.OwnBest;
+                case ReferencePick.OwnBest: return ReferencePick.Composite;
+                case ReferencePick.Composite: return ReferencePick.Captured;
+                default: return ReferencePick.Auto;
             }
         }
 

@@ -28,8 +28,8 @@ namespace SyvoNor.Plugin
                     SettingsHost.Children.Add(Section("Coaching amount and independent session mutes",
                         new QuickControlsPanel(quick)));
                 SettingsHost.Children.Add(Section("Audio output and delay", new AudioOutputPanel(plugin, braking)));
-                CoachingHost.Children.Add(new HistoryReviewPanel(context));
-                StatsHost.Children.Add(new HistoryReviewPanel(context, statsOnly: true));
+                CoachingHost.Children.Add(new HistoryReviewPanel(context, false));
+                StatsHost.Children.Add(new HistoryReviewPanel(context, stats: true));
                 foreach (var module in plugin.Modules)
                 {
                     foreach (var area in new[] { "Settings", "Coaching", "Stats", "System" })

@@ -335,7 +335,7 @@ namespace SyvoNor.Plugin
 
         public void TestBeep()
         {
-            _player.Play(Cue.Early);
+            _player.Play(Cue.Short);
         }
 
         /// <summary>Backup and recovery of personal data and settings.</summary>

@@ -247,7 +247,7 @@ namespace SyvoNor.Plugin
         public bool Put(long id, PhraseKey key, byte[] pcm, bool packClip,
             int options = 0,
             string playbackStatus = null,
-            FeedbackDeliveryMode playbackMode = FeedbackDeliveryMode.Verbal,
+            FeedbackDeliveryMode playbackMode = FeedbackDeliveryMode.Speech,
             VoiceClipFiller filler = null)
         {
             lock (_gate)

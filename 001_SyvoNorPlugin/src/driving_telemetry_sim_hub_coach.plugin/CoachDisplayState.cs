@@ -41,11 +41,11 @@ namespace SyvoNor.Plugin
                     "Return to the track and resume driving to continue.", "#B2B8BF", true);
             switch (status)
             {
-                case CoachStatus.Coaching: return new CoachDisplayState("●  GT7 telemetry connected", "●  Ready to coach",
+                case CoachStatus.Armed: return new CoachDisplayState("●  GT7 telemetry connected", "●  Ready to coach",
                     "Your best lap is the reference. A new best updates it automatically.", "#83D6AD", true);
-                case CoachStatus.Learning: return new CoachDisplayState("●  GT7 telemetry connected", "●  Learning your lap",
+                case CoachStatus.NoReference: return new CoachDisplayState("●  GT7 telemetry connected", "●  Learning your lap",
                     "Cross the start line and complete a full lap to build your reference.", "#F1C879", true);
-                case CoachStatus.OffReference: return new CoachDisplayState("●  GT7 telemetry connected", "○  Off reference — cues paused",
+                case CoachStatus.Lost: return new CoachDisplayState("●  GT7 telemetry connected", "○  Off reference — cues paused",
                     "Return to your reference line. Cues resume when your position is reliable.", "#B2B8BF", true);
                 default: return new CoachDisplayState("●  GT7 telemetry connected", "○  Waiting to learn",
                     "Drive a complete lap from the start line to begin.", "#B2B8BF", true);

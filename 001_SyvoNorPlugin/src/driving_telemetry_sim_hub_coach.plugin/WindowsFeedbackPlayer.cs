@@ -361,7 +361,7 @@ namespace SyvoNor.Plugin
             if (!clip && !_cache.TryGet(key, out pcm)) return false;
             if (!clip) clipStatus = "Windows speech: " + _renderer.VoiceDescription + "; fallback: " + _packs.StatusText;
             return _selected.Put(message.Id, key, pcm, clip, SelectionOptions, clipStatus,
-                FeedbackDeliveryMode.SyntheticVoice, clip ? null : FillFor(key, message.SpokenText));
+                FeedbackDeliveryMode.Speech, clip ? null : FillFor(key, message.SpokenText));
         }
 
         /// <summary>The message's earcon, when earcons are enabled, the message has one and

@@ -203,13 +203,13 @@ namespace SyvoNor.Plugin
             if (adaptive != null) yield return "adaptive effective mode=" + adaptive.Mode + "; source=" + adaptive.ReferenceText + "; " + adaptive.Summary + "; " + adaptive.ContextText;
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name.StartsWith("SyvoNor", StringComparison.Ordinal)))
             {
-                var p = BuildProvenance.Discover(asm);
+                var p = BuildProvenance.Discover(asm, Assembly.GetEntryAssembly(), null);
                 yield return "loaded: " + p.LoadedAssemblyPath + " sha256=" + p.LoadedAssemblySha256 + " " + p;
             }
             string[] copies = {
                 Path.Combine(_ctx.PluginFolder, "datapack", "datapack.txt"),
                 Path.Combine(_ctx.DataRoot, "datapack", "datapack.txt"),
-                Path.Combine(_ctx.PluginFolder, "dashboard", "SyvoNor.simhubdash"),
+                Path.Combine(_ctx.PluginFolder, "dashboard", DashboardModule.PackageFileName),
                 Path.Combine(_ctx.PluginFolder, "voices", "engineer-en", "voicepack.txt"),
                 Path.Combine(_ctx.PluginFolder, "recovery", "SyvoNor.Recovery.exe"),
                 Path.Combine(_ctx.SimHubFolder, "PluginsData", "SyvoNor", "SyvoNor.dll"),

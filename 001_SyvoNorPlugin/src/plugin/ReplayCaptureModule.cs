@@ -107,7 +107,7 @@ namespace SyvoNor.Plugin
             {
                 _v1Status = new ReplayCaptureStatus
                 {
-                    State = ReplayCaptureState.NotActive.ToString(),
+                    State = ReplayCaptureState.Unavailable.ToString(),
                     Message = "Replay capture needs the v2 pipeline (setting EnableV2Pipeline).",
                     Source = ctx.Settings.ReplayCaptureSource.ToString()
                 };
@@ -154,7 +154,7 @@ namespace SyvoNor.Plugin
             // the whole deletion is marshalled to that thread.
             engine.Post(delegate
             {
-                bool removed = manager.DeleteReference(track, car, ReferenceKind.Capture);
+                bool removed = manager.DeleteReference(track, car, ReferenceKind.Captured);
                 analyzer.MarkCaptureDiscarded(track, car, removed);
             });
             return true;

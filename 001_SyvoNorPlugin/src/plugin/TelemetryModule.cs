@@ -29,7 +29,7 @@ namespace SyvoNor.Plugin
         private string _pluginVersion = "unknown";
         private string _lastAdapterStatus;
         private volatile string _liveChannelsText = "";
-        private TelemetryChannels _liveChannelsCached = (TelemetryChannels)(-1);
+        private TelemetryChannels _liveChannelsCached = ~TelemetryChannels.None;
         private volatile bool _toggleCaptureRequested;
         private volatile bool _markRequested;
 

@@ -260,7 +260,7 @@ namespace SyvoNor.Core
         {
             if (generation != _generation || _state != ReplayCaptureState.Validating || _awaitingLapTime) return;
             _finished = null;
-            SetState(accepted ? ReplayCaptureState.Accepted : ReplayCaptureState.Rejected, message ?? "");
+            SetState(accepted ? ReplayCaptureState.Completed : ReplayCaptureState.Rejected, message ?? "");
         }
 
         public int FramesRecorded { get { return _frames; } }

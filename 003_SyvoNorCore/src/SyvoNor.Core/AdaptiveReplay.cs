@@ -77,7 +77,7 @@ namespace SyvoNor.Core
                     if (decision.UnitId < 0) continue;
                     AdaptiveReplayCase replayCase;
                     if (!byKey.TryGetValue(decision.ContextId + "/" + decision.UnitId.ToString(Inv), out replayCase)) continue;
-                    bool opened = decision.Kind == AdaptiveDecisionKind.CandidateOpened
+                    bool opened = decision.Kind == AdaptiveDecisionKind.CandidateObserved
                                   || decision.Kind == AdaptiveDecisionKind.TestStarted
                                   || decision.Kind == AdaptiveDecisionKind.Retained;
                     if (!opened && decision.Kind != AdaptiveDecisionKind.Reverted) continue;

@@ -296,7 +296,7 @@ namespace SyvoNor.Core {
         private static bool Unstable(SymptomSet handling, LapEvent[] events, LapTrace trace) {
             if (handling != null) {
                 foreach (SymptomObservation observation in handling.All) {
-                    if (Array.IndexOf(TrimBlockers, observation.Symptom) >= 0 && (observation.SpeedBand == SpeedBand.High || observation.SpeedBand == SpeedBand.Unknown)) {
+                    if (Array.IndexOf(TrimBlockers, observation.Symptom) >= 0 && (observation.SpeedBand == SpeedBand.High || observation.SpeedBand == SpeedBand.Any)) {
                         return true;
                     }
                 }
@@ -317,7 +317,7 @@ namespace SyvoNor.Core {
                 return names;
             }
             foreach (SymptomObservation observation in handling.All) {
-                if (Array.IndexOf(AddReasons, observation.Symptom) < 0 || observation.SpeedBand != SpeedBand.High || observation.Confidence == ConfidenceState.NotApplicable) {
+                if (Array.IndexOf(AddReasons, observation.Symptom) < 0 || observation.SpeedBand != SpeedBand.High || observation.Confidence == AdviceConfidence.NotApplicable) {
                     continue;
                 }
                 string name = observation.Symptom == SetupSymptom.BrakingInstability ? "braking instability" : (observation.Symptom == SetupSymptom.LiftOffOversteer ? "lift-off oversteer" : (observation.Symptom == SetupSymptom.SnapOversteer ? "snap oversteer" : "mid-corner oversteer"));

@@ -178,7 +178,7 @@ namespace SyvoNor.Core
             if (!ctx.ApexPassed) _apexWasFalse = true;
             else if (_apexWasFalse) _apexRose = true;
 
-            var cornering = ctx.Phase != default(DrivingPhase);
+            var cornering = ctx.Phase != default(CornerPhase);
             var corneringReleased = released && (cornering ? _apexRose                       // reached the apex, brake released
                                                            : now - _releasedAtMs >= _s.BlackoutPostReleaseMs); // brief brake-then-handoff
             if (corneringReleased || now - _passedAtMs >= PassedCapMs)                       // hang backstop

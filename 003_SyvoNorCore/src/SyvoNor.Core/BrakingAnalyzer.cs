@@ -426,9 +426,9 @@ namespace SyvoNor.Core
                 priority, false, cornerId, gr.LapNumber,
                 text, spoken, ctx.WallTimeMs, _s.MessageMaxAgeMs,
                 FeedbackWindow.DrivingGap,
-                earcon, canDrop: true,
-                sessionGeneration: gr.Session + 1,
-                referenceEpochIdentity: "");
+                earcon, coaching: true,
+                sourceSessionGeneration: gr.Session + 1,
+                sourceLapId: "");
 
             GradeObserved?.Invoke(new BrakeGradeObservation
             {
@@ -808,7 +808,7 @@ namespace SyvoNor.Core
                     false, corner, lap.LapNumber + 1, text, text,
                     Interlocked.CompareExchange(ref _lastWallMs, 0.0, 0.0),
                     _s.MessageMaxAgeMs, FeedbackWindow.DrivingGap,
-                    Earcon.TargetMoved, canDrop: true));
+                    Earcon.TargetMoved, coaching: true));
             }
         }
 
@@ -848,7 +848,7 @@ namespace SyvoNor.Core
                             text, text,
                             Interlocked.CompareExchange(ref _lastWallMs, 0.0, 0.0),
                             _s.MessageMaxAgeMs, FeedbackWindow.DrivingGap,
-                            Earcon.None, canDrop: true));
+                            Earcon.None, coaching: true));
                     }
                 }
                 else

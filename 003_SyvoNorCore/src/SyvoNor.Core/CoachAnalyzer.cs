@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Threading;
-using SyvoNor.Core.Coaching;
 
 namespace SyvoNor.Core
 {
@@ -344,7 +343,7 @@ namespace SyvoNor.Core
                 _cueBuffer.Clear();
                 _scheduler.Update(loc, f.SpeedMs, _cueBuffer);
                 for (int i = 0; i < _cueBuffer.Count; i++) _beeps.Play(_cueBuffer[i]);
-                Status = loc.Found ? CoachStatus.Armed : CoachStatus.Unlocated;
+                Status = loc.Found ? CoachStatus.Armed : CoachStatus.Lost;
                 TrackLostTimeout(f, loc.Found);
             }
 
@@ -495,7 +494,7 @@ namespace SyvoNor.Core
                 _cueBuffer.Clear();
                 _scheduler.Update(loc, f.SpeedMs, _cueBuffer);
                 for (int i = 0; i < _cueBuffer.Count; i++) _beeps.Play(_cueBuffer[i]);
-                Status = loc.Found ? CoachStatus.Armed : CoachStatus.Unlocated;
+                Status = loc.Found ? CoachStatus.Armed : CoachStatus.Lost;
                 TrackLostTimeout(f, loc.Found);
             }
 

@@ -348,7 +348,7 @@ namespace SyvoNor.Core
                 FeedbackMessage m = _pending[i].Message;
                 // practice parks the rest-of-lap stream; priority alerts and key
                 // corrections are feedback the driver is still owed while parked
-                if (!m.Coaching || m.Priority == FeedbackPriority.Priority || m.IsKeyCorrection)
+                if (!m.Coaching || m.Priority == FeedbackPriority.Correction || m.IsKeyCorrection)
                     continue;
                 string reason;
                 try { reason = exclusion(m); }
@@ -445,7 +445,7 @@ namespace SyvoNor.Core
                 bool driving = DrivingWindowOpen(item, gate, now, durationMs);
                 bool stationary = gate.Stationary && _settings.SpeakWhenStationary && !gate.InBlackout;
                 bool openNow;
-                if (m.Window == FeedbackWindow.Driving) openNow = driving;
+                if (m.Window == FeedbackWindow.DrivingGap) openNow = driving;
                 else if (m.Window == FeedbackWindow.Stationary) openNow = stationary;
                 else openNow = driving || stationary;   // Any: whichever window is open
 
@@ -477,7 +477,7 @@ namespace SyvoNor.Core
         private DeliveryMode ModeOf(FeedbackMessage m)
         {
             if (_settings.SpeechEnabled && !string.IsNullOrEmpty(m.SpokenText)) return DeliveryMode.Speech;
-            if (_settings.EarconsEnabled && m.Earcon != EarconKind.None) return DeliveryMode.Earcon;
+            if (_settings.EarconsEnabled && m.Earcon != Earcon.None) return DeliveryMode.Earcon;
             return DeliveryMode.Display;
         }
 
@@ -774,7 +774,7 @@ namespace SyvoNor.Core
             if (v == FeedbackVerbosity.Off) return false;
             if (!m.Coaching) return true;
             if (v == FeedbackVerbosity.KeyCorrections) return m.IsKeyCorrection;
-            return v != FeedbackVerbosity.Medium || m.Priority <= FeedbackPriority.Standard;
+            return v != FeedbackVerbosity.Medium || m.Priority <= FeedbackPriority.Advice;
         }
 
         private static bool GoesBefore(FeedbackMessage a, FeedbackMessage b)

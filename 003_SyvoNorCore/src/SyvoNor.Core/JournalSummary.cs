@@ -35,16 +35,16 @@ namespace SyvoNor.Core {
                 if (l.TimingClass == LapTimingClass.GameTime) gameClk++;
                 else if (l.TimingClass == LapTimingClass.PluginClock) pluginClk++;
             }
-            r.Timing = gameClk == 0 && pluginClk == 0 ? LapTimingClass.None
+            r.Timing = gameClk == 0 && pluginClk == 0 ? LapTimingClass.Unresolved
                 : gameClk >= pluginClk ? LapTimingClass.GameTime : LapTimingClass.PluginClock;
 
             List<double> counted = new List<double>();
             Dictionary<string, int> excluded = new Dictionary<string, int>(System.StringComparer.Ordinal);
             foreach (JournalLap l in s.Laps) {
                 if (l.PartialAttempt) continue;
-                if (l.TimingClass == LapTimingClass.None) r.UnresolvedLaps++;
+                if (l.TimingClass == LapTimingClass.Unresolved) r.UnresolvedLaps++;
                 string reason = null;
-                if (l.TimingClass == LapTimingClass.None) reason = "no lap time";
+                if (l.TimingClass == LapTimingClass.Unresolved) reason = "no lap time";
                 else if (!l.Clean) reason = "not clean";
                 else if (l.TimingClass != r.Timing) reason = "other timing source";
                 if (reason == null) counted.Add(l.LapTimeMs);
@@ -134,10 +134,10 @@ namespace SyvoNor.Core {
                 new Dictionary<string, List<CoachingEvidence>>(System.StringComparer.Ordinal);
             List<string> order = new List<string>();
             foreach (CoachingEvidence c in s.Evidence) {
-                if (c.Kind != EvidenceKind.Coaching || c.SuggestedAction.Length == 0) continue;
+                if (c.Kind != EvidenceKind.Recommendation || c.SuggestedAction.Length == 0) continue;
                 if (c.Support != EvidenceSupport.Supported) continue;
                 string key = c.ContextId + "|" + c.ReferenceId + "|" + c.Producer + "|" + c.UnitId.ToString(Inv) + "|"
-                    + (c.Producer == EvidenceProducer.General ? "" : c.Topic);
+                    + (c.Producer == EvidenceProducer.Other ? "" : c.Topic);
                 List<CoachingEvidence> rows;
                 if (!byItem.TryGetValue(key, out rows)) {
                     byItem[key] = rows = new List<CoachingEvidence>();
@@ -152,7 +152,7 @@ namespace SyvoNor.Core {
                 CoachingEvidence latest = rows[rows.Count - 1];
                 var laps = rows.Select(e => e.LapId.Length > 0 ? e.LapId : e.EvidenceId)
                     .Distinct(System.StringComparer.Ordinal).Count();
-                int floor = latest.Producer == EvidenceProducer.General ? System.Math.Max(laps, latest.EligibleCount) : laps;
+                int floor = latest.Producer == EvidenceProducer.Other ? System.Math.Max(laps, latest.EligibleCount) : laps;
                 if (floor < 2) {
                     seen.Add(Title(latest) + ": " + latest.SuggestedAction);
                     continue;
@@ -269,7 +269,7 @@ namespace SyvoNor.Core {
                     // shows the ride as recorded but never as a time delta versus a baseline.
                     // While the current clock is unknown this cannot veto — fresh timing then
                     // has the whole gate to itself.
-                    : timing != LapTimingClass.None && h.Timing != timing ? "lap times from another clock"
+                    : timing != LapTimingClass.Unresolved && h.Timing != timing ? "lap times from another clock"
                     : "";
                 (reason.Length == 0 ? same : different).Add(new ReturnEntry { Session = h, Reason = reason });
             }

@@ -38,7 +38,7 @@ namespace SyvoNor.Core
         {
             switch (state)
             {
-                case JournalSessionState.Active:
+                case JournalSessionState.Open:
                     return "recording";
                 case JournalSessionState.Incomplete:
                     return "INCOMPLETE: the session was interrupted, its end is unknown";
@@ -74,7 +74,7 @@ namespace SyvoNor.Core
                 + "  " + e.Laps + " laps"
                 + (e.CountedLaps > 0 ? ", typical " + LapTime(e.TypicalMs) : "")
                 + (e.State == JournalSessionState.Incomplete ? "  [incomplete]"
-                   : e.State == JournalSessionState.Active ? "  [recording]" : "");
+                   : e.State == JournalSessionState.Open ? "  [recording]" : "");
         }
 
         public static string Metrics(CoachingEvidence e, int max)
@@ -266,7 +266,7 @@ namespace SyvoNor.Core
             foreach (var l in s.Laps)
                 b.AppendLine(string.Format(Inv, "{0,-5} {1,-11} {2,-13} {3,-8} {4}",
                     l.LapNumber, LapTime(l.LapTimeMs), l.TimeSource,
-                    l.Clean && l.TimingClass != LapTimingClass.None ? "yes" : "no",
+                    l.Clean && l.TimingClass != LapTimingClass.Unresolved ? "yes" : "no",
                     string.Join("; ", new[] { l.Exclusion, l.Events }.Where(t => !string.IsNullOrEmpty(t)))));
             return b.ToString().TrimEnd();
         }

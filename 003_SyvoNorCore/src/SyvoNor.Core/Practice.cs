@@ -64,11 +64,11 @@ public sealed class PracticeExercise
         Save(); return true;
     }
     public void Pause(string reason)
-    { if (_status.State is PracticeState.Completed or PracticeState.Cancelled or PracticeState.None) return; _status.State = PracticeState.Paused; _status.Reason = reason; Save(); }
+    { if (_status.State is PracticeState.Completed or PracticeState.Cancelled or PracticeState.Idle) return; _status.State = PracticeState.Paused; _status.Reason = reason; Save(); }
     public void Cancel() { _status.State = PracticeState.Cancelled; _status.Reason = "Cancelled; references, settings and history retained"; Save(); }
     public bool Observe(PracticePass? input)
     {
-        if (_status.State is PracticeState.None or PracticeState.Completed or PracticeState.Cancelled || input is null) return false;
+        if (_status.State is PracticeState.Idle or PracticeState.Completed or PracticeState.Cancelled || input is null) return false;
         if (_status.Passes.Any(p => p.SourceId == input.SourceId) || input.SourceId.Length == 0) return false;
         var p = EvidenceSnapshots.Copy(input);
         if (p.Context.Length == 0 && p.Exclusion.Length == 0) p.Exclusion = "Unknown game/car/physics/reference/conditions";

@@ -149,7 +149,7 @@ namespace SyvoNor.Core
                 return null;
             }
             ReferenceKind kind = (ReferenceKind)r.ReadByte();
-            if (kind != ReferenceKind.Own && kind != ReferenceKind.Composite && kind != ReferenceKind.Captured)
+            if (kind != ReferenceKind.OwnBest && kind != ReferenceKind.Composite && kind != ReferenceKind.Captured)
             {
                 return null;
             }

@@ -124,7 +124,7 @@ namespace SyvoNor.Core
                 return AttemptExclusion.NotDriven;
             }
             if (lap.Trace.Count < 2 || lap.Trace.TimeS == null) { detail = "no samples"; return AttemptExclusion.TimingUnusable; }
-            if (lap.TimeSource == LapTimeSource.None) { detail = "no lap clock confirmed the lap"; return AttemptExclusion.TimingUnusable; }
+            if (lap.TimeSource == LapTimeSource.Unknown) { detail = "no lap clock confirmed the lap"; return AttemptExclusion.TimingUnusable; }
             if (!ctx.DerivativesAllowed) { detail = "telemetry rate too low"; return AttemptExclusion.SparseTelemetry; }
             return AttemptExclusion.None;
         }
@@ -139,7 +139,7 @@ namespace SyvoNor.Core
             {
                 if (evt == null) continue;
                 bool isIncident = evt.Kind == LapEventKind.OffTrack || evt.Kind == LapEventKind.Countersteer;
-                if (!isIncident && evt.Kind != LapEventKind.RedLine) continue;
+                if (!isIncident && evt.Kind != LapEventKind.RevLimiter) continue;
                 double s = aligned.RefS[Math.Min(evt.StartIndex, last)];
                 double e = aligned.RefS[Math.Min(evt.EndIndex, last)];
                 if (CornerGeometry.Forward(unit.StartS, s, aligned.LapLength) >= unit.LengthM

@@ -47,7 +47,7 @@ namespace SyvoNor.Core
         /// </summary>
         public static bool IsUrgent(FeedbackMessage message)
         {
-            return message != null && (message.Priority == FeedbackPriority.P0 || message.IsKeyCorrection);
+            return message != null && (message.Priority == FeedbackPriority.Correction || message.IsKeyCorrection);
         }
 
         /// <summary>

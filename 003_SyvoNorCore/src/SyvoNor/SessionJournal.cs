@@ -272,7 +272,7 @@ namespace SyvoNor.Core
             lock (_gate)
             {
                 var lap = _current?.FindLap(lapId);
-                if (lap == null || lapTimeMs <= 0 || source == LapTimeSource.Unavailable) return false;
+                if (lap == null || lapTimeMs <= 0 || source == LapTimeSource.Unknown) return false;
                 if (lap.LapTimeMs == lapTimeMs && lap.TimeSource == source) return true;
                 lap.LapTimeMs = lapTimeMs;
                 lap.TimeSource = source;
@@ -431,7 +431,7 @@ namespace SyvoNor.Core
                 else if (!record.History.EndsWith(name, StringComparison.Ordinal)) record.History = record.History + " > " + name;
                 else if (record.State == ev.State) return;
                 record.State = ev.State;
-                if (ev.Mode != SpeechDeliveryMode.None) record.Mode = ev.Mode;
+                if (ev.Mode != FeedbackDeliveryMode.None) record.Mode = ev.Mode;
                 record.Detail = ev.Detail;
                 if (ReferenceEquals(owner, _current)) _dirty = true;
                 else { _unsaved.Add(owner); }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
-using SyvoNor.Core.Telemetry;
 
 namespace SyvoNor.Core
 {
@@ -256,7 +255,7 @@ namespace SyvoNor.Core
             if (ev == null || !_s.CueMarkerEnabled) return;
             // Created, queued, suppressed and expired messages never reached the driver, so they are
             // not what a press asks about.
-            if (ev.State == FeedbackDeliveryState.Created || ev.State == FeedbackDeliveryState.Queued
+            if (ev.State == FeedbackDeliveryState.Produced || ev.State == FeedbackDeliveryState.Queued
                 || ev.State == FeedbackDeliveryState.Suppressed || ev.State == FeedbackDeliveryState.Expired) return;
             _feedback.Enqueue(ev);
             while (_feedback.Count > MaxFeedbackInbox && _feedback.TryDequeue(out var _)) { }
@@ -434,7 +433,7 @@ namespace SyvoNor.Core
             string reaction = (any ? "Marked: " + assoc.Primary.Label
                 : assoc.Kind == CueAssociationKind.Ambiguous ? "Marked: several cues nearby"
                 : "Marked: no recent cue") + (_ring == null ? " (no telemetry)" : "");
-            Acknowledge(any ? CueMarkerResult.Marked : CueMarkerResult.NoCue, reaction);
+            Acknowledge(any ? CueMarkerResult.Marked : CueMarkerResult.MarkedUncertain, reaction);
 
             // Hand the press to the host's capture action.
             var handoff = CaptureMark;

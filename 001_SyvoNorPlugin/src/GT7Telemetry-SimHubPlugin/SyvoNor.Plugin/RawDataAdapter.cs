@@ -71,14 +71,14 @@ namespace SyvoNor.Plugin
         private const TelemetryChannels AllPacketChannels =
               TelemetryChannels.PacketId | TelemetryChannels.PosY | TelemetryChannels.Velocity | TelemetryChannels.Rotation
             | TelemetryChannels.AngularVelocity | TelemetryChannels.Throttle | TelemetryChannels.ThrottleInput
-            | TelemetryChannels.BrakeOutput | TelemetryChannels.Rpm | TelemetryChannels.GearboxRpm | TelemetryChannels.Gears
-            | TelemetryChannels.SuggestedGear | TelemetryChannels.ClutchEngagement | TelemetryChannels.V2Flags
+            | TelemetryChannels.BrakeOutput | TelemetryChannels.Rpm | TelemetryChannels.GearboxRpm | TelemetryChannels.Gear
+            | TelemetryChannels.SuggestedGear | TelemetryChannels.Clutch | TelemetryChannels.RawFlags
             | TelemetryChannels.WheelOmega | TelemetryChannels.TyreRadius | TelemetryChannels.SuspHeight
             | TelemetryChannels.TyreTemp | TelemetryChannels.BodyHeight | TelemetryChannels.RoadPlane
-            | TelemetryChannels.AlertRpm | TelemetryChannels.CalculatedMaxSpeedKmh | TelemetryChannels.GearRatios
-            | TelemetryChannels.CarCode | TelemetryChannels.LapsInRace | TelemetryChannels.TransmissionTopSpeedRaw
-            | TelemetryChannels.Steering | TelemetryChannels.Acceleration | TelemetryChannels.Surface
-            | TelemetryChannels.CurrentLapMs | TelemetryChannels.WheelSteer | TelemetryChannels.DynamicWheelbase
+            | TelemetryChannels.AlertRpm | TelemetryChannels.CalculatedMaxSpeed | TelemetryChannels.GearRatios
+            | TelemetryChannels.CarCode | TelemetryChannels.LapsInRace | TelemetryChannels.TransmissionTopSpeed
+            | TelemetryChannels.Steering | TelemetryChannels.Accel | TelemetryChannels.Surface
+            | TelemetryChannels.CurrentLapTime | TelemetryChannels.WheelSteer | TelemetryChannels.Wheelbase
             | TelemetryChannels.Category;
 
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -232,15 +232,15 @@ namespace SyvoNor.Plugin
             {
                 f.RawFlags = flags;
                 f.Loading = (flags & 4) != 0;
-                f.Channels |= TelemetryChannels.V2Flags;
+                f.Channels |= TelemetryChannels.RawFlags;
             }
 
             f.GameReplay = data.GameReplay;
             f.GameInMenu = data.GameInMenu;
-            f.Channels |= TelemetryChannels.GameFlags;
+            f.Channels |= TelemetryChannels.HostReplayFlags;
 
             f.AbsActive = nd.ABSActive != 0;
-            f.Channels |= TelemetryChannels.AbsLatch;
+            f.Channels |= TelemetryChannels.AbsActive;
 
             if (Read(_packetId, raw)) { f.PacketId = (int)b[0]; f.Channels |= TelemetryChannels.PacketId; }
             if (!_useCarCoordinates && Read(_posY, raw)) { f.PosY = b[0]; f.Channels |= TelemetryChannels.PosY; }
@@ -260,7 +260,7 @@ namespace SyvoNor.Plugin
 
             if (_gear != null || _suggestedGear != null)
             {
-                if (Read(_gear, raw))          { f.Gear = MapGear((int)b[0]); f.Channels |= TelemetryChannels.Gears; }
+                if (Read(_gear, raw))          { f.Gear = MapGear((int)b[0]); f.Channels |= TelemetryChannels.Gear; }
                 if (Read(_suggestedGear, raw)) { f.SuggestedGear = MapSuggestedGear((int)b[0]); f.Channels |= TelemetryChannels.SuggestedGear; }
             }
             else if (Read(_gearByte, raw))
@@ -269,11 +269,11 @@ namespace SyvoNor.Plugin
                 int v = (int)b[0];
                 f.Gear = MapGear(v & 0xF);
                 f.SuggestedGear = MapSuggestedGear((v >> 4) & 0xF);
-                f.Channels |= TelemetryChannels.Gears | TelemetryChannels.SuggestedGear;
+                f.Channels |= TelemetryChannels.Gear | TelemetryChannels.SuggestedGear;
             }
 
             if (Read(_clutch, raw))
-            { f.ClutchPedal = b[0]; f.ClutchEngagement = b[1]; f.Channels |= TelemetryChannels.ClutchEngagement; }
+            { f.ClutchPedal = b[0]; f.ClutchEngagement = b[1]; f.Channels |= TelemetryChannels.Clutch; }
 
             if (Read(_wheelOmega, raw))  { f.WheelOmegaFL = b[0]; f.WheelOmegaFR = b[1]; f.WheelOmegaRL = b[2]; f.WheelOmegaRR = b[3]; f.Channels |= TelemetryChannels.WheelOmega; }
             if (Read(_tyreRadius, raw))  { f.TyreRadiusFL = b[0]; f.TyreRadiusFR = b[1]; f.TyreRadiusRL = b[2]; f.TyreRadiusRR = b[3]; f.Channels |= TelemetryChannels.TyreRadius; }
@@ -292,10 +292,10 @@ namespace SyvoNor.Plugin
             if (Read(_alertRpm, raw))
             { f.MinAlertRpm = (int)b[0]; f.MaxAlertRpm = (int)b[1]; f.Channels |= TelemetryChannels.AlertRpm; }
             if (Read(_calculatedMaxSpeed, raw))
-            { f.CalculatedMaxSpeedKmh = (int)Math.Round(b[0]); f.Channels |= TelemetryChannels.CalculatedMaxSpeedKmh; }
+            { f.CalculatedMaxSpeedKmh = (int)Math.Round(b[0]); f.Channels |= TelemetryChannels.CalculatedMaxSpeed; }
 
             if (Read(_transmissionTopSpeed, raw))
-            { f.TransmissionTopSpeedRaw = b[0]; f.Channels |= TelemetryChannels.TransmissionTopSpeedRaw; }
+            { f.TransmissionTopSpeedRaw = b[0]; f.Channels |= TelemetryChannels.TransmissionTopSpeed; }
 
             if (Read(_gearRatios, raw))
             {
@@ -312,7 +312,7 @@ namespace SyvoNor.Plugin
             if (Read(_steering, raw))
             { f.SteeringWheelRad = b[0]; f.SteeringRateRadS = b[1]; f.Channels |= TelemetryChannels.Steering; }
             if (Read(_accel, raw))
-            { f.SwayMs2 = b[0]; f.HeaveMs2 = b[1]; f.SurgeMs2 = b[2]; f.Channels |= TelemetryChannels.Acceleration; }
+            { f.SwayMs2 = b[0]; f.HeaveMs2 = b[1]; f.SurgeMs2 = b[2]; f.Channels |= TelemetryChannels.Accel; }
 
             // Surface is the one channel whose native encoding is a letter per tyre.
             if (ReadLetters(_surface, raw))
@@ -325,21 +325,21 @@ namespace SyvoNor.Plugin
             }
 
             if (Read(_currentLapTime, raw))
-            { f.CurrentLapMs = (int)Math.Round(b[0]); f.Channels |= TelemetryChannels.CurrentLapMs; }
+            { f.CurrentLapMs = (int)Math.Round(b[0]); f.Channels |= TelemetryChannels.CurrentLapTime; }
 
             if (Read(_wheelSteer, raw))
             { f.WheelSteerFLRad = b[0]; f.WheelSteerFRRad = b[1]; f.Channels |= TelemetryChannels.WheelSteer; }
             if (Read(_wheelbase, raw))
-            { f.DynamicWheelbaseM = b[0]; f.Channels |= TelemetryChannels.DynamicWheelbase; }
+            { f.DynamicWheelbaseM = b[0]; f.Channels |= TelemetryChannels.Wheelbase; }
 
             object category;
             if (ReadObject(_category, raw, out category))
             { f.Category = Category(category); f.Channels |= TelemetryChannels.Category; }
 
-            const TelemetryChannels caps = TelemetryChannels.Steering | TelemetryChannels.Acceleration | TelemetryChannels.Surface
-                | TelemetryChannels.CurrentLapMs | TelemetryChannels.WheelSteer | TelemetryChannels.DynamicWheelbase
+            const TelemetryChannels caps = TelemetryChannels.Steering | TelemetryChannels.Accel | TelemetryChannels.Surface
+                | TelemetryChannels.CurrentLapTime | TelemetryChannels.WheelSteer | TelemetryChannels.Wheelbase
                 | TelemetryChannels.Category;
-            f.Tier = (PresentChannels & caps) == 0 ? TelemetryTier.None : TelemetryTier.Unknown;
+            f.Tier = (PresentChannels & caps) == 0 ? TelemetryTier.MembersMissing : TelemetryTier.Unknown;
         }
 
         // -----------------------------------------------------------------------------------
@@ -378,13 +378,13 @@ namespace SyvoNor.Plugin
             _gearboxRpm = Channel.Resolve(t, TelemetryChannels.GearboxRpm, 0,
                 Candidates("RPMFromClutchToGearbox"), Candidates("GearboxRPM"));
 
-            _gear = Channel.Resolve(t, TelemetryChannels.Gears, 0, Candidates("CurrentGear"), Candidates("Gear"));
+            _gear = Channel.Resolve(t, TelemetryChannels.Gear, 0, Candidates("CurrentGear"), Candidates("Gear"));
             _suggestedGear = Channel.Resolve(t, TelemetryChannels.SuggestedGear, 0, Candidates("SuggestedGear"));
             _gearByte = _gear == null && _suggestedGear == null
-                ? Channel.Resolve(t, TelemetryChannels.Gears | TelemetryChannels.SuggestedGear, 0, Candidates("GearByte"), Candidates("Gears"))
+                ? Channel.Resolve(t, TelemetryChannels.Gear | TelemetryChannels.SuggestedGear, 0, Candidates("GearByte"), Candidates("Gears"))
                 : null;
 
-            _clutch = Channel.Resolve(t, TelemetryChannels.ClutchEngagement, 0,
+            _clutch = Channel.Resolve(t, TelemetryChannels.Clutch, 0,
                 Candidates("ClutchPedal", "ClutchEngagement"));
 
             _wheelOmega = Channel.Resolve(t, TelemetryChannels.WheelOmega, 0,
@@ -400,8 +400,8 @@ namespace SyvoNor.Plugin
             _roadPlane = Channel.Resolve(t, TelemetryChannels.RoadPlane, 0, Xyz("RoadPlane."));
 
             _alertRpm = Channel.Resolve(t, TelemetryChannels.AlertRpm, 0, Candidates("MinAlertRPM", "MaxAlertRPM"));
-            _calculatedMaxSpeed = Channel.Resolve(t, TelemetryChannels.CalculatedMaxSpeedKmh, 0, Candidates("CalculatedMaxSpeed"));
-            _transmissionTopSpeed = Channel.Resolve(t, TelemetryChannels.TransmissionTopSpeedRaw, 0, Candidates("TransmissionTopSpeed"));
+            _calculatedMaxSpeed = Channel.Resolve(t, TelemetryChannels.CalculatedMaxSpeed, 0, Candidates("CalculatedMaxSpeed"));
+            _transmissionTopSpeed = Channel.Resolve(t, TelemetryChannels.TransmissionTopSpeed, 0, Candidates("TransmissionTopSpeed"));
 
             // The last two ratios are optional, so a gearbox with fewer gears still resolves.
             _gearRatios = Channel.Resolve(t, TelemetryChannels.GearRatios, 2,
@@ -419,7 +419,7 @@ namespace SyvoNor.Plugin
                     steer.Add(Candidates(name, rate));
             _steering = Channel.Resolve(t, TelemetryChannels.Steering, 0, steer.ToArray());
 
-            _accel = Channel.Resolve(t, TelemetryChannels.Acceleration, 0, Candidates("Sway", "Heave", "Surge"));
+            _accel = Channel.Resolve(t, TelemetryChannels.Accel, 0, Candidates("Sway", "Heave", "Surge"));
             _surface = LetterChannel.Resolve(t, Indexed("SurfaceType"), Indexed("TyreSurfaceType"), Indexed("Surface"));
 
             // `CurrentLap` is only taken as the lap time when it is an int next to a separate `LapCount`.
@@ -429,13 +429,13 @@ namespace SyvoNor.Plugin
             };
             if (MemberType(t, "CurrentLap") == typeof(int) && MemberType(t, "LapCount") != null)
                 lapTime.Add(Candidates("CurrentLap"));
-            _currentLapTime = Channel.Resolve(t, TelemetryChannels.CurrentLapMs, 0, lapTime.ToArray());
+            _currentLapTime = Channel.Resolve(t, TelemetryChannels.CurrentLapTime, 0, lapTime.ToArray());
 
             _wheelSteer = Channel.Resolve(t, TelemetryChannels.WheelSteer, 0,
                 Candidates("WheelSteeringAngle[0]", "WheelSteeringAngle[1]"),
                 Candidates("FrontWheelSteerAngle[0]", "FrontWheelSteerAngle[1]"),
                 Candidates("WheelSteerFL", "WheelSteerFR"));
-            _wheelbase = Channel.Resolve(t, TelemetryChannels.DynamicWheelbase, 0,
+            _wheelbase = Channel.Resolve(t, TelemetryChannels.Wheelbase, 0,
                 Candidates("WheelBase"), Candidates("Wheelbase"), Candidates("DynamicWheelbase"));
 
             _category = ObjectChannel.Resolve(t, "CarCategory", "VehicleCategory");
@@ -445,9 +445,9 @@ namespace SyvoNor.Plugin
                 if (c != null) present |= c.Bit;
             if (_surface != null) present |= TelemetryChannels.Surface;
             if (_category != null) present |= TelemetryChannels.Category;
-            if (_flags != null) present |= TelemetryChannels.V2Flags;
+            if (_flags != null) present |= TelemetryChannels.RawFlags;
             if (_useCarCoordinates) present |= TelemetryChannels.PosY;
-            PresentChannels = present | TelemetryChannels.AbsLatch | TelemetryChannels.GameFlags;
+            PresentChannels = present | TelemetryChannels.AbsActive | TelemetryChannels.HostReplayFlags;
         }
 
         private IEnumerable<Channel> AllChannels()
@@ -568,11 +568,11 @@ namespace SyvoNor.Plugin
             switch (letter)
             {
                 case 'T': return SurfaceType.Tarmac;
-                case 'C': return SurfaceType.Curb;
+                case 'C': return SurfaceType.Kerb;
                 case 'D': return SurfaceType.Dirt;
-                case 'G': return SurfaceType.Gravel;
+                case 'G': return SurfaceType.Grass;
                 case 'S': return SurfaceType.Sand;
-                case 's': return SurfaceType.WetAsphalt;
+                case 's': return SurfaceType.Snow;
                 default: return SurfaceType.Unknown;
             }
         }
@@ -584,17 +584,17 @@ namespace SyvoNor.Plugin
             if (s == null && chars != null) s = new string(chars);
             var bytes = value as byte[];
             if (s == null && bytes != null) s = Encoding.ASCII.GetString(bytes);
-            if (s == null) return CarCategory.None;
+            if (s == null) return CarCategory.Unknown;
             switch (s.Trim('\0', ' ').ToUpperInvariant())
             {
-                case "GR1": return CarCategory.GR1;
-                case "GR2": return CarCategory.GR2;
-                case "GR3": return CarCategory.GR3;
-                case "GR4": return CarCategory.GR4;
-                case "GRB": return CarCategory.GRB;
-                case "GRN": return CarCategory.GRN;
-                case "GRX": return CarCategory.GRX;
-                default: return CarCategory.None;
+                case "GR1": return CarCategory.Gr1;
+                case "GR2": return CarCategory.Gr2;
+                case "GR3": return CarCategory.Gr3;
+                case "GR4": return CarCategory.Gr4;
+                case "GRB": return CarCategory.GrB;
+                case "GRN": return CarCategory.GrN;
+                case "GRX": return CarCategory.GrX;
+                default: return CarCategory.Unknown;
             }
         }
 

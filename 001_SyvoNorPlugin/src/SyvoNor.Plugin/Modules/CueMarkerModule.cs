@@ -142,7 +142,7 @@ namespace SyvoNor.Plugin
                 return analyzer.RequestMark(source);
             }
             Interlocked.Exchange(ref _v1AckMs, Clock.ElapsedMilliseconds);
-            return CueMarkerResult.StoreUnavailable;
+            return CueMarkerResult.Unavailable;
         }
 
         public string State() { var analyzer = _analyzer; return analyzer == null ? "Unavailable" : analyzer.State; }

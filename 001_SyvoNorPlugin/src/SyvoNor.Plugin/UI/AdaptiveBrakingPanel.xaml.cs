@@ -121,7 +121,7 @@ namespace SyvoNor.Plugin
             sb.AppendLine("Corner  State      Target    Passes  Compared  Gain s  Variation s  Exit km/h  Excluded");
             foreach (var u in status.Units)
             {
-                var target = u.State == AdaptiveUnitState.Trial && !double.IsNaN(u.TrialM)
+                var target = u.State == AdaptiveUnitState.Testing && !double.IsNaN(u.TrialM)
                     ? $"{Offset(u.TrialM)} (test)"
                     : !double.IsNaN(u.CandidateM) ? $"{Offset(u.AcceptedM)} > {Offset(u.CandidateM)}" : Offset(u.AcceptedM);
                 sb.AppendLine(string.Format(Inv, "{0,-7} {1,-10} {2,-9} {3,-7} {4,-9} {5,-7} {6,-12} {7,-10} {8}",

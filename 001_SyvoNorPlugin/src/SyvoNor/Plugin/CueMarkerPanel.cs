@@ -138,7 +138,7 @@ namespace SyvoNor.Plugin
             var result = _module.ReportCueProblem("settings test button");
             if (result == CueMarkerResult.Bounce)
                 AckText.Text = "Ignored: pressed again within " + 0.75.ToString("0.##", Inv) + " s (button bounce).";
-            else if (result == CueMarkerResult.Accepted) AckText.Text = "Pressed: waiting for the next telemetry frame...";
+            else if (result == CueMarkerResult.None) AckText.Text = "Pressed: waiting for the next telemetry frame...";
             else ShowAck();
         }
 

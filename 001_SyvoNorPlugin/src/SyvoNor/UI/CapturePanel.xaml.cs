@@ -46,7 +46,7 @@ namespace SyvoNor.Plugin
         {
             if (_loading) return;
             _ctx.Settings.ReplayCaptureSource = SourceCombo.SelectedIndex == 1
-                ? ReplayCaptureSource.UdpForward : ReplayCaptureSource.SimHubDataSource;
+                ? ReplayCaptureSource.UdpForward : ReplayCaptureSource.SimHub;
             _ctx.SaveSettings();
             UpdateForwardHelp();
         }

@@ -133,7 +133,7 @@ namespace SyvoNor.Plugin
                         }
                     }
                     string loadReport;
-                    DataPackContents loaded = DataPackLoader.Load(new DirectoryFileStore(newDir), null, out loadReport);
+                    DataPack loaded = DataPackLoader.Load(new DirectoryFileStore(newDir), null, out loadReport);
                     if (!string.Equals(loaded.PackVersion, packVersion, StringComparison.Ordinal))
                     {
                         _log.Warn("downloaded data pack rejected\n" + loadReport);

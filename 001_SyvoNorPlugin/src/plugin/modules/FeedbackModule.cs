@@ -181,8 +181,8 @@ namespace SyvoNor.Plugin
             _talkTestNextMs = now + TalkTestEveryMs;
             _talkTestCount++;
             var text = "Talk test " + _talkTestCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            queue.Enqueue(new FeedbackMessage("test:talk", FeedbackTopic.Test, FeedbackPriority.Important, true, -1, frame.LapCount,
-                text, text, now, ctx.Settings.MessageMaxAgeMs, FeedbackWindow.TestOverride, Earcon.Advice, true, 0, ""));
+            queue.Enqueue(new FeedbackMessage("test:talk", FeedbackTopic.System, FeedbackPriority.Correction, true, -1, frame.LapCount,
+                text, text, now, ctx.Settings.MessageMaxAgeMs, FeedbackWindow.Any, Earcon.Attention, true, 0, ""));
         }
 
         public override UserControl CreatePanel(PluginContext ctx) { return new FeedbackPanel(this); }

@@ -144,7 +144,7 @@ namespace SyvoNor.Plugin
             if (V2Ready && identity != null && identity.TrackKey != "unknown" && reference != null)
             {
                 if (reference.OwnBestLapMs > 0)
-                    items.Add(new ExportChoice { Own = true, Kind = ReferenceKind.Own, Text = "Own best  " + ShareText.Lap(reference.OwnBestLapMs) });
+                    items.Add(new ExportChoice { Own = true, Kind = ReferenceKind.OwnBest, Text = "Own best  " + ShareText.Lap(reference.OwnBestLapMs) });
                 if (reference.CompositeLapMs > 0)
                     items.Add(new ExportChoice { Own = true, Kind = ReferenceKind.Composite, Text = "Composite  " + ShareText.Lap(reference.CompositeLapMs) + "  (best segments, not one lap)" });
                 if (reference.CapturedLapMs > 0)
@@ -547,7 +547,7 @@ namespace SyvoNor.Plugin
                     return;
                 }
 
-                var fresh = result.Items.Count(i => i.Outcome == ShareImportOutcome.Imported);
+                var fresh = result.Items.Count(i => i.Outcome == ShareImportOutcome.Added);
                 var already = result.Items.Count - fresh;
                 ImportStatus.Foreground = (Brush)FindResource("Muted");
                 ImportStatus.Text = "Imported " + fresh.ToString(CultureInfo.InvariantCulture)

@@ -297,7 +297,7 @@ namespace SyvoNor.Core
             SetupAdvice target = null;
             foreach (SetupAdvice advice in current)
             {
-                if (advice == null || advice.Rule == null || advice.Status != AdviceStatus.Open)
+                if (advice == null || advice.Rule == null || advice.Status != AdviceStatus.Proposed)
                 {
                     continue;
                 }

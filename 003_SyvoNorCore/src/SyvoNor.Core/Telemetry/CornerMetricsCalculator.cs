@@ -117,7 +117,7 @@ namespace SyvoNor.Core {
       Corner next = map.Corners[(i + 1) % onType];
       double length = map.LapLength;
       LapTrace t = lap.Trace;
-      int dir = c.Direction == TurnDirection.Left ? 1 : -1;
+      int dir = c.Direction == CornerDirection.Left ? 1 : -1;
 
       // Brake application. On/off come from applications the car itself makes, so a corner whose
       // brake zone the tagger missed still gets a measurement.

@@ -173,7 +173,7 @@ namespace SyvoNor.Core
             {
                 var m = lap[i];
                 m.CompareWith(refMetrics != null && i < refMetrics.Length ? refMetrics[i] : null);
-                m.Evidence = EvidenceSnapshots.Lap(ctx.Lap, includeReference: true);
+                m.Evidence = EvidenceSnapshots.Lap(ctx.Lap, eligible: true);
                 EvidenceSnapshots.Throttle(m.Evidence.ReferenceObservations,
                     refMetrics != null && i < refMetrics.Length ? refMetrics[i] : null);
                 m.ExitLossMs = ThrottleMetrics.ComputeExitLossMs(ctx.Aligned, ctx.ReferenceAligned,

@@ -225,7 +225,7 @@ namespace SyvoNor.Core
                 if (steerGrip && (phase !=  SetupPhase.Exit || allTires))
                 {
                     measured.Add(phase ==  SetupPhase.Entry ?  SetupSymptom.EntryUndersteer
-                        : phase ==  SetupPhase.Exit ?  SetupSymptom.ExitUndersteer
+                        : phase ==  SetupPhase.Exit ?  SetupSymptom.ExitUndersteerPush
                         :  SetupSymptom.MidUndersteer);
                     if (phase == SetupPhase.Exit && allTires)
                         measured.Add( SetupSymptom.ExitUndersteerInsideSpin);
@@ -266,7 +266,7 @@ namespace SyvoNor.Core
                 if (double.IsNaN(c.Lap.MinSpeedMs)) continue;
                 double mid = steerable ? BalanceDetector.MidBalanceDeg(d.Balance,  t,  c) : double.NaN;
                 if (steerable && double.IsNaN(mid)) continue;
-                if (c.Corner.SpeedClass ==  SpeedClass.Slow) slowSeen.Add(c.Corner.Id);
+                if (c.Corner.SpeedClass ==  SpeedClass.Low) slowSeen.Add(c.Corner.Id);
                 if (c.Corner.SpeedClass ==  SpeedClass.High) fastSeen.Add(c.Corner.Id);
             }
             if (slowSeen.Count >= d.Settings.SetupMinCornersPerClass
@@ -504,7 +504,7 @@ namespace SyvoNor.Core
                     double v2 = p.ApexSpeedMs * p.ApexSpeedMs;
                     xs.Add(v2);
                     ys.Add(p.BalanceDeg);
-                    if (p.Class ==  SpeedClass.Slow) { slowCorners.Add(p.CornerId); slowV2 += v2; slowN++; }
+                    if (p.Class ==  SpeedClass.Low) { slowCorners.Add(p.CornerId); slowV2 += v2; slowN++; }
                     if (p.Class ==  SpeedClass.High) { fastCorners.Add(p.CornerId); fastV2 += v2; fastN++; }
                 }
             }

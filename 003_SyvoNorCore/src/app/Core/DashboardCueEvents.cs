@@ -48,7 +48,7 @@ public sealed class DashboardCueEvents
     }
     public void Grade(BrakeGradeObservation grade)
     {
-        if (grade == null || grade.Grade == BrakeGrade.Unknown) return;
+        if (grade == null || grade.Grade == BrakeGrade.None) return;
         var id = "brake/" + grade.LapNumber + "/" + grade.OnsetIndex;
         var e = _entries.FirstOrDefault(x => x.Id == id) ?? new Entry { Id = id, Lap = grade.LapNumber, Corner = grade.CornerId, Target = grade.OnsetIndex, Text = "Brake outcome", At = grade.WallTimeMs, Visible = true };
         if (!_entries.Contains(e)) Add(e);

@@ -135,9 +135,9 @@ namespace SyvoNor.Plugin
             bool anySelection = entry != null;
             bool known = anySelection && entry.Readable;
             PinButton.IsEnabled = ExportButton.IsEnabled = known;
-            DeleteButton.IsEnabled = anySelection && entry.State != JournalSessionState.Recording;
+            DeleteButton.IsEnabled = anySelection && entry.State != JournalSessionState.Open;
             PinButton.Content = anySelection && entry.Pinned ? "Unpin" : "Pin";
-            AssignButton.IsEnabled = anySelection && entry.Readable && entry.State != JournalSessionState.Recording &&
+            AssignButton.IsEnabled = anySelection && entry.Readable && entry.State != JournalSessionState.Open &&
                 (!entry.TrackKnown || !entry.CarKnown);
 
             if (entry == null)
@@ -220,7 +220,7 @@ namespace SyvoNor.Plugin
         /// beyond the fastest and slowest, so the picture cannot promise precision it does not have.</summary>
         private void DrawTrend(JournalSession s, SessionSummary sum)
         {
-            var times = s.Laps.Where(l => l.Clean && l.TimingClass == sum.Timing && sum.Timing != TimingClassification.Unknown)
+            var times = s.Laps.Where(l => l.Clean && l.TimingClass == sum.Timing && sum.Timing != LapTimingClass.Unresolved)
                 .Select(l => (double)l.LapTimeMs).ToList();
             if (times.Count < 3)
             {

@@ -19,9 +19,9 @@ namespace SyvoNor.Plugin
         // Preview lines cycled by the preview button, one per kind of feedback.
         private static readonly Sample[] Samples = new[]
         {
-            new Sample(PhraseBook.Join(new[] { PhraseBook.Corner(5), "better", PhraseBook.Tenths(0.3) }), FeedbackPriority.Routine, false, "praise"),
+            new Sample(PhraseBook.Join(new[] { PhraseBook.Corner(5), "better", PhraseBook.Tenths(0.3) }), FeedbackPriority.Praise, false, "praise"),
             new Sample(PhraseBook.Join(new[] { PhraseBook.Corner(3), "apex later" }), FeedbackPriority.Info, false, "advice"),
-            new Sample(PhraseBook.Join(new[] { PhraseBook.Corner(5), "brake later", "about " + PhraseBook.Metres(10.0) }), FeedbackPriority.Urgent, true, "correction, always short"),
+            new Sample(PhraseBook.Join(new[] { PhraseBook.Corner(5), "brake later", "about " + PhraseBook.Metres(10.0) }), FeedbackPriority.Correction, true, "correction, always short"),
         };
 
         private readonly DispatcherTimer _timer;
@@ -100,7 +100,7 @@ namespace SyvoNor.Plugin
             Sample sample = Samples[_nextSample];
             _nextSample = (_nextSample + 1) % Samples.Length;
             _pendingSample = sample;
-            _pending = new FeedbackMessage("test:persona", FeedbackTopic.Readiness, sample.Priority, sample.KeyCorrection, -1, 0, sample.Text, sample.Text, 0.0, 60000.0, FeedbackWindow.CoachingTick, Earcon.None, true, 0, "");
+            _pending = new FeedbackMessage("test:persona", FeedbackTopic.System, sample.Priority, sample.KeyCorrection, -1, 0, sample.Text, sample.Text, 0.0, 60000.0, FeedbackWindow.Any, Earcon.None, true, 0, "");
             _pendingSinceUtc = DateTime.UtcNow;
             player.Prepare(_pending);
             PreviewText.Text = "Rendering the preview, it plays as soon as it is ready.";

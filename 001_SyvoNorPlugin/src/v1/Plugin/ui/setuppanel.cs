@@ -5,7 +5,6 @@ namespace SyvoNor.Plugin
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Threading;
-    using StyleCollection = System.Windows.StyleCollection;
     using Style = System.Windows.Style;
 
     /// <summary>
@@ -48,22 +47,22 @@ namespace SyvoNor.Plugin
                     Item("Auto (restrictions unknown)", (int)SetupRegulation.Auto),
                     Item("Free", (int)SetupRegulation.Free),
                     Item("Suspension, differential and brake balance",
-                        (int)SetupRegulation.RestrictedChassis),
+                        (int)SetupRegulation.SuspensionDiffBrakeBalance),
                     Item("Brake balance only",
-                        (int)SetupRegulation.RestrictedBalanceOnly),
+                        (int)SetupRegulation.BrakeBalanceOnly),
                     Item("Fixed (no changes)", (int)SetupRegulation.Fixed));
                 Fill(CountersteerCombo, (int)s.AssistCountersteer,
-                    Item("Not declared", (int)AssistLevel.Undeclared),
+                    Item("Not declared", (int)AssistLevel.Unknown),
                     Item("Off", (int)AssistLevel.Off),
                     Item("Weak", (int)AssistLevel.Weak),
                     Item("Strong", (int)AssistLevel.Strong));
                 Fill(AbsCombo, (int)s.AssistAbs,
-                    Item("Not declared", (int)AbsSetting.Undeclared),
+                    Item("Not declared", (int)AbsSetting.Unknown),
                     Item("Off", (int)AbsSetting.Off),
                     Item("Weak", (int)AbsSetting.Weak),
                     Item("Default", (int)AbsSetting.Default));
                 Fill(AsmCombo, (int)s.AssistAsm,
-                    Item("Not declared", (int)AssistToggle.Undeclared),
+                    Item("Not declared", (int)AssistToggle.Unknown),
                     Item("Off", (int)AssistToggle.Off),
                     Item("On", (int)AssistToggle.On));
 
@@ -284,7 +283,7 @@ namespace SyvoNor.Plugin
                     buttons.Children.Add(Button("Keep it",
                         () => _module.PostSkipped(adviceId)));
                 }
-                else if (advice.Status == AdviceStatus.Pending)
+                else if (advice.Status == AdviceStatus.Proposed)
                 {
                     buttons.Children.Add(Button("Applied (step 2)",
                         () => _module.PostApplied(adviceId)));

@@ -6,7 +6,6 @@ namespace SyvoNor.Plugin
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Threading;
-    using StyleCollection = System.Windows.StyleCollection;
     using Style = System.Windows.Style;
 
     /// <summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using SyvoNor.Core.State;
-using SyvoNor.Core.Telemetry;
 
 namespace SyvoNor.Core
 {
@@ -49,8 +47,8 @@ namespace SyvoNor.Core
         public string AdviceExclusion(FeedbackMessage message)
         {
             var s = _status;
-            if (s.State != PracticeState.Active || !_usable || !message.Coaching || message.Priority == FeedbackPriority.Background || message.IsKeyCorrection || message.Topic == FeedbackTopic.System || message.Topic == FeedbackTopic.Setup || message.Topic == FeedbackTopic.Reference) return "";
-            var wanted = s.Family == PracticeFamily.CornerEntrySpeedVariability ? FeedbackTopic.SlowIn : s.Family == PracticeFamily.BrakeReleaseSmoothness ? FeedbackTopic.OnTheBrakes : FeedbackTopic.WiderOut;
+            if (s.State != PracticeState.Active || !_usable || !message.Coaching || message.Priority == FeedbackPriority.Info || message.IsKeyCorrection || message.Topic == FeedbackTopic.System || message.Topic == FeedbackTopic.Setup || message.Topic == FeedbackTopic.Reference) return "";
+            var wanted = s.Family == PracticeFamily.CornerEntrySpeedVariability ? FeedbackTopic.CornerEntry : s.Family == PracticeFamily.BrakeReleaseSmoothness ? FeedbackTopic.BrakeTechnique : FeedbackTopic.Throttle;
             if (message.Topic != wanted) return "another technique during the accepted exercise";
             foreach (int c in _focusCorners) if (message.CornerId == c) return "";
             return "another unit during the accepted exercise";
@@ -164,7 +162,7 @@ namespace SyvoNor.Core
                 EvidenceSnapshots.Add(sample.Observations, "selected technique error", pass.Metric, status.Family == PracticeFamily.BrakeReleaseSmoothness ? "1-R2" : "m");
                 EvidenceSnapshots.Add(sample.Observations, "whole-unit time", pass.TimeS, "s");
                 EvidenceSnapshots.Add(sample.Observations, "exit speed", pass.ExitSpeedMs, "m/s");
-                ctx.Results.Set(new PracticeLapEvidence { Evidence = new CoachingEvidence { EvidenceId = "practice/" + _status.Id + "/" + pass.SourceId, SourceLapId = pass.SourceId, ContextId = pass.Context, RecordedUtc = pass.RecordedUtc, Producer = EvidenceProducer.Practice, Kind = EvidenceKind.Decision, Support = sample.Eligible ? EvidenceSupport.Supported : EvidenceSupport.Withheld, WithheldReason = sample.Exclusion, Confidence = sample.Eligible ? EvidenceConfidence.Low : EvidenceConfidence.Insufficient, Interpretation = _status.TechniqueOutcome + "; " + _status.PerformanceOutcome, SuggestedAction = _status.Reason, Samples = new List<EvidenceSample> { sample } } });
+                ctx.Results.Set(new PracticeLapEvidence { Evidence = new CoachingEvidence { EvidenceId = "practice/" + _status.Id + "/" + pass.SourceId, SourceLapId = pass.SourceId, ContextId = pass.Context, RecordedUtc = pass.RecordedUtc, Producer = EvidenceProducer.Practice, Kind = EvidenceKind.Decision, Support = sample.Eligible ? EvidenceSupport.Supported : EvidenceSupport.Withheld, WithheldReason = sample.Exclusion, Confidence = sample.Eligible ? EvidenceConfidence.Low : EvidenceConfidence.None, Interpretation = _status.TechniqueOutcome + "; " + _status.PerformanceOutcome, SuggestedAction = _status.Reason, Samples = new List<EvidenceSample> { sample } } });
                 FreezeReview(ctx);
             }
         }
@@ -172,7 +170,7 @@ namespace SyvoNor.Core
         public override void OnAttemptCompleted(LapContext ctx)
         {
             int epoch = _workerGeneration;
-            if (_status.State == PracticeState.None || _status.State == PracticeState.Completed || _status.State == PracticeState.Cancelled || (ctx.Lap.SessionGeneration > 0 && ctx.Lap.SessionGeneration != epoch)) return;
+            if (_status.State == PracticeState.Idle || _status.State == PracticeState.Completed || _status.State == PracticeState.Cancelled || (ctx.Lap.SessionGeneration > 0 && ctx.Lap.SessionGeneration != epoch)) return;
             // Resume baselines are comparable only from the first valid protocol segment.
             if (_segmentBase == null && !ctx.Lap.Track.IsUnknown && PartialAttemptReferences.Validate(ctx.Lap, false) != null)
             {
@@ -197,7 +195,7 @@ namespace SyvoNor.Core
             EvidenceSnapshots.Add(psample.Observations, "selected technique error", pass.Metric, _status.Family == PracticeFamily.BrakeReleaseSmoothness ? "1-R2" : "m");
             EvidenceSnapshots.Add(psample.Observations, "whole observed segment time", pass.TimeS, "s");
             EvidenceSnapshots.Add(psample.Observations, "segment exit speed", pass.ExitSpeedMs, "m/s");
-            ctx.Results.Set(new PracticeLapEvidence { Evidence = new CoachingEvidence { EvidenceId = "practice/" + _status.Id + "/" + pass.SourceId, SourceLapId = pass.SourceId, ContextId = pass.Context, RecordedUtc = pass.RecordedUtc, Producer = EvidenceProducer.Practice, Kind = EvidenceKind.Decision, Support = psample.Eligible ? EvidenceSupport.Supported : EvidenceSupport.Withheld, WithheldReason = psample.Exclusion, Confidence = psample.Eligible ? EvidenceConfidence.Low : EvidenceConfidence.Insufficient, Interpretation = _status.TechniqueOutcome + "; " + _status.PerformanceOutcome, SuggestedAction = _status.Reason, Samples = new List<EvidenceSample> { psample } } });
+            ctx.Results.Set(new PracticeLapEvidence { Evidence = new CoachingEvidence { EvidenceId = "practice/" + _status.Id + "/" + pass.SourceId, SourceLapId = pass.SourceId, ContextId = pass.Context, RecordedUtc = pass.RecordedUtc, Producer = EvidenceProducer.Practice, Kind = EvidenceKind.Decision, Support = psample.Eligible ? EvidenceSupport.Supported : EvidenceSupport.Withheld, WithheldReason = psample.Exclusion, Confidence = psample.Eligible ? EvidenceConfidence.Low : EvidenceConfidence.None, Interpretation = _status.TechniqueOutcome + "; " + _status.PerformanceOutcome, SuggestedAction = _status.Reason, Samples = new List<EvidenceSample> { psample } } });
             FreezeReview(ctx);
         }
 

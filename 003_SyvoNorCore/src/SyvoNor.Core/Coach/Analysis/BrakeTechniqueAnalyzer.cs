@@ -369,7 +369,7 @@ namespace SyvoNor.Core
             {
                 foreach (LapEvent item in events)
                 {
-                    if (item != null && item.Kind == EventKind.Lockup) count++;
+                    if (item != null && item.Kind == LapEventKind.Lockup) count++;
                 }
             }
             return count;

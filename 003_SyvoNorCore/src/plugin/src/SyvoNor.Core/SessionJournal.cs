@@ -378,8 +378,8 @@ namespace SyvoNor.Core
                 bool hasMeasure = g.Grade == BrakeGrade.Missed
                     ? !double.IsNaN(g.TargetS)
                     : !double.IsNaN(g.ErrorM) && !double.IsNaN(g.OnsetS);
-                ev.Support = hasMeasure ? EvidenceSupport.Uncontrolled : EvidenceSupport.InsufficientData;
-                ev.Rules.Add(new EvidenceRule("observed-grade", hasMeasure ? EvidenceConfidence.Medium : EvidenceConfidence.InsufficientData,
+                ev.Support = hasMeasure ? EvidenceSupport.Uncontrolled : EvidenceSupport.Insufficient;
+                ev.Rules.Add(new EvidenceRule("observed-grade", hasMeasure ? EvidenceConfidence.Medium : EvidenceConfidence.None,
                     "one live brake grade; no repeated-pass or causal claim"));
                 EvidenceSnapshots.Add(ev.Observations, "brake error against target", g.ErrorM, "m");
                 EvidenceSnapshots.Add(ev.Observations, "actual onset", g.OnsetS, "m");

@@ -361,7 +361,7 @@ public sealed class F1Runtime
             LapNumber = s.LapNumber, LapTimeS = s.CurrentLapMs / 1000.0,
             LapStartedThisFrame = boundary,
             Session = invalidSegment ? SessionState.InvalidNoSector
-                : SessionState.Hot,
+                : SessionState.Driving,
             Location = location, Reference = _active,
             CueReference = _active == null ? null : _active.ToReferenceLap(),
             CueStage = _scheduler.Stage, CueOnsetIndex = _scheduler.CornerIndex,
