@@ -78,6 +78,7 @@ namespace SyvoNor.Core
     {
         None=0, StartedAtLine=1, Complete=2, DrivenOnTrack=4, NoPause=8, NoReset=16, WithinLine=32, NoOffTrack=64,
         GameTimeConfirmed=128, GameBest=256, TimeFromPackets=512, Salvaged=1024, Replay=2048, Outlier=4096, PartialAttempt=8192,
+        Valid=1<<14, Clean=1<<15, FullyWitnessed=1<<16, CompleteTrace=1<<17, SignificantTrace=1<<18, DemonstrationOnly=1<<19, Timed=1<<20, Driven=1<<21,
         CleanMask=StartedAtLine|Complete|DrivenOnTrack|NoPause|NoReset|WithinLine|NoOffTrack
     }
 

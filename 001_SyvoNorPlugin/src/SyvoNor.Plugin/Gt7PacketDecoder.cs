@@ -87,7 +87,7 @@ namespace SyvoNor.Plugin
                 | TelemetryChannels.AlertRpm | TelemetryChannels.CalculatedMaxSpeed | TelemetryChannels.TransmissionTopSpeed
                 | TelemetryChannels.GearRatios | TelemetryChannels.CarCode | TelemetryChannels.LapsInRace;
             // Packet "A" carries none of the later packets' steering, acceleration or tier-C channels.
-            f.Tier = TelemetryTier.None;
+            f.Tier = TelemetryTier.MembersMissing;
 
             frame = f;
             return true;

@@ -92,7 +92,7 @@ namespace SyvoNor.Plugin
                 };
             _analyzer = new ReplayCaptureAnalyzer(
                 ctx.Settings,
-                new DecelerationBrakePointSource(),
+                new RobustBrakePointSource(),
                 ctx.BrakePoints,
                 resolveCar,
                 offerCaptured,

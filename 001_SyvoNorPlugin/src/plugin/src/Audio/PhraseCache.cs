@@ -369,7 +369,19 @@ namespace SyvoNor.Plugin
             try { _thread.Join(2000); } catch { }
         }
 
+        // System.Speech exists on Windows only: where it can't load, Render fails before its first line.
         private void Run()
+        {
+            try { Render(); }
+            catch (FileNotFoundException e)
+            {
+                _failureReason = e.Message;
+                _failed = true;
+                _log.Warn("SyvoNor speech: Windows speech could not start (" + e.Message + "); speech is off");
+            }
+        }
+
+        private void Render()
         {
             SpeechSynthesizer synth = null;
             try
