@@ -132,6 +132,10 @@ namespace SyvoNor.Tests
         }
 
         public void End() { Plugin.End(Manager); }
-        public void Dispose() { try { End(); } catch (ObjectDisposedException) { } }
+        public void Dispose()
+        {
+            try { End(); } catch (ObjectDisposedException) { }
+            if (Directory.Exists(Path.Combine(Folder, "PluginsData"))) Directory.Delete(Path.Combine(Folder, "PluginsData"), true);
+        }
     }
 }
