@@ -55,7 +55,7 @@ namespace SyvoNor.Tests
         public PluginManager Manager;
         public SyvoNorPlugin Plugin;
         public readonly Oval Track = new Oval();
-        public int PacketId = 1, Lap = 1, CarCode = 1234, LastLapMs;
+        public int PacketId = 1, Lap = 1, CarCode = 1234, LastLapMs, BestLapMs;
         public double TimeMs, S;
         public string GameName = "GranTurismo7";
 
@@ -93,7 +93,7 @@ namespace SyvoNor.Tests
             var status = new StatusDataBase
             {
                 RawData = packet, SpeedKmh = speedMs * 3.6, Brake = brakePct, Throttle = brakePct > 0 ? 0 : 100, CurrentLap = Lap,
-                LastLapTime = TimeSpan.FromMilliseconds(LastLapMs), Rpms = 6000, Gear = "4",
+                LastLapTime = TimeSpan.FromMilliseconds(LastLapMs), BestLapTime = TimeSpan.FromMilliseconds(BestLapMs), Rpms = 6000, Gear = "4",
             };
             var data = new GameData { GameName = GameName, GameRunning = true, NewData = status };
             Plugin.DataUpdate(Manager, ref data);
@@ -110,6 +110,7 @@ namespace SyvoNor.Tests
             Frame(v, b);
             if (S < Track.Length) return;
             S -= Track.Length; LastLapMs = (int)(TimeMs - _lapStartMs); _lapStartMs = TimeMs; Lap++;
+            if (BestLapMs == 0 || LastLapMs < BestLapMs) BestLapMs = LastLapMs;
         }
 
         /// <summary>Drives on to lap distance <paramref name="s"/> of the current lap.</summary>
