@@ -25,8 +25,9 @@ namespace SyvoNor.Core
         public void AddBeep(Cue cue, bool muted, FrameContext ctx, int epoch)
         {
             int target = ctx.CueOnsetIndex;
+            // The scheduler moves on to the next target in the frame the Long sounds: a Long ends the countdown whose Shorts played.
             var e = _entries.LastOrDefault(x => x.Record.Kind == CueRecord.KindBeep && x.Epoch == epoch
-                && x.Target == target && x.Record.LapNumber == ctx.LapNumber
+                && (x.Target == target || cue == Cue.Long && x.Shorts > 0) && x.Record.LapNumber == ctx.LapNumber
                 && double.IsNaN(x.Record.LongWallMs) && (cue == Cue.Long || x.Shorts < 2));
             if (e == null)
             {
