@@ -214,17 +214,15 @@ namespace SyvoNor.Tests
         [Fact]
         public void SavedCornerBestsAndAdaptiveDecisionsComeBackAfterARestart()
         {
-            int decisions;
-            using (var h = new PluginHarness())
-            {
-                var car = new Lapper(h);
-                car.Laps(4);
-                car.Laps(1, shift1: 20, shift2: -40);
-                h.Action("AdaptiveBrakingReset");
-                car.Settle();
-                decisions = h.Prop<int>("AdaptiveBrakingDecisionCount");
-                Assert.True(h.Prop<int>("CornerBestsSourceLaps") >= 1 && decisions >= 1);
-            }
+            var h = new PluginHarness();
+            var car = new Lapper(h);
+            car.Laps(4);
+            car.Laps(1, shift1: 20, shift2: -40);
+            h.Action("AdaptiveBrakingReset");
+            car.Settle();
+            int decisions = h.Prop<int>("AdaptiveBrakingDecisionCount");
+            Assert.True(h.Prop<int>("CornerBestsSourceLaps") >= 1 && decisions >= 1);
+            h.End();
             using var again = new PluginHarness(keepData: true);
             new Lapper(again).Laps(3);
             Assert.True(again.Prop<int>("CornerBestsSourceLaps") >= 1, "corner bests not reloaded");
