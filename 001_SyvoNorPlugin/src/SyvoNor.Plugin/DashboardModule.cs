@@ -73,8 +73,7 @@ namespace SyvoNor.Plugin
                 try { ctx.SaveSettings(); }
                 catch (Exception e) { ctx.Log?.Warn("Dashboard view save failed: " + e.Message); }
             };
-            if (Application.Current != null) Application.Current.Dispatcher.BeginInvoke(save);
-            else ThreadPool.QueueUserWorkItem(_ => save());
+            if (!UiThread.TryPost(save)) ThreadPool.QueueUserWorkItem(_ => save());
         }
         public bool LowGlare
         {
@@ -144,9 +143,7 @@ namespace SyvoNor.Plugin
                     (ctx.Log ?? CoachLog.Null).Warn("Dashboard: saving layout failed: " + e.Message);
                 }
             };
-            Application application = Application.Current;
-            if (application != null) application.Dispatcher.BeginInvoke(save);
-            else ThreadPool.QueueUserWorkItem(_ => save());
+            if (!UiThread.TryPost(save)) ThreadPool.QueueUserWorkItem(_ => save());
         }
 
         public override void Init(PluginContext ctx)

@@ -212,10 +212,8 @@ namespace SyvoNor.Plugin
                 catch (Exception e)
                 { (ctx.Log ?? CoachLog.Null).Warn("Everyday controls: saving settings failed: " + e.Message); }
             };
-            Application app = Application.Current;
-            if (app != null)
+            if (UiThread.TryPost(work))
             {
-                app.Dispatcher.BeginInvoke(work);
             }
             else if (volume && !applied)
             {
