@@ -212,10 +212,8 @@ namespace SyvoNor.Plugin
                 catch (Exception e)
                 { (ctx.Log ?? CoachLog.Null).Warn("Everyday controls: saving settings failed: " + e.Message); }
             };
-            if (UiThread.TryPost(work))
-            {
-            }
-            else if (volume && !applied)
+            if (UiThread.TryPost(work)) return;
+            if (volume && !applied)
             {
                 System.Threading.ThreadPool.QueueUserWorkItem(_ =>
                 {
