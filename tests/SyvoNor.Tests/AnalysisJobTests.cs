@@ -7,8 +7,6 @@ using System.Text;
 using System.Threading;
 using GameReaderCommon;
 using GTReader;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Parameters;
 using SyvoNor.Core;
 using Xunit;
 
@@ -114,15 +112,7 @@ namespace SyvoNor.Tests
             BitConverter.GetBytes(flags).CopyTo(p, 0x8E);
             p[0x90] = 0xF4; p[0x91] = (byte)(brake > 0 ? 0 : 255); p[0x92] = (byte)(brake * 2.55);
             I32(0x124, carCode);
-            uint iv1 = (uint)packetId * 2654435761u;
-            var nonce = new byte[8];
-            BitConverter.GetBytes(iv1 ^ 0xDEADBEAF).CopyTo(nonce, 0); BitConverter.GetBytes(iv1).CopyTo(nonce, 4);
-            var salsa = new Salsa20Engine();
-            salsa.Init(true, new ParametersWithIV(new KeyParameter(Encoding.ASCII.GetBytes("Simulator Interface Packet GT7 ver 0.0"), 0, 32), nonce));
-            var c = new byte[0x128];
-            salsa.ProcessBytes(p, 0, p.Length, c, 0);
-            BitConverter.GetBytes(iv1).CopyTo(c, 0x40);
-            return c;
+            return TelemetryIntakeTests.Encrypt(p, (uint)packetId * 2654435761u);
         }
 
         static int FreeUdpPort()

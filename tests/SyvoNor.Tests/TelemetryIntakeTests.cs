@@ -66,7 +66,7 @@ namespace SyvoNor.Tests
         private const int Size = 0x128;
 
         /// <summary>Encrypts packet "A" as GT7 does: Salsa20 keyed by the packet text, nonce from the IV at 0x40.</summary>
-        private static byte[] Encrypt(byte[] plain, uint iv1)
+        internal static byte[] Encrypt(byte[] plain, uint iv1)
         {
             var nonce = new byte[8];
             BitConverter.GetBytes(iv1 ^ 0xDEADBEAF).CopyTo(nonce, 0);
