@@ -278,21 +278,12 @@ namespace SyvoNor.Plugin
         /// empty when the change is allowed.</summary>
         private static string Held(SetupRule rule, SetupRegulation regulation)
         {
+            if (SetupRuleTable.Allows(regulation, rule)) return "";
             switch (regulation)
             {
-                case SetupRegulation.Fixed:
-                    return rule.Need == RegulationNeed.InRace ? "" : "The regulation allows no setup changes.";
-                case SetupRegulation.BrakeBalanceOnly:
-                    return rule.Need == RegulationNeed.BrakeBalance || rule.Need == RegulationNeed.InRace
-                        ? "" : "The regulation allows brake balance changes only.";
-                case SetupRegulation.SuspensionDiffBrakeBalance:
-                    // Anti-roll bars to natural frequencies, and the differential settings.
-                    return rule.Need != RegulationNeed.Gearing
-                           || (rule.Setting >= SetupSetting.AntiRollBarFront && rule.Setting <= SetupSetting.NaturalFrequencyRear)
-                           || (rule.Setting >= SetupSetting.LsdInitialFront && rule.Setting <= SetupSetting.TorqueDistribution)
-                        ? "" : "The regulation allows suspension, differential and brake balance changes only.";
-                default:
-                    return "";
+                case SetupRegulation.Fixed: return "The regulation allows no setup changes.";
+                case SetupRegulation.BrakeBalanceOnly: return "The regulation allows brake balance changes only.";
+                default: return "The regulation allows suspension, differential and brake balance changes only.";
             }
         }
 

@@ -116,7 +116,7 @@ namespace SyvoNor.Core
 
         /// <summary>Regulation narrowing: which rules the session's regulation
         /// situation still lets through.</summary>
-        internal static bool Allows(SetupRegulation regulation, SetupRule rule)
+        public static bool Allows(SetupRegulation regulation, SetupRule rule)
         {
             switch (regulation)
             {

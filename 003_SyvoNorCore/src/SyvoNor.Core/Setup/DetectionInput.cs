@@ -52,13 +52,7 @@ namespace SyvoNor.Core
         }
 
         /// <summary>A column that exists and holds values in at least half of its samples.</summary>
-        public static bool HasValues(float[] column)
-        {
-            if (column == null || column.Length == 0) return false;
-            int present = 0;
-            foreach (float v in column) if (!float.IsNaN(v)) present++;
-            return present * 2 >= column.Length;
-        }
+        public static bool HasValues(float[] column) { return SteeringBalance.HasValues(column); }
 
         // Same rule as CornerMap.IndexAt: the last corner whose segment starts at or before the
         // position; before the first boundary the lap's last corner.

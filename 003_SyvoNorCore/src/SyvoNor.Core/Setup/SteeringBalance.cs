@@ -96,7 +96,7 @@ namespace SyvoNor.Core
             return new SteeringBalance(BalanceSource.None, TelemetryTier.Unknown, 1.0, null, note);
         }
 
-        private static bool HasValues(float[] column)
+        internal static bool HasValues(float[] column)
         {
             if (column == null || column.Length == 0) return false;
             int present = 0;
