@@ -74,9 +74,9 @@ namespace SyvoNor.Core
             f.Set("key", k != null);
             if (k != null)
             {
-                f.Set("key.track", Text(k.Track)); f.Set("key.car", Text(k.Car)); f.Set("key.era", Text(k.PhysicsEra));
-                f.Set("key.map", Text(k.MapId)); f.Set("key.reference", Text(k.ReferenceId)); f.Set("key.abs", Text(k.Abs));
-                f.Set("key.asm", Text(k.Asm)); f.Set("key.countersteer", Text(k.Countersteer)); f.Set("key.tag", Text(k.Tag));
+                f.Set("key.track", JournalFile.Text(k.Track)); f.Set("key.car", JournalFile.Text(k.Car)); f.Set("key.era", JournalFile.Text(k.PhysicsEra));
+                f.Set("key.map", JournalFile.Text(k.MapId)); f.Set("key.reference", JournalFile.Text(k.ReferenceId)); f.Set("key.abs", JournalFile.Text(k.Abs));
+                f.Set("key.asm", JournalFile.Text(k.Asm)); f.Set("key.countersteer", JournalFile.Text(k.Countersteer)); f.Set("key.tag", JournalFile.Text(k.Tag));
                 f.Set("key.generation", k.Generation);
             }
             f.Set("nextSequence", state.NextSequence);
@@ -85,7 +85,7 @@ namespace SyvoNor.Core
             {
                 var u = state.Units[i];
                 string p = "unit." + i.ToString(Inv) + ".";
-                f.Set(p + "id", u.UnitId); f.Set(p + "label", Text(u.Label)); f.Set(p + "anchorS", u.AnchorS);
+                f.Set(p + "id", u.UnitId); f.Set(p + "label", JournalFile.Text(u.Label)); f.Set(p + "anchorS", u.AnchorS);
                 f.Set(p + "acceptedM", u.AcceptedM); f.Set(p + "previousM", u.PreviousM); f.Set(p + "state", u.State.ToString());
             }
             f.Set("decision.count", state.Decisions.Count);
@@ -95,13 +95,13 @@ namespace SyvoNor.Core
 
         private static void WriteDecision(KeyValueFile f, string p, AdaptiveDecision d)
         {
-            f.Set(p + "schema", d.SchemaVersion); f.Set(p + "id", Text(d.DecisionId)); f.SetUtc(p + "utc", d.RecordedUtc);
-            f.Set(p + "kind", d.Kind.ToString()); f.Set(p + "context", Text(d.ContextId)); f.Set(p + "session", Text(d.SessionId));
-            f.Set(p + "lap", Text(d.LapId)); f.Set(p + "unit", d.UnitId); f.Set(p + "label", Text(d.UnitLabel));
+            f.Set(p + "schema", d.SchemaVersion); f.Set(p + "id", JournalFile.Text(d.DecisionId)); f.SetUtc(p + "utc", d.RecordedUtc);
+            f.Set(p + "kind", d.Kind.ToString()); f.Set(p + "context", JournalFile.Text(d.ContextId)); f.Set(p + "session", JournalFile.Text(d.SessionId));
+            f.Set(p + "lap", JournalFile.Text(d.LapId)); f.Set(p + "unit", d.UnitId); f.Set(p + "label", JournalFile.Text(d.UnitLabel));
             f.Set(p + "stateAfter", d.StateAfter.ToString()); f.Set(p + "cuesMoved", d.CuesMoved);
             f.Set(p + "offsetBeforeM", d.OffsetBeforeM); f.Set(p + "offsetAfterM", d.OffsetAfterM);
-            f.Set(p + "candidateM", d.CandidateOffsetM); f.Set(p + "reference", Text(d.ReferenceId));
-            f.Set(p + "referenceSource", Text(d.ReferenceSource)); f.Set(p + "explanation", Text(d.Explanation));
+            f.Set(p + "candidateM", d.CandidateOffsetM); f.Set(p + "reference", JournalFile.Text(d.ReferenceId));
+            f.Set(p + "referenceSource", JournalFile.Text(d.ReferenceSource)); f.Set(p + "explanation", JournalFile.Text(d.Explanation));
             var e = d.Evidence;
             f.Set(p + "evidence", e != null);
             if (e == null) return;
@@ -112,8 +112,8 @@ namespace SyvoNor.Core
             f.Set(q + "gainS", e.GainS); f.Set(q + "variationS", e.VariationS);
             f.Set(q + "baselineExitMs", e.BaselineExitMs); f.Set(q + "candidateExitMs", e.CandidateExitMs);
             f.Set(q + "baselineOnsetM", e.BaselineOnsetM); f.Set(q + "candidateOnsetM", e.CandidateOnsetM);
-            f.Set(q + "excludedReasons", Text(e.ExcludedReasons));
-            f.Set(q + "firstLap", Text(e.FirstLapId)); f.Set(q + "lastLap", Text(e.LastLapId));
+            f.Set(q + "excludedReasons", JournalFile.Text(e.ExcludedReasons));
+            f.Set(q + "firstLap", JournalFile.Text(e.FirstLapId)); f.Set(q + "lastLap", JournalFile.Text(e.LastLapId));
             JournalFile.WriteSamples(f, q + "sample.", e.Samples);
         }
 
@@ -153,11 +153,6 @@ namespace SyvoNor.Core
         {
             T value;
             return System.Enum.TryParse(text, out value) && System.Enum.IsDefined(typeof(T), value) ? value : fallback;
-        }
-
-        private static string Text(string value)
-        {
-            return string.IsNullOrEmpty(value) ? "" : value.Replace('\r', ' ').Replace('\n', ' ').Trim();
         }
     }
 }

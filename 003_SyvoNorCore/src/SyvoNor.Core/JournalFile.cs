@@ -337,7 +337,7 @@ namespace SyvoNor.Core
         {
             double value; return double.TryParse(text, NumberStyles.Float, Inv, out value) ? value : double.NaN;
         }
-        static string Text(string value)
+        internal static string Text(string value)
         {
             return string.IsNullOrEmpty(value) ? "" : value.Replace('\r', ' ').Replace('\n', ' ').Trim();
         }
