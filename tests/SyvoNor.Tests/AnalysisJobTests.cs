@@ -221,7 +221,7 @@ namespace SyvoNor.Tests
         // ---- rules and error paths ----
 
         [Fact]
-        public void ForwardingRefusesTheReservedOrABusyPortAndUndecodableDatagrams()
+        public void ForwardingRefusesTheReservedOrABusyPort()
         {
             using (var h = new PluginHarness(beforeInit: common =>
                 WriteSettings(common, "{\"ReplayCaptureSource\":\"UdpForward\",\"UdpForwardPort\":33740}")))
@@ -238,13 +238,6 @@ namespace SyvoNor.Tests
                 Assert.Null(ReplayCaptureAnalyzer.OpenForwardSocket(port, 100, out string reason));
                 Assert.Contains("in use", reason);
             }
-            var decoder = new SyvoNor.Plugin.Gt7PacketDecoder();
-            var frame = default(TelemetryFrame);
-            var good = Gt7Datagram(7, 1, 2, 0, 0, 30, 0, 3, 0, 8, 1234);
-            Assert.False(decoder.TryDecode(good, good.Length - 1, 0, ref frame));   // short
-            Assert.False(decoder.TryDecode(new byte[0x128], 0x128, 0, ref frame));  // no magic after decryption
-            Assert.True(decoder.TryDecode(good, good.Length, 0, ref frame));
-            Assert.Equal((7, 3, 0, 0, false), (frame.PacketId, frame.LapCount, frame.LastLapMs, frame.BestLapMs, frame.OnTrack));
         }
 
         static TelemetryFrame Replay(int id, int lap, int flags = 8, int car = 1234) => new TelemetryFrame

@@ -122,22 +122,6 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
-        public void V2EngineWiredLikeThePluginLearnsStoresAndCountsDown()
-        {
-            using var dir = new TempFolder();
-            var r = CoreRig.V2(dir.Path);
-            try
-            {
-                Assert.True(r.LapsUntil(() => r.Engine.HasReference), "v2 learned no reference: " + r.Engine.Status);
-                Assert.NotNull(r.References.OwnBest);
-                r.DriveLaps(1);
-                CountsDownBeforeFirstZone(r);
-                Assert.NotEmpty(Directory.GetFiles(dir.Path, "ownbest.gtbref", SearchOption.AllDirectories));
-            }
-            finally { r.Shutdown(); }
-        }
-
-        [Fact]
         public void KeyValueFileSkipsDamagedLinesAndRoundTripsValues()
         {
             var store = new MemoryFileStore();

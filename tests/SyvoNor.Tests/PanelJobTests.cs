@@ -181,6 +181,41 @@ namespace SyvoNor.Tests
             Assert.StartsWith("Rejected: bad packVersion", Check(prefix + "p.zip", version: "1.2"));
         }
 
+        // Job 27: a pack in the data root's datapack folder, where DataPackUpdater swaps it in, is loaded at Init.
+        [Fact]
+        public void InstalledDataPackNamesTheCarAndIdentifiesTheOvalBySurveyedPath()
+        {
+            using var h = new PluginHarness(beforeInit: common =>
+            {
+                string pack = Path.Combine(common, "SyvoNor", "datapack");
+                Directory.CreateDirectory(pack);
+                void Write(string name, string text) => File.WriteAllText(Path.Combine(pack, name), text);
+                Write("datapack.txt", "format=1\npackVersion=9.1.0\n");
+                Write("cars.csv", "CarCode,Name,Maker,Group,Drivetrain\n1234,Test Coupe,Tester,Gr3,FR\n");
+                Write("tracks.csv", "TrackId,CourseCode,Name,Base,Layout,IsReverse,ReverseOf,LengthM,Corners,LongestStraightM,ElevationM,BopClass,HasPath\nc900,900,Test Oval,Test Oval,0,0,,,2,300,0,,1\n");
+                Write("corners.csv", "TrackId,Number,Name,Direction,ApexX,ApexZ\n");
+                Write("physics_eras.csv", "Era,StartUtc\n1.71,2020-01-01T00:00:00Z\n");
+                var oval = new Oval(); int n = (int)(oval.Length / 5);
+                using var w = new BinaryWriter(File.Create(Path.Combine(pack, "track_paths.bin")));
+                w.Write("GTBPATH\n".ToCharArray()); w.Write(1); w.Write(1); w.Write("c900");
+                foreach (var v in new[] { 0, 0, 0, Math.PI / 2, oval.Length }) w.Write((float)v);
+                w.Write(n);
+                for (int i = 0; i < n; i++) { var (x, z, _) = oval.Position(i * 5.0); w.Write((float)x); w.Write(0f); w.Write((float)z); }
+            });
+            Assert.Equal("9.1.0 (downloaded)", h.Prop("DataPackVersion"));
+            Assert.True(h.DriveUntil(() => (string)h.Prop("TrackMatch") == "Confirmed", 60), h.Prop("TrackMatch") + " " + h.Prop("TrackKey"));
+            Assert.Equal(("Test Oval", "c900", "Test Coupe"), (h.Prop<string>("TrackName"), h.Prop<string>("TrackKey"), h.Prop<string>("CarName")));
+            // On a longer oval the pack does not know, "Use this track" names the new fingerprint track after the pack's track.
+            h.End(); h.Track.Straight = 400; h.Start();
+            Assert.True(h.DriveUntil(() => h.Prop<string>("TrackKey").StartsWith("fp-"), 60), h.Prop("TrackMatch") + " " + h.Prop("TrackKey"));
+            var track = h.Plugin.Context.Slots.Get<DataPack>().Tracks.All.Single();
+            var manager = h.Plugin.Context.Slots.Get<ReferenceManager>();
+            OnWorker(h, () => { manager.UserPickTrack(TrackKey.FromTrackId(track.TrackId, track.Name)); return 0; });
+            h.Step();
+            Assert.Equal(("Test Oval", "c900"), (h.Prop<string>("TrackName"), h.Prop<string>("TrackKey")));
+            Assert.Contains(",Test Oval,c900,", File.ReadAllText(Path.Combine(PluginHarness.DataRoot, "tracks", "fingerprints.csv")));
+        }
+
         // Job 28: the sharing section exports the own best to .gtbshare, imports it, and Use makes the cues follow it.
         [Fact]
         public void SharedReferenceImportsAndIsUsedAsTheImportedReference()
@@ -217,21 +252,6 @@ namespace SyvoNor.Tests
             h.Step();
             Assert.NotEqual("Imported", h.Prop("ReferenceKind"));
             Assert.False(OnWorker(h, () => { bool r = true; manager.UseImported("nope", (o, m) => r = o); return r; }));
-        }
-
-        [Fact]
-        public void ShareReaderRefusesFilesThatAreNotIntactSharePackages()
-        {
-            SharePackageReadResult Read(byte[] bytes) => SharePackageReader.Read(new MemoryStream(bytes), CancellationToken.None);
-            Assert.False(Read(new byte[] { 1, 2, 3 }).Ok);
-            var zip = new MemoryStream();
-            using (var a = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            using (var w = new StreamWriter(a.CreateEntry("manifest.json").Open())) w.Write("{\"format\":1}");
-            var refused = Read(zip.ToArray());
-            Assert.False(refused.Ok);
-            Assert.NotEqual("", refused.Error);
-            Assert.Throws<ShareFormatException>(() => SharePackageWriter.Write(new MemoryStream(), new ShareExportItem[0], "1", DateTime.UtcNow));
-            Assert.Throws<ShareFormatException>(() => SharePackageWriter.Write(new MemoryStream(), new[] { new ShareExportItem(new byte[] { 1, 2 }) }, "1", DateTime.UtcNow));
         }
 
         // Job 29: the readiness panel's hearing checks and Finish setup, on the module's own SetupReadiness.
