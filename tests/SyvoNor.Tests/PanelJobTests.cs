@@ -80,6 +80,16 @@ namespace SyvoNor.Tests
             Assert.Equal((6, 2), (cmp.Counted, cmp.Excluded));
         }
 
+        // Job 22: a short challenge: through the first braking zone, then the game pauses for its results.
+        // Onset detection wants the brake released for 500 ms of wall time, which the fast harness does not take.
+        static void ChallengeAttempt(PluginHarness h, Func<bool> done)
+        {
+            h.S = 0; for (int i = 0; i < 30; i++) h.Frame(0, 0, flags: 11);
+            h.DriveTo(100); Thread.Sleep(600); h.DriveTo(h.Track.Straight + 100);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < 10) { h.Frame(0, 0, flags: 11); Thread.Sleep(5); }
+        }
+
         // Job 22: the practice panel selects a retained attempt as the fixed challenge comparison.
         [Fact]
         public void ChallengeSelectionFixesARetainedAttemptAndRefusesBadGoals()
@@ -87,15 +97,7 @@ namespace SyvoNor.Tests
             using var h = new PluginHarness();
             var practice = h.Plugin.Modules.OfType<PracticeModule>().Single();
             var challenge = (ChallengeAnalyzer)Member(practice, "_challenge");
-            // A short challenge: through the first braking zone, then the game pauses for its results.
-            // Onset detection wants the brake released for 500 ms of wall time, which the fast harness does not take.
-            void Attempt(Func<bool> done)
-            {
-                h.S = 0; for (int i = 0; i < 30; i++) h.Frame(0, 0, flags: 11);
-                h.DriveTo(100); Thread.Sleep(600); h.DriveTo(h.Track.Straight + 100);
-                var clock = System.Diagnostics.Stopwatch.StartNew();
-                while (!done() && clock.Elapsed.TotalSeconds < 10) { h.Frame(0, 0, flags: 11); Thread.Sleep(5); }
-            }
+            void Attempt(Func<bool> done) => ChallengeAttempt(h, done);
             Attempt(() => challenge.Choices.Length > 0);
             Assert.True(challenge.Choices.Length > 0, "no retained attempt: " + h.Prop("ChallengeDebrief"));
             string id = challenge.Choices[0].SourceId;
@@ -119,6 +121,31 @@ namespace SyvoNor.Tests
             var again = (ChallengeAnalyzer)Member(h.Plugin.Modules.OfType<PracticeModule>().Single(), "_challenge");
             Assert.True(h.DriveUntil(() => again.CaptureBounds != null, 5), (string)h.Prop("ChallengeDebrief"));
             Assert.Equal(30, again.SelectedGoal.TargetSeconds);
+        }
+
+        // Job 22: a GT7 replay of the selected segment, captured once armed, is kept and becomes the fixed comparison.
+        [Fact]
+        public void ChallengeDemonstrationCaptureIsKeptAndSelected()
+        {
+            using var h = new PluginHarness();
+            var practice = h.Plugin.Modules.OfType<PracticeModule>().Single();
+            var challenge = (ChallengeAnalyzer)Member(practice, "_challenge");
+            var demo = (ChallengeDemonstrationCapture)Member(practice, "_demonstration");
+            ChallengeAttempt(h, () => challenge.Choices.Length > 0);
+            string id = challenge.Choices[0].SourceId;
+            Assert.True(OnWorker(h, () => challenge.SelectReference(id, new ChallengeGoal { Name = "Oval" })), (string)h.Prop("ChallengeDebrief"));
+            Assert.StartsWith("Selected personal segment " + id, (string)h.Prop("ChallengeDebrief"));
+            Assert.True(OnWorker(h, () => demo.Arm("Oval", "GT7 1.50", true, challenge.CaptureBounds)), demo.Status);
+            // The game's replay: the car moves while not on track (flags without CarOnTrack).
+            h.S = -20;
+            while (h.S < h.Track.Straight + 120) h.Frame(h.Track.Drive(h.S).speed, 0, flags: 8);
+            Assert.True(SpinWait.SpinUntil(() => demo.LastSourceId.Length > 0, 10000), demo.Status);
+            Assert.True(File.Exists(Path.Combine(PluginHarness.DataRoot, "challenge", "demonstrations", demo.LastSourceId + ".gtbdemo")));
+            OnWorker(h, () => { challenge.RefreshDemonstrations(); return true; });
+            Assert.True(OnWorker(h, () => challenge.SelectReference(demo.LastSourceId, new ChallengeGoal { Name = "Oval" })), (string)h.Prop("ChallengeDebrief"));
+            Assert.StartsWith("Selected driver-confirmed demonstration; Oval; GT7 1.50", (string)h.Prop("ChallengeDebrief"));
+            ChallengeAttempt(h, () => Directory.Exists(Path.Combine(PluginHarness.DataRoot, "challenge", "reviews")));
+            Assert.Contains("versus driver-confirmed demonstration " + demo.LastSourceId, (string)h.Prop("ChallengeDebrief"));
         }
 
         // Job 26: the diagnostics panel writes a private zip of the selected files and an inventory.

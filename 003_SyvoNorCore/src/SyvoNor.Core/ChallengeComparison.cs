@@ -277,7 +277,7 @@ namespace SyvoNor.Core
             if (double.IsNaN(distance) || double.IsInfinity(distance) || Math.Abs(distance - trace.OwnS[trace.Count - 1]) > Math.Max(2, trace.OwnS[trace.Count - 1] * .15)) return null;
             var points = new TracePoint[trace.Count]; for (int i = 0; i < points.Length; i++) points[i] = new TracePoint(trace.X[i], trace.Z[i], trace.OwnS[i]);
             var completed = new CompletedLap(points, new double[0], trace.OwnS[trace.Count - 1], false);
-            var lap = new LapRecord(0, completed, trace, new LapObservations(), date, era) { AttemptId = id, GameContext = "gt7", Track = track, Flags = LapFlags.NoPause | LapFlags.NoReset | LapFlags.Replay | LapFlags.PartialAttempt };
+            var lap = new LapRecord(0, completed, trace, new LapObservations(), date, era) { AttemptId = id, GameContext = "gt7", Track = track, Flags = LapFlags.NoPause | LapFlags.NoReset | LapFlags.Replay | LapFlags.PartialAttempt | LapFlags.CompleteTrace | LapFlags.SignificantTrace | LapFlags.DemonstrationOnly };
             return PartialAttemptReferences.Validate(lap, true) != null ? new ChallengeDemonstration { Lap = lap, ChallengeName = name, Conditions = conditions } : null;
         }
     }

@@ -179,7 +179,7 @@ namespace SyvoNor.Core
 
         string ReferenceSource { get {
             return _demonstration == null
-                ? "Selected personal segment"
+                ? "personal segment"
                 : "driver-confirmed demonstration; " + _demonstration.ChallengeName + "; " + _demonstration.Conditions
                     + "; challenge namespace selected by driver and checked against geometry; replay track identity and official gold unverified";
         } }
