@@ -6,7 +6,7 @@ namespace SyvoNor.Core
     public enum AdaptiveDecisionKind{CandidateObserved,TestStarted,Retained,Reverted,Suspended,ContextChanged,ManualRevert,Reset}
     public enum AdaptiveUnitState{Observing,Testing,Retained,Reverted,Suspended}
     public enum AdviceConfidence{Low,Medium,High,NotApplicable}
-    public enum AdviceStatus{Proposed,Applied,Skipped,Verifying,Improved,NoChange,Worse,Reverted}
+    public enum AdviceStatus{Proposed,Applied,Skipped,Verifying,Improved,NoChange,Worse,Reverted,Pending}
     public enum AssistLevel{Unknown,Off,Weak,Strong}
     public enum AssistToggle{Unknown,Off,On}
     public enum AttemptExclusion{None,Replay,NotDriven,ResetOrJump,TimingUnusable,SparseTelemetry,PassNotValid,OffLine,Incident,OnsetUnknown,NonFinite,CueTargetChanged,CueTargetUnknown,EntrySpeedDiffers,CueMuted}

@@ -83,6 +83,44 @@ namespace SyvoNor.Tests
             Assert.Equal(AdviceStatus.Reverted, Assert.Single(status.Advice).Status);
         }
 
+        [Fact]
+        public void NewDisputedAdviceIsProposedAndItsVerifiedFirstStepAwaitsTheSecond()
+        {
+            var settings = new CoachSettings();
+            var analyzer = new SetupAdvisorAnalyzer(new SetupAdvisor(ShippedRules(out _), settings), settings);
+            var board = new StatusBoard();
+            var store = new MemoryFileStore();
+            var utc = DateTime.UtcNow;
+            int n = 0;
+            void Laps(double brakingInstability)
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    var set = new SymptomSet();
+                    set.Add(new SymptomObservation(SetupSymptom.BrakingInstability, 1, SetupPhase.Braking, SpeedBand.Low, 1, 1,
+                        brakingInstability, double.NaN, AdviceConfidence.High, "T1 braking", TelemetryTier.C));
+                    var results = new AnalysisBag();
+                    results.Set(set);
+                    var lap = new LapRecord(++n, new CompletedLap(new TracePoint[0], new double[0], 1000, true), new LapTraceBuilder(settings).Finish(),
+                        new LapObservations(), utc.AddMinutes(n), "1.71") { Flags = LapFlags.CleanMask, LapTimeMs = 60000 };
+                    analyzer.OnLapCompleted(new LapContext { Lap = lap, Results = results, Board = board, Store = store, Settings = settings });
+                }
+            }
+            SetupAdvice Advice() => Assert.Single(board.Get<SetupStatus>().Advice);
+
+            Laps(2);
+            Assert.Equal("H-BI1", Advice().Rule.RuleId);   // disputed: one step each way
+            Assert.Equal(AdviceStatus.Proposed, Advice().Status);   // the panel offers Applied/Skip
+            analyzer.MarkApplied(Advice().Id, utc.AddMinutes(n), "step 1");
+            Laps(0.5);
+            Assert.StartsWith("step 1: Improved", board.Get<SetupStatus>().VerifyText);
+            Assert.Equal(AdviceStatus.Pending, Advice().Status);   // Applied (step 2)/Stop experiment
+            analyzer.MarkApplied(Advice().Id, utc.AddMinutes(n), "step 2");
+            Laps(0.1);
+            Assert.StartsWith("step 2: Improved", board.Get<SetupStatus>().VerifyText);
+            Assert.DoesNotContain(board.Get<SetupStatus>().Advice, a => a.Status == AdviceStatus.Pending);
+        }
+
         static LapTrace LimiterLap(CoachSettings settings, double limiterRpm, int flaggedSamples)
         {
             var b = new LapTraceBuilder(settings);

@@ -110,7 +110,7 @@ namespace SyvoNor.Core
             var pending = journal != null ? journal.Pending : null;
             foreach (var a in Current)
             {
-                if (a.Status == AdviceStatus.Reverted || (pending != null && a.Id == pending.AdviceId))
+                if (a.Status == AdviceStatus.Reverted || a.Status == AdviceStatus.Pending || (pending != null && a.Id == pending.AdviceId))
                 {
                     Publish(new[] { a }, new[] { "" });
                     return;

@@ -292,7 +292,10 @@ namespace SyvoNor.Core
             var advice = _advisor.Find(entry.AdviceId) ?? _advisor.Resumed(entry);
             if (verdict != AdviceStatus.Worse)
             {
-                _advisor.Replace(entry.AdviceId, null);
+                // An experiment's verified first step waits for its second.
+                bool experiment = advice.Rule != null && (advice.Rule.Disputed || advice.Rule.Direction == SetupDirection.Experiment)
+                                  && new List<JournalEntry>(_journal.Entries).Find(e => e.AdviceId == entry.AdviceId) == entry;
+                _advisor.Replace(entry.AdviceId, experiment ? advice.With(AdviceStatus.Pending) : null);
                 return;
             }
             _advisor.Replace(entry.AdviceId, advice.With(AdviceStatus.Reverted));

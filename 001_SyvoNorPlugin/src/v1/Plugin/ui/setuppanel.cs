@@ -283,7 +283,7 @@ namespace SyvoNor.Plugin
                     buttons.Children.Add(Button("Keep it",
                         () => _module.PostSkipped(adviceId)));
                 }
-                else if (advice.Status == AdviceStatus.Proposed)
+                else if (advice.Status == AdviceStatus.Pending)
                 {
                     buttons.Children.Add(Button("Applied (step 2)",
                         () => _module.PostApplied(adviceId)));
