@@ -77,6 +77,19 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void APreviewBeforeTheTrackOrCarIsKnownSaysSoAsTheSharingSectionShowsIt()
+        {
+            using var tmp = new TempFolder();
+            var info = Read(Export(tmp.Combine("ann"), 61000)).Package.Entries[0].Info;
+            // The keys the board holds until the track and the car are identified.
+            var compat = SyvoNor.Plugin.ShareCompatibility.Check(info, new IdentityStatus().TrackKey, Car.Key, "1.50");
+            Assert.False(compat.ContextKnown);
+            Assert.StartsWith("The car and track you are on are not known yet", compat.Headline);
+            Assert.False(SyvoNor.Plugin.ShareCompatibility.Check(info, Track.Value, new CarLiveStatus().CarKey, "1.50").ContextKnown);
+            Assert.Equal("For the car and track you are on now.", SyvoNor.Plugin.ShareCompatibility.Check(info, Track.Value, Car.Key, "1.50").Headline);
+        }
+
+        [Fact]
         public void DamagedOrOversizedPackagesAreRefusedAndNothingIsImported()
         {
             using var tmp = new TempFolder();

@@ -27,7 +27,8 @@ namespace SyvoNor.Plugin
 
         public static ShareCompatibility Check(ShareReferenceInfo info, string track, string car, string era)
         {
-            bool known = !string.IsNullOrEmpty(track) && !string.IsNullOrEmpty(car);
+            bool known = !string.IsNullOrEmpty(track) && !string.IsNullOrEmpty(car)
+                         && track != TrackKey.Unknown.Value && car != CarIdentity.Unknown.Key;
             bool sameTrack = known && info.TrackKey == track;
             bool sameCar = known && info.CarKey == car;
             string headline = !known ? "The car and track you are on are not known yet, so SyvoNor cannot tell whether this reference fits."
