@@ -11,6 +11,7 @@ namespace SyvoNor.Tests
         sealed class Rig
         {
             public double Now;
+            public ReferenceLap Cues;
             public readonly CoachSettings Settings = new CoachSettings { CueMarkerBufferEnabled = true, CueMarkerPreSeconds = 2, CueMarkerPostSeconds = 1 };
             public readonly CueMarkerStore Store;
             public readonly CueMarkerAnalyzer Analyzer;
@@ -28,7 +29,7 @@ namespace SyvoNor.Tests
                 var ctx = new FrameContext
                 {
                     Frame = new TelemetryFrame { TimestampMs = Now, SpeedMs = 40, BrakePct = 0, OnTrack = true },
-                    WallTimeMs = Now, SimTimeMs = Now, LapNumber = 2, CornerId = 1, CueOnsetIndex = cueIndex, CueTargetS = 220,
+                    WallTimeMs = Now, SimTimeMs = Now, LapNumber = 2, CornerId = 1, CueOnsetIndex = cueIndex, CueTargetS = 220, CueReference = Cues,
                     Location = new LocateResult { Found = true, S = Now / 25 },
                 };
                 Analyzer.OnFrame(ctx);
@@ -82,6 +83,25 @@ namespace SyvoNor.Tests
             var kept = rig.Store.List().Select(m => m.MarkerId).ToArray();
             Assert.Equal(new[] { third, id }.OrderBy(x => x), kept.OrderBy(x => x));
             Assert.False(File.Exists(Path.Combine(tmp.Path, "cue-markers", second + ".gtbcap")));
+        }
+
+        [Fact]
+        public void ALongOnlyBrakePointIsNamedInTheMarkerAndOnTheDashboard()
+        {
+            using var tmp = new TempFolder();
+            var rig = new Rig(tmp.Path) { Cues = new ReferenceLap(new TracePoint[0], new[] { 220.0, 690.0 }, 940) };
+            rig.Run(3);
+            // As BrakeCueScheduler does for a Long-only brake point: no Shorts, and the Long sounds in the frame its target moves on.
+            rig.Analyzer.OnBrakeCue(Cue.Long, false);
+            rig.Run(1, 1);
+            Assert.Equal(CueMarkerResult.None, rig.Analyzer.RequestMark("action"));
+            rig.Run(1.5, 1);
+            Assert.Equal("Brake point 1 countdown", rig.Store.List().Single().CueLabel);
+
+            var dash = new DashboardTelemetryAnalyzer(rig.Settings);
+            dash.OnBrakeCue(Cue.Long, false);
+            dash.OnFrame(new FrameContext { Frame = new TelemetryFrame { OnTrack = true }, WallTimeMs = 1, LapNumber = 2, CueOnsetIndex = 1, CueReference = rig.Cues });
+            Assert.Equal(0, dash.Snapshot.Cues.Single().Target);
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace SyvoNor.Core
 
         public void AddBeep(Cue cue, bool muted, FrameContext ctx, int epoch)
         {
-            int target = ctx.CueOnsetIndex;
+            int target = Target(cue, ctx);
             // The scheduler moves on to the next target in the frame the Long sounds: a Long ends the countdown whose Shorts played.
             var e = _entries.LastOrDefault(x => x.Record.Kind == CueRecord.KindBeep && x.Epoch == epoch
                 && (x.Target == target || cue == Cue.Long && x.Shorts > 0) && x.Record.LapNumber == ctx.LapNumber
@@ -37,7 +37,7 @@ namespace SyvoNor.Core
                     Label = target >= 0 ? "Brake point " + (target + 1).ToString(CultureInfo.InvariantCulture) + " countdown" : "Brake countdown",
                     LapNumber = ctx.LapNumber,
                     CornerId = ctx.CornerId,
-                    TargetS = ctx.CueTargetS,
+                    TargetS = target == ctx.CueOnsetIndex ? ctx.CueTargetS : ctx.CueReference.OnsetDistances[target],
                     AudioLeadMs = ctx.AudioLeadS * 1000.0,
                     FirstWallMs = ctx.WallTimeMs,
                 };
@@ -70,6 +70,14 @@ namespace SyvoNor.Core
             if (muted) e.Muted++;
             rec.Audio = e.Muted == e.Beeps ? CueAudioState.NotPlayed : CueAudioState.Requested;
             rec.AudioDetail = e.Muted == 0 ? "" : e.Muted == e.Beeps ? "brake cues muted" : "partly muted";
+        }
+
+        /// <summary>The brake point a beep of this frame belongs to. Unless it stays done (stage 3), the scheduler
+        /// has moved on to the next target in the frame the Long sounds: the Long belongs to the one it ended.</summary>
+        public static int Target(Cue cue, FrameContext ctx)
+        {
+            int n = ctx.CueReference != null ? ctx.CueReference.OnsetDistances.Length : 0;
+            return cue == Cue.Long && ctx.CueStage != 3 && ctx.CueOnsetIndex >= 0 && n > 0 ? (ctx.CueOnsetIndex - 1 + n) % n : ctx.CueOnsetIndex;
         }
 
         public void AddFeedback(FeedbackLifecycleEvent ev, FrameContext ctx, int epoch)

@@ -30,7 +30,7 @@ namespace SyvoNor.Core
         private double _lastPublish = double.NegativeInfinity, _previousProgress = double.NaN,
             _previousWall = double.NaN;
         private int _lap = -1, _epoch;
-        private bool _beepPending, _beepMuted, _lapInvalid, _comparisonPending;
+        private bool _beepPending, _beepMuted, _beepLong, _lapInvalid, _comparisonPending;
         private DateTime _resetUtc = DateTime.MinValue;
         private double _resetAt;
 
@@ -52,7 +52,7 @@ namespace SyvoNor.Core
             if (grade == null) return;
             _grades.Enqueue(grade); while (_grades.Count > 128) { BrakeGradeObservation ignored; _grades.TryDequeue(out ignored); }
         }
-        public void OnBrakeCue(Cue cue, bool muted) { _beepPending = true; _beepMuted |= muted; }
+        public void OnBrakeCue(Cue cue, bool muted) { _beepPending = true; _beepMuted |= muted; _beepLong |= cue == Cue.Long; }
         public override void OnSessionReset()
         {
             _epoch++; _context = ""; _lap = -1; _frozen = null; _requested = _selected = null; _prepared = null;
@@ -122,7 +122,7 @@ namespace SyvoNor.Core
                 status = ctx.Frame.GameReplay ? "Replay" : ctx.Frame.Paused ? "Paused" : _lapInvalid ? "Invalid / partial lap" : !accepted ? "Off reference" : "Available";
             }
 
-            if (_beepPending) { _cues.BrakeCue(ctx.LapNumber, ctx.CornerId, ctx.CueOnsetIndex, ctx.WallTimeMs, _beepMuted); _beepPending = _beepMuted = false; }
+            if (_beepPending) { _cues.BrakeCue(ctx.LapNumber, ctx.CornerId, CueHistory.Target(_beepLong ? Cue.Long : Cue.Short, ctx), ctx.WallTimeMs, _beepMuted); _beepPending = _beepMuted = _beepLong = false; }
             BrakeGradeObservation grade;
             while (_grades.TryDequeue(out grade))
                 if (grade.WallTimeMs >= _resetAt && grade.LapNumber >= ctx.LapNumber - 1) _cues.Grade(grade);
