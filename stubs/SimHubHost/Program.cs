@@ -42,6 +42,7 @@ static class Program
                 if (value.Length == 0) continue;
                 if (name == "TimeMs") timeMs = double.Parse(value, CultureInfo.InvariantCulture);
                 else if (name == "Action") action = value;
+                else if (name.StartsWith("Game.")) Set(data, name.Substring(5), value);
                 else if (name.StartsWith("Raw.")) Set(packet, name.Substring(4), value);
                 else if (!Set(status, name, value)) Set(packet, name, value);
             }

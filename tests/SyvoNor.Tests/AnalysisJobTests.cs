@@ -99,6 +99,22 @@ namespace SyvoNor.Tests
             Assert.InRange(h.Prop<int>("CapturedLapMs"), h.LastLapMs - 100, h.LastLapMs + 100);
         }
 
+        [Fact]
+        public void ReplayWithoutBrakePedalGivesBrakeZonesFromItsDeceleration()
+        {
+            using var h = new PluginHarness();
+            LearnTrack(h);
+            h.Action("ArmReplayCapture");
+            h.Step();
+            ReplayLap(h, () => Send(h, 8, true, st => { st.Brake = 0; ((GTPacket)st.RawData).BrakeFiltered = 0; }));
+            Assert.True(Park(h, () => h.Prop<string>("ReplayCaptureState") == "Completed"),
+                h.Prop("ReplayCaptureState") + ": " + h.Prop("ReplayCaptureMessage"));
+            string file = Directory.GetFiles(PluginHarness.DataRoot, "captured.gtbref", SearchOption.AllDirectories).Single();
+            using var stream = File.OpenRead(file);
+            var zones = ReferenceFile.Read(stream).BrakePoints.Where(p => p.Significant).Select(p => p.S).ToArray();
+            Assert.Equal(h.Track.BendStarts.Select(b => b - h.Track.BrakeZoneM), zones, (a, b) => Math.Abs(a - b) < 5);
+        }
+
         /// <summary>A GT7 packet A as the game sends it: plain fields, Salsa20-encrypted, iv1 in clear at 0x40.</summary>
         static byte[] Gt7Datagram(int packetId, double x, double z, double vx, double vz, double speed, double brake, int lap, int lastLapMs, ushort flags, int carCode)
         {

@@ -92,7 +92,7 @@ namespace SyvoNor.Plugin
                 };
             _analyzer = new ReplayCaptureAnalyzer(
                 ctx.Settings,
-                new RobustBrakePointSource(),
+                new DecelerationBrakePointSource(),
                 ctx.BrakePoints,
                 resolveCar,
                 offerCaptured,
