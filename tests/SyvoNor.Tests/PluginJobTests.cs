@@ -76,6 +76,20 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void ANewCircuitFromAKnownCircuitsStartLineBecomesATrackOfItsOwn()
+        {
+            using var h = new PluginHarness();
+            Assert.True(Learn(h), "no reference: " + h.Prop("Status"));
+            string oval = h.Prop<string>("TrackKey");
+            h.DriveLaps(1); h.End(); h.Start();
+            h.Track.Straight = 400; // same start line and heading, 200 m longer
+            Assert.True(h.DriveUntil(() => h.Prop<string>("TrackKey") != oval && h.Prop<int>("OwnBestLapMs") > 31000, 60),
+                "TrackKey " + h.Prop("TrackKey") + ", own best " + h.Prop("OwnBestLapMs"));
+            Assert.StartsWith("fp-", h.Prop<string>("TrackKey"));
+            Assert.True(File.Exists(Path.Combine(PluginHarness.DataRoot, "tracks", oval, "car1234", "ownbest.gtbref")));
+        }
+
+        [Fact]
         public void ACleanSegmentWithoutAFullLapArmsPartialCuesOnTheNextAttemptFromTheSameStart()
         {
             using var h = new PluginHarness();

@@ -103,8 +103,10 @@ namespace SyvoNor.Core
             var m = Identify(lap.Trace);
             if (m.Quality == TrackMatchQuality.Unknown)
             {
+                // Judged on the lap's own verdicts: its line and time were measured against another track's reference.
+                const LapFlags own = LapFlags.CleanMask & ~LapFlags.WithinLine;
                 double length;
-                if (_fingerprints == null || !lap.IsClean || _current.Quality == TrackMatchQuality.Confirmed
+                if (_fingerprints == null || (lap.Flags & (own | LapFlags.Replay)) != own || _current.Quality == TrackMatchQuality.Confirmed
                     || !PathGeometry.IsClosedLap(lap.Trace, out length)) return _current;
                 m = new TrackMatch(_fingerprints.Add(lap.Trace), TrackMatchQuality.Provisional, double.NaN, double.NaN, "new track catalogued from this lap");
             }
