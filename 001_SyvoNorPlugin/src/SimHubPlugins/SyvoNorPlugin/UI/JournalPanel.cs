@@ -340,6 +340,10 @@ namespace SyvoNor.Plugin
 
         private void PruneButton_Click(object sender, RoutedEventArgs e)
         {
+            if (Journal == null)
+            {
+                return;
+            }
             ActionText.Text = Journal.Prune().ToString(Inv) + " session(s) removed. Pinned sessions, exports and every other SyvoNor file are untouched.";
             Reload(null);
         }
@@ -361,6 +365,10 @@ namespace SyvoNor.Plugin
 
         private void ResetButton_Click(object sender, RoutedEventArgs e)
         {
+            if (Journal == null)
+            {
+                return;
+            }
             if (!_resetArmed)
             {
                 _resetArmed = true;
