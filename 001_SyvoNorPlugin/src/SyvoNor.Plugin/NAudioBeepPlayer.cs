@@ -9,7 +9,7 @@ using Cue = SyvoNor.Core.Cue;
 namespace SyvoNor.Plugin
 {
     /// <summary>IBeepPlayer over a NAudio WASAPI shared-mode endpoint. The stream format is the one shared by the short and long wav files.</summary>
-    public sealed class NAudioBeepPlayer : IBeepPlayer
+    public sealed class NAudioBeepPlayer : IBeepPlayer, IDisposable
     {
         const int LatencyMs = 40; // shared-mode stream latency requested from Windows
         readonly MMDevice _device;
