@@ -369,7 +369,7 @@ namespace SyvoNor.Core
             for (int b = 0; b < 3; b++)
             {
                 if (yBand[b].Count < MinBandSamples) { continue; }
-                LineFit fit = Signal.FitThroughOrigin(yBand[b].ToArray(), xBand[b].ToArray(), yBand[b].Count);
+                LineFit fit = Signal.FitThroughOrigin(xBand[b].ToArray(), yBand[b].ToArray(), xBand[b].Count);
                 if (!(fit.Valid && fit.R2 > 0.8 && fit.Slope > 0.0)) { continue; }
                 bandGains[b] = fit.Slope;
                 pool.Add(fit.Slope);
