@@ -73,6 +73,8 @@ namespace SyvoNor.Core {
         static UnitTrend[] Trends(JournalSession s) {
             string latest = null;
             for (int i = s.Laps.Count - 1; i >= 0 && latest == null; i--)
+                if (!s.Laps[i].PartialAttempt && s.Laps[i].Units.Count > 0) latest = Group(s.Laps[i]);
+            for (int i = s.Laps.Count - 1; i >= 0 && latest == null; i--)
                 if (s.Laps[i].Units.Count > 0) latest = Group(s.Laps[i]);
             List<UnitTrend> rows = new List<UnitTrend>();
             if (latest == null) return rows.ToArray();
