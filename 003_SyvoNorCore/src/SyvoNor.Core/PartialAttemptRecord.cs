@@ -63,6 +63,7 @@ namespace SyvoNor.Core
                 }
             }
             catch (IOException) { return null; }
+            catch (InvalidDataException) { return null; }
             catch (ArgumentException) { return null; }
             catch (UnauthorizedAccessException) { return null; }
         }
