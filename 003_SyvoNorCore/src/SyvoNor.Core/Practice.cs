@@ -74,7 +74,7 @@ public sealed class PracticeExercise
         if (p.Context.Length == 0 && p.Exclusion.Length == 0) p.Exclusion = "Unknown game/car/physics/reference/conditions";
         if (p.Exclusion.Length == 0 && !ValidMeasures(p)) p.Exclusion = "Required technique or performance measure unavailable";
         if (_status.Context.Length == 0 && p.Exclusion.Length == 0) _status.Context = p.Context;
-        if (_status.Context != p.Context) { p.Exclusion = "Incompatible context"; Pause("Context changed; choose a new exercise or return and resume explicitly"); }
+        if (_status.Context.Length > 0 && _status.Context != p.Context) { p.Exclusion = "Incompatible context"; Pause("Context changed; choose a new exercise or return and resume explicitly"); }
         if (_status.State == PracticeState.Paused) p.Exclusion = p.Exclusion.Length == 0 ? "Exercise paused" : p.Exclusion;
         if (_status.State == PracticeState.Ready) p.Exclusion = "Baseline ready; accept the exercise before active passes";
         p.Baseline = _status.State == PracticeState.CollectingBaseline;
