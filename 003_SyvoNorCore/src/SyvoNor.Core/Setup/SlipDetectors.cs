@@ -489,8 +489,8 @@ namespace SyvoNor.Core
                     }
                     bool countersteer = CornerPhaseWindows.Overlaps(d.Events,
                         LapEventKind.Countersteer, runStart, end);
-                    if ((d.Slip.RateAvailable && rise > PowerBetaRiseDeg
-                            && rate > PowerBetaRateDegS) || countersteer)
+                    if ((d.Slip.RateAvailable && (rise > PowerBetaRiseDeg
+                            || rate > PowerBetaRateDegS)) || countersteer)
                     {
                         oversteer = true;
                         worstRise = Math.Max(worstRise, rise);
