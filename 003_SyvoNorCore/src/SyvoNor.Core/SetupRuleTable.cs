@@ -421,7 +421,7 @@ namespace SyvoNor.Core
                 var towardsFront = rule.Direction == SetupDirection.Forward
                                    || rule.Direction == SetupDirection.Increase;
                 var positiveIsFront = brakeBalanceSign > 0;
-                var target = towardsFront == positiveIsFront ? "towards -5" : "towards +5";
+                var target = towardsFront == positiveIsFront ? "towards +5" : "towards -5";
                 return text + " " + target + (towardsFront ? " (front)" : " (rear)")
                        + ", " + CheckedOnThisCar;
             }
