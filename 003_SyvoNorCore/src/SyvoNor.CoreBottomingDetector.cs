@@ -120,13 +120,13 @@ namespace SyvoNor.Core
                     SymptomKinds.BandOfSpeed(speeds[corner]),
                     1,
                     1,
-                    hits.Count,
+                    entry.Value,
                     double.NaN,
                     SymptomKinds.TierCap(TelemetryTier.A, SetupSymptom.Bottoming),
                     string.Format(CultureInfo.InvariantCulture,
                         "{0}{1}: suspension on its floor at {2} places this lap",
                         corner >= 1 ? SymptomKinds.CornerLabel(corner) + " " : "",
-                        marker, hits.Count),
+                        marker, entry.Value),
                     TelemetryTier.A));
             }
         }
