@@ -32,7 +32,7 @@ namespace SyvoNor.Core
             if (File.Exists(pointer))
             {
                 string[] marker = File.ReadAllLines(pointer);
-                if (marker.Length == 2 && marker[0] == build)
+                if (marker.Length == 2 && marker[0] == build && File.Exists(marker[1]))
                 {
                     string path = marker[1];
                     if (Path.GetDirectoryName(Path.GetFullPath(path)) != _backups)
