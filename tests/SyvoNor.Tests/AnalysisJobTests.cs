@@ -312,10 +312,25 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void JournalTrendsFollowTheSessionsLapsWhenItEndsInAPartialAttempt()
+        {
+            var session = new JournalSession();
+            JournalLap Lap(int n, LapFlags flags) => new JournalLap { LapNumber = n, Flags = (int)flags, Units = { new JournalUnitPass { UnitId = 1, Valid = true, TimeS = 5 + n * 0.01 } } };
+            for (int n = 1; n <= 6; n++) session.Laps.Add(Lap(n, LapFlags.CleanMask));
+            session.Laps.Add(Lap(7, LapFlags.PartialAttempt));   // the plug-in stopped mid-lap
+            var trend = Assert.Single(JournalSummary.Compute(session).Units);
+            Assert.Equal((6, 1), (trend.ValidPasses, trend.OtherContextPasses));
+        }
+
+        [Fact]
         public void PracticeKeepsItsBaselineComparableAndPausesOrRefusesStoredExercises()
         {
             using var temp = new TempFolder();
             var store = new DirectoryFileStore(temp.Path);
+            var unmeasured = new PracticeExercise(new DirectoryFileStore(Path.Combine(temp.Path, "first")));
+            unmeasured.Choose(PracticeFamily.BrakeTargetConsistency, 2);
+            unmeasured.Observe(new PracticePass { SourceId = "lap", Context = "ctx", Metric = double.NaN, RecordedUtc = DateTime.UtcNow });
+            Assert.Equal(PracticeState.CollectingBaseline, unmeasured.Snapshot.State);   // a first pass without measures changes no context
             var exercise = new PracticeExercise(store);
             exercise.Choose(PracticeFamily.BrakeTargetConsistency, 2);
             PracticePass Pass(int i, double entry) => new PracticePass { SourceId = "lap" + i, Context = "ctx", Metric = 10, TimeS = 5, ExitSpeedMs = 20, EntrySpeedMs = entry, RecordedUtc = DateTime.UtcNow };

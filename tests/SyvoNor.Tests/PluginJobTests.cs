@@ -264,6 +264,10 @@ namespace SyvoNor.Tests
 
             h.End(); h.Start();
             Assert.Single(Directory.GetFiles(backups, "*.zip"));
+
+            File.Delete(zip);   // removed by hand, as the backup budget message advises
+            h.End(); h.Start();
+            Assert.Equal(File.ReadAllLines(Path.Combine(backups, "active-build.complete"))[1], Assert.Single(Directory.GetFiles(backups, "*.zip")));
         }
 
         static bool SpinUntil(Func<bool> condition) => SpinWait.SpinUntil(condition, 10000);
