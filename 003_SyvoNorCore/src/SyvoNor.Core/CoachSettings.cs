@@ -4,7 +4,7 @@ using SyvoNor.Core.Games.F1;
 namespace SyvoNor.Core
 {
     /// <summary>
-    /// All Tier-1 tunables. Defaults are the Phase 1 starting values; calibration
+    /// All Tier-1 tunables. Defaults are the starting values; calibration
     /// overwrites onsetPct / releasedPct / audio lead per rig.
     /// </summary>
     public class CoachSettings
@@ -63,10 +63,10 @@ namespace SyvoNor.Core
         /// <summary>SimHub SoundPlayer has no volume stream: post-scaled at WAV generation, 0..1.</summary>
         public double Volume { get; set; } = 1.0;
 
-        /// <summary>Dashboard grid layout, persisted for the pre-Phase-9 JSON dialog.</summary>
+        /// <summary>Dashboard grid layout, persisted for the JSON dialog.</summary>
         public DashboardLayout DashboardLayout { get; set; }
 
-        /// <summary>The selected layout id in the pre-Phase-9 JSON dialog (empty = built-in default).</summary>
+        /// <summary>The selected layout id in the JSON dialog (empty = built-in default).</summary>
         public string DashboardViewId { get; set; } = "";
 
         /// <summary>Dashboard glare-reduction mode (plan Section 20.8): by default several dashboard
@@ -89,7 +89,7 @@ namespace SyvoNor.Core
         /// <summary>Output device for the brake beeps; "" = system default.</summary>
         public string OutputDeviceName { get; set; } = "";
 
-        /// <summary>Phase 6: run the v2 per-frame pipeline. Ignored when Phase-5 fields are missing.</summary>
+        /// <summary>Run the v2 per-frame pipeline. Ignored when Phase-5 fields are missing.</summary>
         public bool EnableV2Pipeline { get; set; } = true;
 
         /// <summary>Capture recorder master switch (plan section 15). Off by default: capture costs power/disk.</summary>
@@ -152,7 +152,7 @@ namespace SyvoNor.Core
         /// setting.</summary>
         public double OutlierLapPct { get; set; } = 107.0;
 
-        /// <summary>Phase 32 track-match validation applied to NAME promotions only. Validated coverage
+        /// <summary>Track-match validation applied to NAME promotions only. Validated coverage
         /// must reach this share of candidate-only off-map samples; promote only if opposing validated
         /// coverage <= (1 - margin) * winner's; the lap-length check catches gross length mismatches.</summary>
         public double TrackMatchMinCoverage { get; set; } = 0.6;
@@ -242,13 +242,13 @@ namespace SyvoNor.Core
         /// <summary>Byte budget (MB) of the cached, pre-synthesized 16-bit mono PCM speech bank (plan H.4).</summary>
         public int SpeechCacheMb { get; set; } = 16;
 
-        /// <summary>Insignificant-brake filter (Phase 8.4) master switch: regression only.</summary>
+        /// <summary>Insignificant-brake filter master switch: regression only.</summary>
         public bool BrakeSignificanceFilterEnabled { get; set; } = true;
 
-        /// <summary>Long-only validity (Phase 8.4): off = legacy hold-interpolation.</summary>
+        /// <summary>Long-only validity: off = legacy hold-interpolation.</summary>
         public bool LongOnlyEnabled { get; set; } = true;
 
-        /// <summary>Approach-speed target shift (Phase 8.4): earlier bounded by both limits,
+        /// <summary>Approach-speed target shift: earlier bounded by both limits,
         /// later gain-capped.</summary>
         public bool ApproachShiftEnabled { get; set; } = true;
         public double ApproachShiftDeadbandMps { get; set; } = 1.0;
@@ -261,41 +261,41 @@ namespace SyvoNor.Core
         /// base target path never freezes. Resets per session and per reference.</summary>
         public double BrakeShiftFreezeSeconds { get; set; } = 1.5;
 
-        /// <summary>Predicted-zone density fit (Phase 8.9): deceleration window the brake profile is
+        /// <summary>Predicted-zone density fit: deceleration window the brake profile is
         /// averaged over (m), and the gates (samples / sample-bins / R2).</summary>
         public double ZoneDecelWindowM { get; set; } = 25.0;
         public int DecelFitMinSamples { get; set; } = 300;
         public int DecelFitMinBins { get; set; } = 4;
         public double DecelFitMinR2 { get; set; } = 0.8;
 
-        /// <summary>Incident Q (Phase 8.10): a speed drop (m/s) across a sub-onset event crossing this
+        /// <summary>A speed drop (m/s) across a sub-onset event crossing this
         /// value starts a significant application.</summary>
         public double SignificantSpeedDropMps { get; set; } = 2.0;
 
-        /// <summary>Incident Q (Phase 8.10): the peak driver brake level that is unconditionally
+        /// <summary>The peak driver brake level that is unconditionally
         /// significant.</summary>
         public double SignificantPeakBrakePct { get; set; } = 12.0;
 
         /// <summary>Minimum all-brake pressure hold (s) for an application to exist at all.</summary>
         public double BrakeApplicationMinSeconds { get; set; } = 0.1;
 
-        /// <summary>Phase 37 incident Q (8.10.3): two otherwise-identical applications separated by no
+        /// <summary>Two otherwise-identical applications separated by no
         /// more than this distance without the all-brake sensor reaching its receded baseline merge.
         /// Without this, costless driver modulation splits one real application into successive shorter
         /// ones and can fabricate a three-occurrence pattern; metres, not samples, so splitting is
         /// independent of sample spacing and of loss.</summary>
         public double BrakeApplicationMergeM { get; set; } = 10.0;
 
-        /// <summary>Incident Q (8.10): zone window (m) for the corrected trace's own brake zones
+        /// <summary>Zone window (m) for the corrected trace's own brake zones
         /// (plan section 8.10 zone-occurrence accounting).</summary>
         public double BrakeZoneWindowM { get; set; } = 250.0;
 
         /// <summary>The normalized brake value rises from 0 to 1 linearly over this many seconds of
-        /// pressure (Section 41.3 item 18).</summary>
+        /// pressure (Section 41.3).</summary>
         public double OnsetRampSeconds { get; set; } = 0.3;
 
         /// <summary>An on-band gap inside an application shorter than this (s) is timing drift, not an
-        /// inter-pulse release, and is bridged (plan Section 41.3 item 18).</summary>
+        /// inter-pulse release, and is bridged (plan Section 41.3).</summary>
         public double LongOnlyGapSeconds { get; set; } = 1.5;
 
         /// <summary>Progressive target (8.11 runtime): fire the next layer-four step only when the
@@ -308,16 +308,16 @@ namespace SyvoNor.Core
 
         // --- 4.2.5 Session-local grade scale ---------------------------------------
 
-        /// <summary>Session-local grade scale (plan 7.7 step 2): a first brake point within
+        /// <summary>Session-local grade scale (plan 7.7): a first brake point within
         /// this distance (m) of the target is Good.</summary>
         public double BrakeGradeGoodM { get; set; } = 5;
 
         /// <summary>Within this distance (m) of the target is Late or Early; beyond it is
-        /// Far; no brake point is Missed (plan 7.7 step 2).</summary>
+        /// Far; no brake point is Missed (plan 7.7).</summary>
         public double BrakeGradeFarM { get; set; } = 15;
 
         /// <summary>Farther than this (short of a clean candidate) is not a usable
-        /// brake point (plan 7.7 step 2).</summary>
+        /// brake point (plan 7.7).</summary>
         public double BrakeGradeMissM { get; set; } = 60;
 
         // --- 4.3.1 Trial pool and automated tests ----------------------------------
@@ -325,7 +325,7 @@ namespace SyvoNor.Core
         /// <summary>How many one-press calibration trials the test pools into the estimate.</summary>
         public int CalibrationTrials { get; set; } = 5;
 
-        // --- 4.3.2 Per-rig input-path lead (Phase 11) --------------------------------
+        // --- 4.3.2 Per-rig input-path lead --------------------------------
 
         /// <summary>Per-rig-config apparent-lead subtraction (ms), "configA:123,configQ:88",
         /// subtracted from the raw input lead before the essential beeps fire. Empty = 0 everywhere.</summary>
@@ -398,7 +398,7 @@ namespace SyvoNor.Core
         /// <summary>Corner references persist in the reference file per (track, car, surface).</summary>
         public bool CornerReferencesEnabled { get; set; } = true;
 
-        /// <summary>Plan section 3.12 (worksheet P9): whether corner bests are also taken from
+        /// <summary>Plan section 3.12: whether corner bests are also taken from
         /// unclean laps.</summary>
         public bool CornerBestsFromUncleanLaps { get; set; } = true;
 
@@ -442,9 +442,9 @@ namespace SyvoNor.Core
         /// The same 10 m noise floor as corner losses and throttle deltas (plan 9).</summary>
         public double TrailMinDeltaM { get; set; } = 10;
 
-        // --- Phase 10b: per-corner setup advisor (plan 35.9, spike 5.9) ------------
+        // --- Per-corner setup advisor (plan 35.9) ------------
 
-        /// <summary>Phase 10b advisor master switch.</summary>
+        /// <summary>Setup advisor master switch.</summary>
         public bool SetupAdvisorEnabled { get; set; } = true;
 
         /// <summary>Setup rules the advisor works under.</summary>
@@ -472,7 +472,7 @@ namespace SyvoNor.Core
         /// <summary>Distinct advice items an evaluation may carry.</summary>
         public int SetupMaxAdvice { get; set; } = 3;
 
-        // --- Post-10b: asymmetric-weight regression (plan 35.12, B.6) --------------
+        // --- Asymmetric-weight regression (plan 35.12, B.6) --------------
 
         /// <summary>Number of clean laps before a change that qualify it as a
         /// documented A/B trial (preflight finding C).</summary>
@@ -499,10 +499,10 @@ namespace SyvoNor.Core
         public double BrakingInstabilitySlipDeg { get; set; } = 1.5;
         public double BrakingInstabilityYawRms { get; set; } = 0.05;
 
-        // --- Phase 6.3 curve modeling (plan section 12) ------------------------
+        // --- Curve modeling (plan section 12) ------------------------
 
         /// <summary>Discrete brake-off anchor: throttle drop at least this percent (below the
-        /// lap's mean entry throttle) qualifies as the driver's lift (section 12.9 step 1).</summary>
+        /// lap's mean entry throttle) qualifies as the driver's lift (section 12.9).</summary>
         public double LiftOffDropPct { get; set; } = 30.0;
 
         /// <summary>Search window (s) after a brake application for the continuous detectors;
@@ -513,7 +513,7 @@ namespace SyvoNor.Core
         /// acceleration while the round-track distance advances within the lift window.</summary>
         public double PowerOversteerSlip { get; set; } = 0.10;
 
-        // --- Phase 6.4 gearing and aero (plan section 12.10) -------------------
+        // --- Gearing and aero (plan section 12.10) -------------------
 
         /// <summary>Gearing and aero advisor switches (plan section 12.10).</summary>
         public bool GearingAdvisorEnabled { get; set; } = true;
@@ -564,7 +564,7 @@ namespace SyvoNor.Core
         public int JournalMaxAgeDays { get; set; } = 365;
         public int JournalMaxSizeMb { get; set; } = 250;
 
-        /// <summary>Phase 23 cue-event markers (plan 23.6): record a marker around a keypress. Master switch.</summary>
+        /// <summary>Cue-event markers (plan 23.6): record a marker around a keypress. Master switch.</summary>
         public bool CueMarkerEnabled { get; set; } = true;
 
         /// <summary>Keep a rolling buffer for cue-event markers.</summary>

@@ -1,7 +1,7 @@
 namespace SyvoNor.Core
 {
     /// <summary>
-    /// Phase 26 (plan Separability.4) event carrier: a finished lap's corrected trace and
+    /// Event carrier: a finished lap's corrected trace and
     /// per-occurrence onset distances, pushed into the external guidance layers.
     /// Properties are read-only.
     /// </summary>

@@ -31,7 +31,7 @@ namespace SyvoNor.Core
         public readonly int CueVolumePct;
         public readonly int VoiceVolumePct;
 
-        /// <summary>The two output classes' state, independent of the amount (`11.7-guidance-settings` step 7a);
+        /// <summary>The two output classes' state, independent of the amount;
         /// an empty problem text means nothing the panel knows is wrong.</summary>
         public readonly bool SpeechEnabled;
 
@@ -56,7 +56,7 @@ namespace SyvoNor.Core
             EarconsEnabled = earconsEnabled;
         }
 
-        /// <summary>The brake cue as a sentence a driver can act on (`11.7-guidance-settings` step 7a.2).</summary>
+        /// <summary>The brake cue as a sentence a driver can act on.</summary>
         public string BrakeCueStatus
         {
             get
@@ -66,7 +66,7 @@ namespace SyvoNor.Core
             }
         }
 
-        /// <summary>The spoken-coaching state as a sentence (`11.7-guidance-settings` step 7), evaluated in
+        /// <summary>The spoken-coaching state as a sentence, evaluated in
         /// precedence order - availability, the mute, the amount, both class switches, their problems, the
         /// voice volume, then the amount's detail.</summary>
         public string CoachingStatus
@@ -108,7 +108,7 @@ namespace SyvoNor.Core
             }
         }
 
-        /// <summary>The panel's name for a stored level (`11.7-guidance-settings` step 7a.3).</summary>
+        /// <summary>The panel's name for a stored level.</summary>
         public static string CoachingAmountLabel(FeedbackVerbosity amount)
         {
             switch (amount)
@@ -120,7 +120,7 @@ namespace SyvoNor.Core
             }
         }
 
-        /// <summary>The panel's description of the level (`11.7-guidance-settings` step 7.1).</summary>
+        /// <summary>The panel's description of the level.</summary>
         public static string CoachingAmountHelp(FeedbackVerbosity amount)
         {
             switch (amount)
@@ -132,8 +132,7 @@ namespace SyvoNor.Core
             }
         }
 
-        /// <summary>The rate as the figure a driver asked for: "faster", "slower" or "normal" beside the number
-        /// (`11.7-guidance-settings` step 7a.3.1).</summary>
+        /// <summary>The rate as the figure a driver asked for: "faster", "slower" or "normal" beside the number.</summary>
         public static string SpeakingRateLabel(int rate)
         {
             return rate.ToString("+0;-0;0", System.Globalization.CultureInfo.InvariantCulture)
