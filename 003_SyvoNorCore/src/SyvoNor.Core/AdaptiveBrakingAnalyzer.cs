@@ -485,9 +485,9 @@ namespace SyvoNor.Core
                 PhysicsEra = era ?? "",
                 MapId = mapId.ToString(),
                 ReferenceId = reference.Kind + "/" + reference.RecordedUtc.ToUniversalTime().ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture) + "/" + reference.LapTimeMs.ToString(CultureInfo.InvariantCulture),
-                Abs = (int)_s.AssistAbs == 0 ? "" : _s.AssistAbs.ToString(),
-                Asm = (int)_s.AssistAsm == 0 ? "" : _s.AssistAsm.ToString(),
-                Countersteer = (int)_s.AssistCountersteer == 0 ? "" : _s.AssistCountersteer.ToString(),
+                Abs = _s.AssistAbs == AbsSetting.Unknown ? "" : _s.AssistAbs.ToString(),
+                Asm = _s.AssistAsm == AssistToggle.Unknown ? "" : _s.AssistAsm.ToString(),
+                Countersteer = _s.AssistCountersteer == AssistLevel.Unknown ? "" : _s.AssistCountersteer.ToString(),
                 Tag = (_s.AdaptiveContextTag ?? "").Replace('\r', ' ').Replace('\n', ' ').Trim(),
             };
         }

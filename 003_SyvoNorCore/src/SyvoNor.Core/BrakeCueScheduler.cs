@@ -76,7 +76,7 @@ namespace SyvoNor.Core
             {
                 var old=_ref.OnsetDistances;
                 if(_passedIdx>=0&&_passedIdx<old.Length){ passedOnset=old[_passedIdx]; passedAbsolute=passedOnset-_passedShift; }
-                else if(_stage==3&&_shiftFrozen&&_shift>0&&_targetIdx>=0&&_targetIdx<old.Length&&!double.IsNaN(_prevS))
+                else if(_stage==AudioCueStage.Passed&&_shiftFrozen&&_shift>0&&_targetIdx>=0&&_targetIdx<old.Length&&!double.IsNaN(_prevS))
                 { double d=SignedForward(_prevS,old[_targetIdx],_ref.LapLength); if(d>=-_shift&&d<0){ passedOnset=old[_targetIdx]; passedAbsolute=passedOnset-_shift; } }
             }
             _ref=reference; _targetIdx=-1; _stage=0; _doneIdx=-1; _progressSinceDone=_prevS=double.NaN;
@@ -135,7 +135,7 @@ namespace SyvoNor.Core
             if(!double.IsNaN(_prevS)&&!double.IsNaN(_progressSinceDone)) _progressSinceDone+=SignedForward(loc.S,_prevS,len);
             _prevS=loc.S;
 
-            // Task 17.13: after passing the exact target onset, that same onset
+            // After passing the exact target onset, that same onset
             // is immediately "onset ahead" under signed wrap-aware distance.
             // Keep the passed onset's residual tolerance until the driver leaves
             // it behind. A shifted early target is allowed earlier negative error.
@@ -146,10 +146,10 @@ namespace SyvoNor.Core
             }
             // Only a lone targetless onset is temporary-guide-only. On a real
             // multi-onset circuit it must remain available for the next lap.
-            bool rearmLone=_ref.IsClosed&&RearmLoneOnset&&_stage==3&&o.Length==1&&_targetIdx==_doneIdx&&!double.IsNaN(_progressSinceDone)&&_progressSinceDone>=len/2;
+            bool rearmLone=_ref.IsClosed&&RearmLoneOnset&&_stage==AudioCueStage.Passed&&o.Length==1&&_targetIdx==_doneIdx&&!double.IsNaN(_progressSinceDone)&&_progressSinceDone>=len/2;
             if(rearmLone)ClearShift();
 
-            // Task 17.10: a target already passed within its later shift must
+            // A target already passed within its later shift must
             // not be replaced by the following onset.
             int searchIdx=-1;double searchOnset=0;
             if(_shiftFrozen&&_shift<0&&_targetIdx>=0)
@@ -171,8 +171,8 @@ namespace SyvoNor.Core
                     // Straight-ended sequences keep only the onsets collected;
                     // do not invent terminal stops. First-pass completion
                     // reaches here only after its authored final onset.
-                    if(_targetIdx>=0&&(_stage==1||_stage==2)&&loc.S-o[_targetIdx]<=_s.PassToleranceMetres) cuesOut.Add(Cue.Long);
-                    _stage=3;NextBrakeIn=ArmCheckBrakeIn=double.NaN;return;
+                    if(_targetIdx>=0&&(_stage==AudioCueStage.BraceNow||_stage==AudioCueStage.Immediate)&&loc.S-o[_targetIdx]<=_s.PassToleranceMetres) cuesOut.Add(Cue.Long);
+                    _stage=AudioCueStage.Passed;NextBrakeIn=ArmCheckBrakeIn=double.NaN;return;
                 }
                 searchIdx=0;searchOnset=SelectionOnset(o,0)+len;
                 if(searchOnset<=loc.S&&(_shift>0||_passedIdx>=0))
@@ -185,17 +185,17 @@ namespace SyvoNor.Core
             {
                 double signed=SignedForward(loc.S,o[prev]-_shift,len);
                 bool inTolerance=signed>=-leadMetres&&signed<=_s.PassToleranceMetres;
-                if((_stage==1||_stage==2)&&inTolerance)
+                if((_stage==AudioCueStage.BraceNow||_stage==AudioCueStage.Immediate)&&inTolerance)
                 {
-                    cuesOut.Add(Cue.Long);_stage=3; _doneIdx=prev;_progressSinceDone=0;
+                    cuesOut.Add(Cue.Long);_stage=AudioCueStage.Passed; _doneIdx=prev;_progressSinceDone=0;
                 }
                 else
                 {
                 // Teleported or respawned past the onset.
-                if((_stage==1||_stage==2)&&signed>_s.PassToleranceMetres)_stage=0;
+                if((_stage==AudioCueStage.BraceNow||_stage==AudioCueStage.Immediate)&&signed>_s.PassToleranceMetres)_stage=0;
                 // Once the onset is wholly behind the driver (signed distance
                 // past +tolerance), done and passed.
-                if(_stage==3 && signed>_s.PassToleranceMetres)_stage=0;
+                if(_stage==AudioCueStage.Passed && signed>_s.PassToleranceMetres)_stage=0;
                 }
                 // Once both the shifted and the original onset are behind,
                 // drop the shift.
@@ -211,21 +211,21 @@ namespace SyvoNor.Core
                 if(_shiftFrozen&&_shift>0&&prev>=0&&outgoingLateShift>=-_shift&&outgoingLateShift<0)
                 { _passedIdx=prev;_passedShift=_shift; }
                 _targetIdx=searchIdx;_stage=0;ClearShift();
-                double sel0=(searchOnset-loc.S)/v-leadS;
-                if(sel0<=_s.FirstBeepSeconds)_stage=1;
-                if(sel0<=_s.SecondBeepSeconds)_stage=2;
+                double newTargetSecondsToLeadCue=(searchOnset-loc.S)/v-leadS;
+                if(newTargetSecondsToLeadCue<=_s.FirstBeepSeconds)_stage=AudioCueStage.BraceNow;
+                if(newTargetSecondsToLeadCue<=_s.SecondBeepSeconds)_stage=AudioCueStage.Immediate;
             }
             // Within half a lap of a completed target, that same target stays done.
-            if(_stage!=3&&_targetIdx==_doneIdx&&!double.IsNaN(_progressSinceDone)&&_progressSinceDone<len/2)_stage=3;
+            if(_stage!=AudioCueStage.Passed&&_targetIdx==_doneIdx&&!double.IsNaN(_progressSinceDone)&&_progressSinceDone<len/2)_stage=AudioCueStage.Passed;
 
             // Once an existing target is passed it resumes its normal
             // cue-scheduling from the current cycle position.
             if(rearmLone)
             {
                 _stage=0;
-                double selR=(searchOnset-loc.S)/v-leadS;
-                if(selR<=_s.FirstBeepSeconds)_stage=1;
-                if(selR<=_s.SecondBeepSeconds)_stage=2;
+                double rearmSecondsToLeadCue=(searchOnset-loc.S)/v-leadS;
+                if(rearmSecondsToLeadCue<=_s.FirstBeepSeconds)_stage=AudioCueStage.BraceNow;
+                if(rearmSecondsToLeadCue<=_s.SecondBeepSeconds)_stage=AudioCueStage.Immediate;
                 _doneIdx=-1;_progressSinceDone=double.NaN;
             }
 
@@ -247,15 +247,15 @@ namespace SyvoNor.Core
             double tta=(searchOnset-loc.S)/v;
             NextBrakeIn=tta;ArmCheckBrakeIn=_shift<0?tta+_shift/v:tta;
 
-            // Milestone 11: cues are anchored to when the driver's lead cue
+            // Cues are anchored to when the driver's lead cue
             // SOUNDS, not when the telemetry frame is processed. Queue latency
             // sits between the two, so firing on the frame clock each comes
             // out late by the full lead. Judge against the shifted target.
-            double sel=tta-leadS;
+            double secondsToLeadCue=tta-leadS;
             // Long-only onsets skip the two Short cues but keep their staging.
-            bool neither=_ref.OnsetModes[_targetIdx]==OnsetCueMode.LongOnly;
-            if(_stage==0&&sel<=_s.FirstBeepSeconds){ if(!neither)cuesOut.Add(Cue.Short);_stage=1; }
-            else if(_stage==1&&sel<=_s.SecondBeepSeconds){ if(!neither)cuesOut.Add(Cue.Short);_stage=2; }
+            bool longOnly=_ref.OnsetModes[_targetIdx]==OnsetCueMode.LongOnly;
+            if(_stage==0&&secondsToLeadCue<=_s.FirstBeepSeconds){ if(!longOnly)cuesOut.Add(Cue.Short);_stage=AudioCueStage.BraceNow; }
+            else if(_stage==AudioCueStage.BraceNow&&secondsToLeadCue<=_s.SecondBeepSeconds){ if(!longOnly)cuesOut.Add(Cue.Short);_stage=AudioCueStage.Immediate; }
         }
     }
 }

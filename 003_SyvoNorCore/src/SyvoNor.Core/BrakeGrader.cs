@@ -88,7 +88,7 @@ namespace SyvoNor.Core
 
             // Once the first beep of a queued target is due, lock that target; later queued targets
             // are ignored while it is open.
-            if (ctx.CueStage >= 1 && ctx.CueOnsetIndex >= 0 && !double.IsNaN(ctx.CueTargetS))
+            if (ctx.CueStage >= AudioCueStage.BraceNow && ctx.CueOnsetIndex >= 0 && !double.IsNaN(ctx.CueTargetS))
             {
                 bool eligibility = LapGeometry.Signed(s, ctx.CueTargetS, l) <= _s.PassToleranceMetres &&
                     ctx.NextBrakeInS - ctx.AudioLeadS <= _s.FirstBeepSeconds + 1e-6;
@@ -177,7 +177,7 @@ namespace SyvoNor.Core
                 index = _tapIndex;
                 target = _tapTargetS;
             }
-            else if (ctx.CueStage >= 1 && _approachOpen && _approachIndex == ctx.CueOnsetIndex)
+            else if (ctx.CueStage >= AudioCueStage.BraceNow && _approachOpen && _approachIndex == ctx.CueOnsetIndex)
             {
                 if (_approachGraded) return false;
                 index = _approachIndex;

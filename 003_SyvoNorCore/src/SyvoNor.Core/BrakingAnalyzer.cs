@@ -751,9 +751,9 @@ namespace SyvoNor.Core
             {
                 foreach (LapEvent e in ctx.Events)
                 {
-                    int flag = e.Kind == LapEventKind.Lockup ? 1
-                        : e.Kind == LapEventKind.OffTrack ? 2
-                        : e.Kind == LapEventKind.Countersteer ? 4 : 0;
+                    int flag = e.Kind == LapEventKind.Lockup ? ProgressiveTargetPlanner.EventLockup
+                        : e.Kind == LapEventKind.OffTrack ? ProgressiveTargetPlanner.EventOffTrack
+                        : e.Kind == LapEventKind.Countersteer ? ProgressiveTargetPlanner.EventCountersteer : 0;
                     if (flag == 0 || double.IsNaN(e.StartRefS)) continue;
                     for (int i = 0; i < count; i++)
                         if (InSegment(e.StartRefS, _planner.SegmentStartS(i),

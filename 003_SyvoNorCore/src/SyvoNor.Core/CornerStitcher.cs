@@ -161,18 +161,18 @@ namespace SyvoNor.Core
             }
 
             // Copy each column that every piece recorded.
-            for (int column = 0; column < 43; column++)
+            for (int column = 0; column < LapTraceBuilder.ColumnCount; column++)
             {
-                if (column == 0 || column == 1 || column == 27) continue;
+                if (column == LapTraceBuilder.CTimeS || column == LapTraceBuilder.COwnS || column == LapTraceBuilder.CPacketId) continue;
 
                 bool all = true;
                 foreach (Piece p in pieces)
                     if (LapTraceCodec.Column(p.Lap.Trace, column) == null) { all = false; break; }
                 if (!all) continue;
 
-                Array dst = column == 11 ? (Array)new sbyte[total2]
-                           : column == 42 ? (Array)new byte[total2]
-                           : column == 25 || column == 26 ? (Array)new ushort[total2]
+                Array dst = column == LapTraceBuilder.CGear ? (Array)new sbyte[total2]
+                           : column == LapTraceBuilder.CAbs ? (Array)new byte[total2]
+                           : column == LapTraceBuilder.CFlags || column == LapTraceBuilder.CSurfaces ? (Array)new ushort[total2]
                            : new float[total2];
 
                 int at = 0;

@@ -77,7 +77,7 @@ namespace SyvoNor.Core
         public static int Target(Cue cue, FrameContext ctx)
         {
             int n = ctx.CueReference != null ? ctx.CueReference.OnsetDistances.Length : 0;
-            return cue == Cue.Long && ctx.CueStage != 3 && ctx.CueOnsetIndex >= 0 && n > 0 ? (ctx.CueOnsetIndex - 1 + n) % n : ctx.CueOnsetIndex;
+            return cue == Cue.Long && ctx.CueStage != AudioCueStage.Passed && ctx.CueOnsetIndex >= 0 && n > 0 ? (ctx.CueOnsetIndex - 1 + n) % n : ctx.CueOnsetIndex;
         }
 
         public void AddFeedback(FeedbackLifecycleEvent ev, FrameContext ctx, int epoch)

@@ -106,8 +106,8 @@ namespace SyvoNor.Core
                     }
                     if (added.Count == 0)
                         return new ShareImportResult(null, results);     // everything was already there
-                    if (existing.Count + added.Count > 200)
-                        return new ShareImportResult("The imported list is full (" + 200.ToString(CultureInfo.InvariantCulture) + " references). Delete some imported references first.", null);
+                    if (existing.Count + added.Count > SharePackageLimits.MaxCatalogEntries)
+                        return new ShareImportResult("The imported list is full (" + SharePackageLimits.MaxCatalogEntries.ToString(CultureInfo.InvariantCulture) + " references). Delete some imported references first.", null);
                     // 1. payloads first: an entry without its file could never be imported.
                     foreach (ShareImportItemResult r in results)
                     {
@@ -195,7 +195,7 @@ namespace SyvoNor.Core
                 try
                 {
                     if (!Load().Any(e => e.Id == id)) return null;
-                    return SharePackageReader.ReadStoreFile(_store, PayloadPath(id), 24 * 1024 * 1024);
+                    return SharePackageReader.ReadStoreFile(_store, PayloadPath(id), SharePackageLimits.MaxPayloadBytes);
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
@@ -227,7 +227,7 @@ namespace SyvoNor.Core
             byte[] payload = ReadPayload(id);
             if (payload == null) { error = "its data file is missing"; return null; }
             byte[] gzip;
-            ReferenceRecord record = SharePackageReader.DecodePayload(payload, 48 * 1024 * 1024,
+            ReferenceRecord record = SharePackageReader.DecodePayload(payload, SharePackageLimits.MaxDecodedBytes,
                 System.Threading.CancellationToken.None, out gzip, out error);
             if (record == null) return null;
             if (SharePackageReader.Sha256Hex(gzip) != reference.Info.ContentId)
@@ -308,7 +308,7 @@ namespace SyvoNor.Core
                     object infoRaw;
                     e.TryGetValue("info", out infoRaw);
                     list.Add(new ImportedReference(id, state, imported, replacedBy, ShareReferenceInfo.FromJson(ShareJson.AsObject(infoRaw, "info"), false)));
-                    if (list.Count > 200) return null;
+                    if (list.Count > SharePackageLimits.MaxCatalogEntries) return null;
                 }
                 return list;
             }
@@ -323,16 +323,16 @@ namespace SyvoNor.Core
             int recovered = 0;
             foreach (string file in _store.List("", "imp-*.gtbref"))
             {
-                if (list.Count >= 200) break;
+                if (list.Count >= SharePackageLimits.MaxCatalogEntries) break;
                 string id = file.Substring(0, file.Length - ".gtbref".Length);
                 if (!IsValidId(id) || ids.Contains(id)) continue;
                 try
                 {
-                    byte[] payload = SharePackageReader.ReadStoreFile(_store, file, 24 * 1024 * 1024);
+                    byte[] payload = SharePackageReader.ReadStoreFile(_store, file, SharePackageLimits.MaxPayloadBytes);
                     if (payload == null) continue;
                     byte[] gzip;
                     string why;
-                    ReferenceRecord record = SharePackageReader.DecodePayload(payload, 48 * 1024 * 1024, System.Threading.CancellationToken.None, out gzip, out why);
+                    ReferenceRecord record = SharePackageReader.DecodePayload(payload, SharePackageLimits.MaxDecodedBytes, System.Threading.CancellationToken.None, out gzip, out why);
                     if (record == null) continue;       // a damaged orphan is not trusted
                     ShareReferenceInfo info = ShareReferenceInfo.Describe(record);
                     info.ContentId = SharePackageReader.Sha256Hex(gzip);
@@ -411,27 +411,27 @@ namespace SyvoNor.Core
             if (r == null) return "the reference data is damaged or not a SyvoNor reference";
             if (r.Track == null || r.Track.IsUnknown) return "it does not say which track it is for";
             if (r.Car == null || r.Car.Equals(CarIdentity.Unknown)) return "it does not say which car it is for";
-            if (r.Track.Value.Length > 64 || r.Car.Key.Length > 64) return "its track or car key is too long";
+            if (r.Track.Value.Length > SharePackageLimits.MaxKeyChars || r.Car.Key.Length > SharePackageLimits.MaxKeyChars) return "its track or car key is too long";
             if (r.Car.CarCode < -1) return "its car code is not valid";
             if (!Enum.IsDefined(typeof(CarCategory), r.Car.Category)) return "its car category is not valid";
-            string badText = BadText(r.Track.DisplayName, 128, "track name") ?? BadText(r.Car.Name, 128, "car name")
-                ?? BadText(r.Car.Maker, 128, "car maker") ?? BadText(r.Source, 200, "source text") ?? BadText(r.PhysicsEra, 32, "physics version");
+            string badText = BadText(r.Track.DisplayName, SharePackageLimits.MaxNameChars, "track name") ?? BadText(r.Car.Name, SharePackageLimits.MaxNameChars, "car name")
+                ?? BadText(r.Car.Maker, SharePackageLimits.MaxNameChars, "car maker") ?? BadText(r.Source, SharePackageLimits.MaxSourceChars, "source text") ?? BadText(r.PhysicsEra, SharePackageLimits.MaxEraChars, "physics version");
             if (badText != null) return badText;
             // Lap numbers and geometry.
-            if (r.LapTimeMs > 3600000 || r.LapTimeMs < -1 || r.LapTimeMs == 0) return "its lap time is not valid";
-            if (!Finite(r.LapLength) || r.LapLength < 100.0 || r.LapLength > 100000.0) return "its lap length is not valid";
+            if (r.LapTimeMs > SharePackageLimits.MaxLapTimeMs || r.LapTimeMs < -1 || r.LapTimeMs == 0) return "its lap time is not valid";
+            if (!Finite(r.LapLength) || r.LapLength < SharePackageLimits.MinLapLengthM || r.LapLength > SharePackageLimits.MaxLapLengthM) return "its lap length is not valid";
             if (!Finite(r.AppliedOffsetMetres) || Math.Abs(r.AppliedOffsetMetres) > MaxOffsetM) return "its replay offset is not valid";
             if (r.Kind != ReferenceKind.Captured && r.AppliedOffsetMetres != 0.0) return "it carries a replay offset but is not a replay capture";
             TracePoint[] pts = r.Points;
             if (pts.Length < 10) return "it has no lap geometry";
-            if (pts.Length > 100000) return "its lap geometry has too many points";
+            if (pts.Length > SharePackageLimits.MaxPoints) return "its lap geometry has too many points";
             double minX = double.MaxValue, maxX = double.MinValue, minZ = double.MaxValue, maxZ = double.MinValue;
             double lastS = -1.0;
             for (int i = 0; i < pts.Length; i++)
             {
                 TracePoint p = pts[i];
                 if (!Finite(p.X) || !Finite(p.Z) || !Finite(p.S)) return "its lap geometry contains values that are not numbers";
-                if (Math.Abs(p.X) > 1000000.0 || Math.Abs(p.Z) > 1000000.0) return "its lap geometry lies outside any track";
+                if (Math.Abs(p.X) > SharePackageLimits.MaxCoordinateM || Math.Abs(p.Z) > SharePackageLimits.MaxCoordinateM) return "its lap geometry lies outside any track";
                 if (i == 0 ? p.S < 0.0 : p.S <= lastS) return "its lap geometry does not run forwards";
                 if (p.S > r.LapLength + 1.0) return "its lap geometry is longer than its lap length";
                 lastS = p.S;
@@ -442,10 +442,10 @@ namespace SyvoNor.Core
             float[] speeds = r.PointSpeedsMs;
             if (speeds.Length != 0 && speeds.Length != pts.Length) return "its speeds do not match its geometry";
             for (int i = 0; i < speeds.Length; i++)
-                if (!Finite(speeds[i]) || speeds[i] < 0f || speeds[i] > MaxDecelMs2) return "it contains speeds that are not valid";
+                if (!Finite(speeds[i]) || speeds[i] < 0f || speeds[i] > SharePackageLimits.MaxSpeedMs) return "it contains speeds that are not valid";
             // Brake points, against the same bounding box.
             BrakePoint[] bps = r.BrakePoints;
-            if (bps.Length > 500) return "it has too many brake points";
+            if (bps.Length > SharePackageLimits.MaxBrakePoints) return "it has too many brake points";
             for (int i = 0; i < bps.Length; i++)
             {
                 BrakePoint b = bps[i];
@@ -453,7 +453,7 @@ namespace SyvoNor.Core
                 if (b.S < -1.0 || b.S > r.LapLength + 1.0) return "a brake point lies outside the lap";
                 if (b.X < minX - BoxMarginM || b.X > maxX + BoxMarginM || b.Z < minZ - BoxMarginM || b.Z > maxZ + BoxMarginM)
                     return "a brake point lies far away from the lap";
-                if (!(UnknownOrIn(b.SpeedMs, 0.0, MaxDecelMs2) && UnknownOrIn(b.MinSpeedMs, 0.0, MaxDecelMs2))) return "a brake point has a speed that is not valid";
+                if (!(UnknownOrIn(b.SpeedMs, 0.0, SharePackageLimits.MaxSpeedMs) && UnknownOrIn(b.MinSpeedMs, 0.0, SharePackageLimits.MaxSpeedMs))) return "a brake point has a speed that is not valid";
                 if (!UnknownOrIn(b.ZoneDecelMs2, -MaxDecelMs2, MaxDecelMs2)) return "a brake point has a deceleration that is not valid";
                 if (!UnknownOrIn(b.PeakBrakePct, 0.0, 101.0)) return "a brake point has a brake pressure that is not valid";
                 if (!UnknownOrIn(b.ReleaseS, -r.LapLength, 2.0 * r.LapLength)) return "a brake point has a release position that is not valid";
@@ -465,24 +465,24 @@ namespace SyvoNor.Core
         private static string CheckTrace(LapTrace t, double lapLength)
         {
             if (t == null) return null;
-            if (t.Count > 200000) return "its lap trace has too many samples";
+            if (t.Count > SharePackageLimits.MaxTraceSamples) return "its lap trace has too many samples";
             if (!Finite(t.SampleHz) || t.SampleHz < 0.0 || t.SampleHz > 1000.0) return "its lap trace has a sample rate that is not valid";
             for (int g = 0; g < 8; g++)
                 if (!Finite(t.GearRatios[g])) return "its lap trace has gear ratios that are not valid";
-            for (int c = 0; c < 43; c++)
+            for (int c = 0; c < LapTraceBuilder.ColumnCount; c++)
             {
                 object o = LapTraceCodec.Column(t, c);
                 float[] f = o as float[];
-                if (f == null || c == 11 || c == 42) continue;
+                if (f == null || c == LapTraceBuilder.CGear || c == LapTraceBuilder.CAbs) continue;
                 if (f.Length != t.Count) return "its lap trace columns have different lengths";
                 for (int i = 0; i < f.Length; i++)
                     if (float.IsInfinity(f[i])) return "its lap trace contains values that are not numbers";
             }
             return Core(t.TimeS, "time", -1.0, 7200.0, true)
                 ?? Core(t.OwnS, "distance", -1.0, lapLength + 100.0, false)
-                ?? Core(t.X, "position", -1000000.0, 1000000.0, false)
-                ?? Core(t.Z, "position", -1000000.0, 1000000.0, false)
-                ?? Core(t.SpeedMs, "speed", 0.0, MaxDecelMs2, false);
+                ?? Core(t.X, "position", -SharePackageLimits.MaxCoordinateM, SharePackageLimits.MaxCoordinateM, false)
+                ?? Core(t.Z, "position", -SharePackageLimits.MaxCoordinateM, SharePackageLimits.MaxCoordinateM, false)
+                ?? Core(t.SpeedMs, "speed", 0.0, SharePackageLimits.MaxSpeedMs, false);
         }
 
         private static string Core(float[] column, string what, double min, double max, bool monotonic)

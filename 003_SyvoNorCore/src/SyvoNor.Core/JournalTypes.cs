@@ -102,7 +102,7 @@ namespace SyvoNor.Core
         public int LapTimeMs { get; set; } = -1;
         public int Flags { get; set; }
         public bool Clean { get; set; }
-        public bool PartialAttempt { get { return (Flags & 8192) != 0; } }
+        public bool PartialAttempt { get { return (Flags & (int)LapFlags.PartialAttempt) != 0; } }
         public LapTimingClass TimingClass
         {
             get

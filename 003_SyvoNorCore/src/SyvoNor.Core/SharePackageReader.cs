@@ -51,7 +51,7 @@ namespace SyvoNor.Core
         private static SharePackage ReadCore(Stream input, CancellationToken cancel)
         {
             if (input == null) throw new ShareFormatException("No file was chosen.");
-            byte[] bytes = ReadBounded(input, 64 * 1024 * 1024, cancel);
+            byte[] bytes = ReadBounded(input, SharePackageLimits.MaxPackageBytes, cancel);
             if (bytes == null)
                 throw new ShareFormatException("This file is larger than " +
                     64.ToString(CultureInfo.InvariantCulture) +
@@ -85,7 +85,7 @@ namespace SyvoNor.Core
                 ZipArchiveEntry manifestEntry;
                 if (!byName.TryGetValue("manifest.json", out manifestEntry) || manifestEntry.FullName != "manifest.json")
                     throw new ShareFormatException("This is not a SyvoNor share file (it has no description).");
-                byte[] manifestBytes = ReadEntry(manifestEntry, 64 * 1024, cancel);
+                byte[] manifestBytes = ReadEntry(manifestEntry, SharePackageLimits.MaxManifestBytes, cancel);
                 if (manifestBytes == null)
                     throw new ShareFormatException("The description of this share file is too large.");
                 string manifestText;
@@ -109,7 +109,7 @@ namespace SyvoNor.Core
                     if (!byName.TryGetValue(declared.Entry, out entry) || entry.FullName != declared.Entry)
                         throw new ShareFormatException("The description of this share file names reference data that is not in the file.");
 
-                    byte[] payload = ReadEntry(entry, 24 * 1024 * 1024, cancel);
+                    byte[] payload = ReadEntry(entry, SharePackageLimits.MaxPayloadBytes, cancel);
                     if (payload == null)
                         throw new ShareFormatException("A reference in this share file is larger than SyvoNor accepts.");
                     if (payload.Length != declared.PayloadLength || Sha256Hex(payload) != declared.PayloadSha256)
@@ -117,11 +117,11 @@ namespace SyvoNor.Core
 
                     string error;
                     byte[] decoded;
-                    ReferenceRecord reference = DecodePayload(payload, 48 * 1024 * 1024, cancel, out decoded, out error);
+                    ReferenceRecord reference = DecodePayload(payload, SharePackageLimits.MaxDecodedBytes, cancel, out decoded, out error);
                     if (reference == null)
                         throw new ShareFormatException("A reference in this share file cannot be used: " + error + ".");
                     totalDecoded += decoded.Length;
-                    if (totalDecoded > 128L * 1024 * 1024)
+                    if (totalDecoded > SharePackageLimits.MaxTotalDecodedBytes)
                         throw new ShareFormatException("The references in this share file are larger than SyvoNor accepts.");
 
                     string contentId = Sha256Hex(decoded);

@@ -150,36 +150,36 @@ namespace SyvoNor.Core
             if (forPackage) r.Entry = ShareJson.Text(o, "entry", 32, true);
             r.ContentId = Hash(o, "contentId");
             r.PayloadSha256 = Hash(o, "payloadSha256");
-            r.PayloadLength = ShareJson.Int(o, "payloadLength", 1, 25165824, true, 0);
+            r.PayloadLength = ShareJson.Int(o, "payloadLength", 1, SharePackageLimits.MaxPayloadBytes, true, 0);
             object track;
             o.TryGetValue("track", out track);
             Dictionary<string, object> t = ShareJson.AsObject(track, "track");
-            r.TrackKey = ShareJson.Text(t, "key", 64, true);
-            r.TrackName = ShareJson.Text(t, "name", 128, false);
+            r.TrackKey = ShareJson.Text(t, "key", SharePackageLimits.MaxKeyChars, true);
+            r.TrackName = ShareJson.Text(t, "name", SharePackageLimits.MaxNameChars, false);
             object car;
             o.TryGetValue("car", out car);
             Dictionary<string, object> c = ShareJson.AsObject(car, "car");
-            r.CarKey = ShareJson.Text(c, "key", 64, true);
+            r.CarKey = ShareJson.Text(c, "key", SharePackageLimits.MaxKeyChars, true);
             r.CarCode = ShareJson.Int(c, "code", -1, int.MaxValue, false, -1);
-            r.CarName = ShareJson.Text(c, "name", 128, false);
-            r.CarMaker = ShareJson.Text(c, "maker", 128, false);
+            r.CarName = ShareJson.Text(c, "name", SharePackageLimits.MaxNameChars, false);
+            r.CarMaker = ShareJson.Text(c, "maker", SharePackageLimits.MaxNameChars, false);
             r.SourceKind = ShareJson.Text(o, "sourceKind", 16, true);
             if (r.SourceKind != "OwnBest" && r.SourceKind != "Composite" && r.SourceKind != "Captured") throw new ShareFormatException("The description names an unknown reference kind.");
             r.LapMeaning = ShareJson.Text(o, "lapMeaning", 16, true);
             if (r.LapMeaning != "lap" && r.LapMeaning != "composite") throw new ShareFormatException("The description names an unknown lap meaning.");
-            r.LapTimeMs = ShareJson.Int(o, "lapTimeMs", -1, 3600000, true, -1);
+            r.LapTimeMs = ShareJson.Int(o, "lapTimeMs", -1, SharePackageLimits.MaxLapTimeMs, true, -1);
             r.RecordedUtc = ShareJson.Utc(o, "recordedUtc", false);
-            r.PhysicsEra = ShareJson.Text(o, "physicsEra", 32, false);
-            r.Source = ShareJson.Text(o, "source", 200, false);
+            r.PhysicsEra = ShareJson.Text(o, "physicsEra", SharePackageLimits.MaxEraChars, false);
+            r.Source = ShareJson.Text(o, "source", SharePackageLimits.MaxSourceChars, false);
             r.AppliedOffsetMetres = ShareJson.Number(o, "appliedOffsetMetres", -1000d, 1000d, false, 0d);
-            r.LapLengthM = ShareJson.Number(o, "lapLengthM", 0d, 100000d, false, 0d);
-            r.Points = ShareJson.Int(o, "points", 0, 100000, false, 0);
-            r.BrakePoints = ShareJson.Int(o, "brakePoints", 0, 500, false, 0);
+            r.LapLengthM = ShareJson.Number(o, "lapLengthM", 0d, SharePackageLimits.MaxLapLengthM, false, 0d);
+            r.Points = ShareJson.Int(o, "points", 0, SharePackageLimits.MaxPoints, false, 0);
+            r.BrakePoints = ShareJson.Int(o, "brakePoints", 0, SharePackageLimits.MaxBrakePoints, false, 0);
             r.HasTrace = ShareJson.Bool(o, "hasTrace", false, false);
-            r.TraceSamples = ShareJson.Int(o, "traceSamples", 0, 200000, false, 0);
-            r.Label = ShareJson.Text(o, "label", 60, false);
-            r.SharedBy = ShareJson.Text(o, "sharedBy", 40, false);
-            r.Note = ShareJson.Text(o, "note", 280, false);
+            r.TraceSamples = ShareJson.Int(o, "traceSamples", 0, SharePackageLimits.MaxTraceSamples, false, 0);
+            r.Label = ShareJson.Text(o, "label", SharePackageLimits.MaxLabelChars, false);
+            r.SharedBy = ShareJson.Text(o, "sharedBy", SharePackageLimits.MaxSharedByChars, false);
+            r.Note = ShareJson.Text(o, "note", SharePackageLimits.MaxNoteChars, false);
             object cond;
             if (o.TryGetValue("conditions", out cond) && cond != null)
             {
@@ -189,7 +189,7 @@ namespace SyvoNor.Core
                     object one;
                     if (!cs.TryGetValue(key, out one) || one == null) continue;
                     Dictionary<string, object> co = ShareJson.AsObject(one, "condition");
-                    string value = ShareJson.Text(co, "value", 80, true);
+                    string value = ShareJson.Text(co, "value", SharePackageLimits.MaxConditionChars, true);
                     string basis = ShareJson.Text(co, "basis", 16, true);
                     if (basis != "declared" && basis != "observed") throw new ShareFormatException("The description names an unknown basis for a condition.");
                     if (value.Length > 0) r.Conditions[key] = new ShareCondition(value, basis);
@@ -276,7 +276,7 @@ namespace SyvoNor.Core
             o.TryGetValue("references", out refs);
             List<object> list = ShareJson.AsList(refs, "list of references");
             if (list.Count == 0) throw new ShareFormatException("This share file contains no references.");
-            if (list.Count > 8) throw new ShareFormatException("This share file lists more than " + 8.ToString(CultureInfo.InvariantCulture) + " references.");
+            if (list.Count > SharePackageLimits.MaxReferences) throw new ShareFormatException("This share file lists more than " + SharePackageLimits.MaxReferences.ToString(CultureInfo.InvariantCulture) + " references.");
             foreach (object raw in list) m.References.Add(ShareReferenceInfo.FromJson(ShareJson.AsObject(raw, "reference"), true));
             return m;
         }
@@ -294,7 +294,7 @@ namespace SyvoNor.Core
         public static ShareExportItem FromStore(FileStore root, TrackKey track, CarIdentity car, ReferenceKind kind)
         {
             if (root == null || track == null || car == null || track.IsUnknown) return null;
-            byte[] bytes = SharePackageReader.ReadStoreFile(root, ReferenceStore.PathFor(track, car, kind), 25165824);
+            byte[] bytes = SharePackageReader.ReadStoreFile(root, ReferenceStore.PathFor(track, car, kind), SharePackageLimits.MaxPayloadBytes);
             return bytes == null ? null : new ShareExportItem(bytes);
         }
 
@@ -323,7 +323,7 @@ namespace SyvoNor.Core
         {
             byte[] re;
             string why;
-            return SharePackageReader.DecodePayload(Payload, 50331648, CancellationToken.None, out re, out why);
+            return SharePackageReader.DecodePayload(Payload, SharePackageLimits.MaxDecodedBytes, CancellationToken.None, out re, out why);
         }
     }
 
@@ -370,7 +370,7 @@ namespace SyvoNor.Core
         {
             if (output == null) throw new ArgumentNullException("output");
             if (items == null || items.Count == 0) throw new ShareFormatException("Choose at least one reference to share.");
-            if (items.Count > 8) throw new ShareFormatException("A share file holds at most " + 8.ToString(CultureInfo.InvariantCulture) + " references.");
+            if (items.Count > SharePackageLimits.MaxReferences) throw new ShareFormatException("A share file holds at most " + SharePackageLimits.MaxReferences.ToString(CultureInfo.InvariantCulture) + " references.");
             ShareManifest manifest = new ShareManifest();
             manifest.AppVersion = ShareText.Clean(appVersion, 32);
             manifest.CreatedUtc = createdUtc.ToUniversalTime();
@@ -383,31 +383,31 @@ namespace SyvoNor.Core
                 byte[] bytes = item.Payload;
                 string why;
                 byte[] normal;
-                ReferenceRecord record = SharePackageReader.DecodePayload(bytes, 50331648, CancellationToken.None, out normal, out why);
+                ReferenceRecord record = SharePackageReader.DecodePayload(bytes, SharePackageLimits.MaxDecodedBytes, CancellationToken.None, out normal, out why);
                 if (record == null) throw new ShareFormatException("This reference cannot be shared: " + why + ".");
                 if (!item.IncludeTrace && record.Trace != null)
                 {
                     record = new ReferenceRecord(record.Kind, record.Track, record.Car, record.LapTimeMs, record.RecordedUtc, record.PhysicsEra, record.Points, record.PointSpeedsMs, record.LapLength, record.BrakePoints, null, record.Source, record.AppliedOffsetMetres);
                     using (MemoryStream m = new MemoryStream()) { ReferenceFile.Write(m, record); bytes = m.ToArray(); }
-                    record = SharePackageReader.DecodePayload(bytes, 50331648, CancellationToken.None, out normal, out why);
+                    record = SharePackageReader.DecodePayload(bytes, SharePackageLimits.MaxDecodedBytes, CancellationToken.None, out normal, out why);
                     if (record == null) throw new ShareFormatException("This reference cannot be shared: " + why + ".");
                 }
-                if (bytes.Length > 25165824) throw new ShareFormatException("This reference is too large to share.");
+                if (bytes.Length > SharePackageLimits.MaxPayloadBytes) throw new ShareFormatException("This reference is too large to share.");
                 total += normal.Length;
-                if (total > 134217728L) throw new ShareFormatException("These references are too large to share in one file.");
+                if (total > SharePackageLimits.MaxTotalDecodedBytes) throw new ShareFormatException("These references are too large to share in one file.");
                 ShareReferenceInfo info = ShareReferenceInfo.Describe(record);
                 info.Entry = "refs/" + (i + 1).ToString(CultureInfo.InvariantCulture) + ".gtbref";
                 info.ContentId = SharePackageReader.Sha256Hex(normal);
                 info.PayloadSha256 = SharePackageReader.Sha256Hex(bytes);
                 info.PayloadLength = bytes.Length;
-                info.Label = ShareText.Clean(item.Label, 60);
-                info.SharedBy = ShareText.Clean(item.SharedBy, 40);
-                info.Note = ShareText.Clean(item.Note, 280);
+                info.Label = ShareText.Clean(item.Label, SharePackageLimits.MaxLabelChars);
+                info.SharedBy = ShareText.Clean(item.SharedBy, SharePackageLimits.MaxSharedByChars);
+                info.Note = ShareText.Clean(item.Note, SharePackageLimits.MaxNoteChars);
                 foreach (string key in ShareConditionKeys.All)
                 {
                     ShareCondition c;
                     if (!item.Conditions.TryGetValue(key, out c) || c == null) continue;
-                    string value = ShareText.Clean(c.Value, 80);
+                    string value = ShareText.Clean(c.Value, SharePackageLimits.MaxConditionChars);
                     if (value.Length > 0) info.Conditions[key] = new ShareCondition(value, c.Basis);
                 }
                 if (!seen.Add(info.ContentId)) throw new ShareFormatException("The same reference was chosen twice.");
@@ -415,7 +415,7 @@ namespace SyvoNor.Core
                 bytesOfEntries.Add(bytes);
             }
             byte[] manifestBytes = new UTF8Encoding(false).GetBytes(manifest.ToJsonText());
-            if (manifestBytes.Length > 65536) throw new ShareFormatException("The description of this share file is too large.");
+            if (manifestBytes.Length > SharePackageLimits.MaxManifestBytes) throw new ShareFormatException("The description of this share file is too large.");
             DateTime created = manifest.CreatedUtc;
             DateTimeOffset stamp = created.Year >= 1980 && created.Year <= 2100 ? new DateTimeOffset(created.Year, created.Month, created.Day, created.Hour, created.Minute, created.Second, TimeSpan.Zero) : new DateTimeOffset(1980, 1, 1, 0, 0, 0, TimeSpan.Zero);
             using (ZipArchive archive = new ZipArchive(output, ZipArchiveMode.Create, true))

@@ -721,7 +721,7 @@ namespace SyvoNor.Core
                 double rpm = double.NaN;
                 for (int i = s; i < Math.Min(trace.Count, s + ShiftLookAhead); i++)
                 {
-                    if (trace.Gear[i] == toGear && GaSignals.Engaged(trace, i, 0.98))
+                    if (trace.Gear[i] == toGear && GaSignals.Engaged(trace, i, GearTable.MinEngagement))
                     {
                         rpm = trace.Rpm[i];
                         break;
@@ -946,7 +946,7 @@ namespace SyvoNor.Core
             double best = 0.0, runSeconds = 0.0;
             int runStart = -1;
             int prev = -1;
-            double halfFrame = GaDynamics.StepSeconds(trace);
+            double stepSeconds = GaDynamics.StepSeconds(trace);
             int last = trace.Count - 1;
             // the lap's first and last samples join across the wrap
             bool wraps = last >= 0 &&
@@ -964,7 +964,7 @@ namespace SyvoNor.Core
                     : double.NaN;
                 bool adjacent = prev >= 0 &&
                                 (i == prev + 1 || wrapPair) && Finite(gap) && gap >= 0.0 &&
-                                gap <= 2.0 * halfFrame && trace.Gear[i] == trace.Gear[prev];
+                                gap <= 2.0 * stepSeconds && trace.Gear[i] == trace.Gear[prev];
                 if (!low || !adjacent || runStart < 0)
                 {
                     runStart = low ? i : -1;

@@ -167,8 +167,8 @@ namespace SyvoNor.Core
             var t = c.T;
             if (t.Flags != null)
             {
-                Runs(c, LapEventKind.TcsActive, i => (t.Flags[i] & 2048) != 0);
-                Runs(c, LapEventKind.AsmActive, i => (t.Flags[i] & 1024) != 0);
+                Runs(c, LapEventKind.TcsActive, i => (t.Flags[i] & GtFlags.TC) != 0);
+                Runs(c, LapEventKind.AsmActive, i => (t.Flags[i] & GtFlags.Asm) != 0);
             }
             if (t.AbsActive != null)
                 Runs(c, LapEventKind.AbsActive, i => t.AbsActive[i] != 0);
