@@ -754,7 +754,7 @@ namespace SyvoNor.Core
             if (verdict == FrameVerdict.Reset) observations.ResetsOrJumps++;
             else if (_hasPrev && verdict != FrameVerdict.Duplicate)
             {
-                double dt = System.Math.Max((double)f.DtS, 1.0 / 60.0), allowed = System.Math.Max(f.SpeedMs, _prev.SpeedMs) * dt * 2.0 + JumpToleranceM;
+                double dt = System.Math.Max(f.DtS, 1.0 / 60.0), allowed = System.Math.Max(f.SpeedMs, _prev.SpeedMs) * dt * 2.0 + JumpToleranceM;
                 if (LapRecorder.Dist(_prev.PosX, _prev.PosZ, f.PosX, f.PosZ) > allowed) observations.ResetsOrJumps++;
             }
             if (verdict != FrameVerdict.Duplicate && session == SessionState.Driving)
@@ -819,7 +819,7 @@ namespace SyvoNor.Core
             if (_hasPrev && verdict != FrameVerdict.Duplicate && verdict != default(FrameVerdict))
             {
                 double dist = LapRecorder.Dist(_prev.PosX, _prev.PosZ, f.PosX, f.PosZ);
-                double dt = System.Math.Max((double)f.DtS, 1.0 / 60.0);
+                double dt = System.Math.Max(f.DtS, 1.0 / 60.0);
                 double allowed = System.Math.Max(f.SpeedMs, _prev.SpeedMs) * dt * 2.0 + JumpToleranceM;
                 if (dist > allowed) _obs.ResetsOrJumps++;
             }

@@ -357,7 +357,7 @@ namespace SyvoNor.Core
 
             // With nothing armed on this source, nothing waiting and nothing stale, a frame
             // takes no lock. The UDP source's input arrives on the detached lane instead.
-            bool listens = (int)ArmedSource == (int)ReplayCaptureSource.SimHub && ReplayCaptureSession.IsActive(State);
+            bool listens = ArmedSource == ReplayCaptureSource.SimHub && ReplayCaptureSession.IsActive(State);
             if (!listens && _outcomes.IsEmpty && !StatusStale()) return;
 
             Action after;
