@@ -91,19 +91,19 @@ namespace SyvoNor.Core
             var cue = ctx.CueReference;
             var audioLead = IsFinite(ctx.AudioLeadS) ? ctx.AudioLeadS : 0.0;
             var located = cue != null && ctx.Location.Found && IsFinite(ctx.NextBrakeInS);
-            const double unknownActivityMs = double.PositiveInfinity;
-            var msUntilZero = located
+            const double unknownSeconds = double.PositiveInfinity;
+            var secondsUntilZero = located
                 ? ctx.NextBrakeInS - audioLead - _s.FirstBeepSeconds - _s.BlackoutLeadSeconds
-                : unknownActivityMs;
-            var windowOpens = (located && msUntilZero <= 0.0) ||
+                : unknownSeconds;
+            var windowOpens = (located && secondsUntilZero <= 0.0) ||
                               ctx.CueStage == AudioCueStage.BraceNow ||
                               ctx.CueStage == AudioCueStage.Immediate;
-            var windowCloses = default(string);
-            if (_active) windowCloses = Advance(ctx, cue, located, windowOpens, now);
+            var windowReason = default(string);
+            if (_active) windowReason = Advance(ctx, cue, located, windowOpens, now);
             if (!_active && windowOpens)
             {
                 Open(ctx);
-                windowCloses = ReasonCueWindow;
+                windowReason = ReasonCueWindow;
             }
             UpdateDrivingActivity(ctx, now);
 
@@ -113,9 +113,9 @@ namespace SyvoNor.Core
             gate.Driving = !stationary;   // speed-gated driving (sustain timer in Stationary, §3.2)
             gate.InBlackout = _active || drivingActivity;
             if (gate.InBlackout) gate.MsUntilBlackout = 0.0;
-            else if (located) gate.MsUntilBlackout = Math.Max(0.0, msUntilZero * 1000.0);
+            else if (located) gate.MsUntilBlackout = Math.Max(0.0, secondsUntilZero * 1000.0);
             // else: stays +inf — honestly unknown.
-            gate.Reason = _active ? windowCloses
+            gate.Reason = _active ? windowReason
                         : drivingActivity ? _activityReason
                         : stationary ? ReasonStationary
                         : ReasonClear;

@@ -166,12 +166,12 @@ namespace SyvoNor.Core
                     if (ev != null && ev.Kind == LapEventKind.OffTrack) offTrack.Add(ev);
                 }
             }
-            bool unchecked_ = (lap.Flags & LapFlags.NoOffTrack) != 0;
-            if (!unchecked_ && offTrack.Count == 0) return CornerAbsorbResult.Empty;
+            bool noOffTrack = (lap.Flags & LapFlags.NoOffTrack) != 0;
+            if (!noOffTrack && offTrack.Count == 0) return CornerAbsorbResult.Empty;
 
-            LapEvent[] safeEvents = offTrack.ToArray();
-            CornerMetrics[] newMetrics = CornerMetricsCalculator.Compute(aligned, Map, safeEvents, _s);
-            CornerPass[] passes = CornerPassEvaluator.Evaluate(_units, newMetrics, aligned, safeEvents, lap.IsClean, _baseAligned, _s);
+            LapEvent[] offTrackEvents = offTrack.ToArray();
+            CornerMetrics[] newMetrics = CornerMetricsCalculator.Compute(aligned, Map, offTrackEvents, _s);
+            CornerPass[] passes = CornerPassEvaluator.Evaluate(_units, newMetrics, aligned, offTrackEvents, lap.IsClean, _baseAligned, _s);
 
             // Cheap bound: a lap faster than every holder by more than the hysteresis in
             // some unit is a candidate; anything else changes nothing and is dropped.
@@ -184,17 +184,17 @@ namespace SyvoNor.Core
             }
             if (!candidate) return CornerAbsorbResult.Empty;
 
-            var ranges = new int[safeEvents.Length * 2];
-            for (int e = 0; e < safeEvents.Length; e++)
+            var ranges = new int[offTrackEvents.Length * 2];
+            for (int e = 0; e < offTrackEvents.Length; e++)
             {
-                ranges[2 * e] = safeEvents[e].StartIndex;
+                ranges[2 * e] = offTrackEvents[e].StartIndex;
                 // The end is clamped into the lap's own trace.
-                ranges[2 * e + 1] = Math.Min(safeEvents[e].EndIndex, lap.Trace.Count - 1);
+                ranges[2 * e + 1] = Math.Min(offTrackEvents[e].EndIndex, lap.Trace.Count - 1);
             }
             var source = new CornerSourceLap(lap.Trace, lap.LapTimeMs, lap.RecordedUtc, lap.PhysicsEra, lap.IsClean, ranges);
             source.Aligned = aligned;
             source.Metrics = newMetrics;
-            source.Events = safeEvents;
+            source.Events = offTrackEvents;
             source.Passes = passes;
 
             var beforeSelect = _pool.ToArray();

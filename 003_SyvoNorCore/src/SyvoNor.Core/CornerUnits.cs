@@ -24,8 +24,8 @@ namespace SyvoNor.Core
                 Corner c = corners[i];
                 Corner prev = corners[(i - 1 + n) % n];
                 bool covered = c.Type == CornerType.Brake || c.Type == CornerType.Lift;
-                bool kinkOf = n > 1 && c.ComplexId >= 0 && c.ComplexId == prev.ComplexId;
-                opens[i] = covered && (!kinkOf || c.Id == c.ComplexId);
+                bool sameComplex = n > 1 && c.ComplexId >= 0 && c.ComplexId == prev.ComplexId;
+                opens[i] = covered && (!sameComplex || c.Id == c.ComplexId);
                 if (opens[i] && first < 0) first = i;
             }
 

@@ -292,9 +292,9 @@ namespace SyvoNor.Core
             for (int i = 0; i < gearRatios.Length; i++)
             {
                 float r = gearRatios[i];
-                long milli = float.IsNaN(r) || float.IsInfinity(r) ? 0L : (long)Math.Round(r * 10000.0);
-                if (milli != 0L) any = true;
-                h = Mix(h, milli);
+                long tenThousandths = float.IsNaN(r) || float.IsInfinity(r) ? 0L : (long)Math.Round(r * 10000.0);
+                if (tenThousandths != 0L) any = true;
+                h = Mix(h, tenThousandths);
             }
             if (!any) return "";
             h = Mix(h, calculatedMaxSpeedKmh);

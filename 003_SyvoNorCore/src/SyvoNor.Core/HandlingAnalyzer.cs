@@ -143,11 +143,11 @@ namespace SyvoNor.Core
             set.MeasuredHandling = HandlingCoverage.Measure(input, steering);
 
             // Countersteer assist on: oversteer symptoms are withheld.
-            bool outrageAssist = _settings.AssistCountersteer ==  AssistLevel.Weak
+            bool countersteerAssistOn = _settings.AssistCountersteer ==  AssistLevel.Weak
                 || _settings.AssistCountersteer ==  AssistLevel.Strong;
             foreach (var o in lapSet.All)
             {
-                if (outrageAssist &&  SymptomKinds.IsOversteer(o.Symptom)) continue;
+                if (countersteerAssistOn &&  SymptomKinds.IsOversteer(o.Symptom)) continue;
                 set.Add(o);
             }
         }
@@ -207,7 +207,7 @@ namespace SyvoNor.Core
                 && Complete(t.BodySlipRad) && Complete(t.SpeedMs);
             bool steerable = steering.Available && d.Balance.Available;
 
-            bool outrate = d.Settings.AssistCountersteer ==  AssistLevel.Weak
+            bool countersteerAssistOn = d.Settings.AssistCountersteer ==  AssistLevel.Weak
                 || d.Settings.AssistCountersteer ==  AssistLevel.Strong;
 
             SetupPhase[] phases = { SetupPhase.Entry, SetupPhase.Mid, SetupPhase.Exit };
@@ -230,18 +230,18 @@ namespace SyvoNor.Core
                     if (phase == SetupPhase.Exit && allTires)
                         measured.Add( SetupSymptom.ExitUndersteerInsideSpin);
                 }
-                if (!outrate && phase != SetupPhase.Exit && (steerGrip || slipGrip))
+                if (!countersteerAssistOn && phase != SetupPhase.Exit && (steerGrip || slipGrip))
                     measured.Add(phase ==  SetupPhase.Entry ?  SetupSymptom.EntryOversteer
                         :  SetupSymptom.MidOversteer);
             }
 
-            if (!outrate && slipSet && Complete(t.BrakePct)) measured.Add( SetupSymptom.BrakingInstability);
-            if (!outrate && slipSet && allTires && Complete(t.ThrottlePct) && d.DerivativesAllowed
+            if (!countersteerAssistOn && slipSet && Complete(t.BrakePct)) measured.Add( SetupSymptom.BrakingInstability);
+            if (!countersteerAssistOn && slipSet && allTires && Complete(t.ThrottlePct) && d.DerivativesAllowed
                 && PhaseMeasured(d, SetupPhase.Exit, d.Slip.BetaInRateDegS))
                 measured.Add( SetupSymptom.PowerOversteer);
-            if (!outrate && slipSet && d.DerivativesAllowed && Complete(t.ThrottlePct)
+            if (!countersteerAssistOn && slipSet && d.DerivativesAllowed && Complete(t.ThrottlePct)
                 && d.Envelope.IsValid && Complete(t.LatAccMs2)) measured.Add( SetupSymptom.LiftOffOversteer);
-            if (!outrate && slipSet && d.DerivativesAllowed && Complete(t.SteeringWheelRad))
+            if (!countersteerAssistOn && slipSet && d.DerivativesAllowed && Complete(t.SteeringWheelRad))
                 measured.Add( SetupSymptom.SnapOversteer);
 
             // Measurable but maybe not present this lap — coverage is what
@@ -252,9 +252,9 @@ namespace SyvoNor.Core
                 measured.Add( SetupSymptom.LockupFront);
                 measured.Add( SetupSymptom.LockupRear);
             }
-            bool hasBottoming = Complete(t.SuspHeightFL) && Complete(t.SuspHeightFR)
+            bool suspensionHeightsComplete = Complete(t.SuspHeightFL) && Complete(t.SuspHeightFR)
                 && Complete(t.SuspHeightRL) && Complete(t.SuspHeightRR);
-            if (hasBottoming && (t.HeaveMs2 == null || Complete(t.HeaveMs2)))
+            if (suspensionHeightsComplete && (t.HeaveMs2 == null || Complete(t.HeaveMs2)))
                 measured.Add( SetupSymptom.Bottoming);
 
             // High-speed symptoms need corners of both classes; their anchor

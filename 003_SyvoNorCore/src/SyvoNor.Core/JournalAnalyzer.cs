@@ -395,9 +395,9 @@ namespace SyvoNor.Core
         private void FlushDecisions()
         {
             if (_decisions.Count == 0) return;
-            bool productive = !string.IsNullOrEmpty(_s.AdaptiveContextTag);
+            bool conditionsDeclared = !string.IsNullOrEmpty(_s.AdaptiveContextTag);
             foreach (var d in _decisions)
-                _journal.AddEvidence(EvidenceRules.FromAdaptive(d, productive), (_processingGeneration > 0 ? _processingGeneration : _workerOrdinal));
+                _journal.AddEvidence(EvidenceRules.FromAdaptive(d, conditionsDeclared), (_processingGeneration > 0 ? _processingGeneration : _workerOrdinal));
             _decisions.Clear();
         }
 

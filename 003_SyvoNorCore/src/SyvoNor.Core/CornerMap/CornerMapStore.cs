@@ -46,10 +46,10 @@ namespace SyvoNor.Core {
                     CornerType type = (CornerType)Enum.Parse(typeof(CornerType), table.Get(r, "Type"));
                     SpeedClass sc = (SpeedClass)Enum.Parse(typeof(SpeedClass), table.Get(r, "SpeedClass"));
                     if (!Enum.IsDefined(typeof(CornerDirection), dir) || !Enum.IsDefined(typeof(CornerType), type) || !Enum.IsDefined(typeof(SpeedClass), sc)) { return null; }
-                    double desc = double.Parse(table.Get(r, "TurnAngleDeg"), Inv) * Math.PI / 180.0;
+                    double turnAngleRad = double.Parse(table.Get(r, "TurnAngleDeg"), Inv) * Math.PI / 180.0;
                     int complexId = int.Parse(table.Get(r, "ComplexId"), Inv);
                     corners.Add(new Corner(id, dir, double.NaN, double.NaN, double.NaN,
-                        double.Parse(table.Get(r, "ApexX"), Inv), double.Parse(table.Get(r, "ApexZ"), Inv), desc,
+                        double.Parse(table.Get(r, "ApexX"), Inv), double.Parse(table.Get(r, "ApexZ"), Inv), turnAngleRad,
                         double.NaN, type, sc, double.NaN, -1, double.NaN, complexId, true));
                 }
                 return new CornerMap(track, corners.ToArray(), lapLength, version, builtUtc);

@@ -48,15 +48,15 @@ namespace SyvoNor.Core {
     public static CornerMetrics[] Compute(AlignedLap lap, CornerMap map,
                                           LapEvent[] events, CoachSettings settings) {
       if (settings == null) throw new ArgumentNullException("settings");
-      int onType = map == null ? 0 : map.Corners.Length;
-      CornerMetrics[] metrics = new CornerMetrics[onType];
-      for (int i = 0; i < onType; i++) metrics[i] = new CornerMetrics { CornerId = map.Corners[i].Id };
-      if (lap == null || lap.Trace == null || lap.Trace.Count < 2 || onType == 0) return metrics;
+      int cornerCount = map == null ? 0 : map.Corners.Length;
+      CornerMetrics[] metrics = new CornerMetrics[cornerCount];
+      for (int i = 0; i < cornerCount; i++) metrics[i] = new CornerMetrics { CornerId = map.Corners[i].Id };
+      if (lap == null || lap.Trace == null || lap.Trace.Count < 2 || cornerCount == 0) return metrics;
 
       List<Application> applications = Applications(lap, settings);
       // Each application is attributed to at most one corner, the one whose brake zone contains it.
       int[] owner = Attribute(applications, map, settings);
-      for (int i = 0; i < onType; i++) {
+      for (int i = 0; i < cornerCount; i++) {
         Fill(metrics[i], lap, map, i, owner[i] >= 0 ? applications[owner[i]] : null, events ?? new LapEvent[0], settings);
       }
       return metrics;
@@ -87,12 +87,12 @@ namespace SyvoNor.Core {
     public static double[] PhaseLosses(AlignedLap lap, AlignedLap reference, CornerMap map,
                                        int cornerIndex, CornerMetrics referenceMetrics) {
       Corner corner = map.Corners[cornerIndex];
-      int onType = map.Corners.Length;
+      int cornerCount = map.Corners.Length;
       double length = map.LapLength;
       double start = corner.SegmentStartS;
-      double end = onType == 1
+      double end = cornerCount == 1
         ? length
-        : CornerGeometry.Forward(start, map.Corners[(cornerIndex + 1) % onType].SegmentStartS, length);
+        : CornerGeometry.Forward(start, map.Corners[(cornerIndex + 1) % cornerCount].SegmentStartS, length);
       double turnIn = First(referenceMetrics.TurnInS, referenceMetrics.BrakeOffS, corner.EntryS);
       double apex = First(referenceMetrics.MinSpeedS, corner.ApexS);
       double exit = First(referenceMetrics.FullThrottleS, corner.ExitS);
@@ -112,9 +112,9 @@ namespace SyvoNor.Core {
     private static void Fill(CornerMetrics m, AlignedLap lap, CornerMap map, int i,
                              Application zone, LapEvent[] events, CoachSettings settings) {
       Corner c = map.Corners[i];
-      int onType = map.Corners.Length;
+      int cornerCount = map.Corners.Length;
       // No successor on a one-corner circuit: progress wraps, so use the lap length.
-      Corner next = map.Corners[(i + 1) % onType];
+      Corner next = map.Corners[(i + 1) % cornerCount];
       double length = map.LapLength;
       LapTrace t = lap.Trace;
       int dir = c.Direction == CornerDirection.Left ? 1 : -1;
@@ -155,14 +155,14 @@ namespace SyvoNor.Core {
 
       // First throttle pickup is only defined when the corner is not flat.
       double from = CornerGeometry.IsFinite(m.MinSpeedS) ? m.MinSpeedS : c.EntryS;
-      double rest = onType == 1 ? length : CornerGeometry.Forward(from, next.SegmentStartS, length);
+      double rest = cornerCount == 1 ? length : CornerGeometry.Forward(from, next.SegmentStartS, length);
       if (!m.IsFlat) {
         m.ThrottlePickupS = FirstHeld(lap, t.ThrottlePct, settings.ThrottlePickupPct,
                                       PickupHoldSeconds, from, rest, length);
       }
       double fullDistance = CornerGeometry.Forward(from, c.ExitS, length) + FullThrottlePastExitM;
       // Clipped to the successor's apex so the next corner's throttle never contaminates this one.
-      double fullRest = Min(fullDistance, onType == 1 ? length : CornerGeometry.Forward(from, next.ApexS, length));
+      double fullRest = Min(fullDistance, cornerCount == 1 ? length : CornerGeometry.Forward(from, next.ApexS, length));
       m.FullThrottleS = FirstHeld(lap, t.ThrottlePct, settings.FullThrottlePct,
                                   settings.FullThrottleHoldSeconds, from, fullRest, length);
       m.BrakeAtTurnInPct = CornerGeometry.IsFinite(m.TurnInS) ? SampleAt(lap, t.BrakePct, m.TurnInS, length) : double.NaN;
@@ -173,7 +173,7 @@ namespace SyvoNor.Core {
 
       m.CoastS = Coast(lap, m, c, length, settings);
 
-      double segment = onType == 1 ? length : CornerGeometry.Forward(c.SegmentStartS, next.SegmentStartS, length);
+      double segment = cornerCount == 1 ? length : CornerGeometry.Forward(c.SegmentStartS, next.SegmentStartS, length);
       m.SegmentTimeS = Elapsed(lap, c.SegmentStartS, segment);
       m.Valid = CornerGeometry.IsFinite(m.SegmentTimeS) && SegmentUsable(lap, c.SegmentStartS, segment, events);
     }
@@ -266,11 +266,11 @@ namespace SyvoNor.Core {
     /// window. Each corner keeps the application with the largest speed drop; on a tie the earlier one.
     /// </summary>
     private static int[] Attribute(List<Application> apps, CornerMap map, CoachSettings settings) {
-      int onType = map.Corners.Length;
+      int cornerCount = map.Corners.Length;
       double length = map.LapLength;
-      int[] owner = new int[onType];
-      double[] best = new double[onType];
-      for (int i = 0; i < onType; i++) { owner[i] = -1; best[i] = Double.NegativeInfinity; }
+      int[] owner = new int[cornerCount];
+      double[] best = new double[cornerCount];
+      for (int i = 0; i < cornerCount; i++) { owner[i] = -1; best[i] = Double.NegativeInfinity; }
 
       for (int a = 0; a < apps.Count; a++) {
         Application app = apps[a];
@@ -278,7 +278,7 @@ namespace SyvoNor.Core {
         double mid = CornerGeometry.Wrap(app.StartS + 0.5 * CornerGeometry.Forward(app.StartS, app.EndS, length), length);
         int target = -1;
         double ahead = Double.PositiveInfinity;
-        for (int i = 0; i < onType; i++) {
+        for (int i = 0; i < cornerCount; i++) {
           double gap = CornerGeometry.Forward(mid, map.Corners[i].ApexS, length);
           if (gap < ahead) { ahead = gap; target = i; }
         }
@@ -424,11 +424,11 @@ namespace SyvoNor.Core {
     /// segment start plus 20 m, capped at 100 m.
     /// </summary>
     private static double ExitDistance(CornerMap map, int i) {
-      int onType = map.Corners.Length;
+      int cornerCount = map.Corners.Length;
       Corner c = map.Corners[i];
       // The first following corner with a tagged brake point decides; without one the 100 m cap is used.
-      for (int k = 1; k < onType; k++) {
-        Corner next = map.Corners[(i + k) % onType];
+      for (int k = 1; k < cornerCount; k++) {
+        Corner next = map.Corners[(i + k) % cornerCount];
         if (next.BrakePointIndex >= 0) {
           double brakeZone = next.SegmentStartS + 20.0;
           return Min(100.0, CornerGeometry.Forward(c.ApexS, brakeZone, map.LapLength) * 0.5);
