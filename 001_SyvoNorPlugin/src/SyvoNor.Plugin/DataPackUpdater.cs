@@ -137,7 +137,7 @@ namespace SyvoNor.Plugin
                     if (!string.Equals(loaded.PackVersion, packVersion, StringComparison.Ordinal))
                     {
                         _log.Warn("downloaded data pack rejected\n" + loadReport);
-                        return "Rejected: the downloaded data pack does not load (" + FirstLine(loadReport) + ").";
+                        return "Rejected: the downloaded data pack does not load (" + FirstProblemLine(loadReport) + ").";
                     }
                     foreach (string file in Directory.GetFiles(newDir, "setup_rules*.csv"))
                     {
@@ -359,7 +359,7 @@ namespace SyvoNor.Plugin
             }
         }
 
-        private static string FirstLine(string text)
+        private static string FirstProblemLine(string text)
         {
             return (text ?? "").Split('\n').FirstOrDefault(delegate(string l) { return l.Contains("rejected") || l.Contains("missing"); }) ?? "";
         }

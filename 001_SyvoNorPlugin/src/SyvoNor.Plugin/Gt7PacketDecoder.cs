@@ -21,7 +21,7 @@ namespace SyvoNor.Plugin
 
         private readonly Salsa20Engine _salsa = new Salsa20Engine();
         private readonly byte[] _nonce = new byte[8];
-        private readonly byte[] _p = new byte[PacketSize];
+        private readonly byte[] _packet = new byte[PacketSize];
 
         public bool TryDecode(byte[] data, int count, double nowMs, ref TelemetryFrame frame)
         {
@@ -31,20 +31,20 @@ namespace SyvoNor.Plugin
             PutUInt32(_nonce, 0, iv1 ^ IvMask);
             PutUInt32(_nonce, 4, iv1);
             _salsa.Init(false, new ParametersWithIV(Key, _nonce));
-            _salsa.ProcessBytes(data, 0, PacketSize, _p, 0);
+            _salsa.ProcessBytes(data, 0, PacketSize, _packet, 0);
             if (I32(0x00) != Magic) return false;
 
             var f = default(TelemetryFrame);
             f.TimestampMs = nowMs;
             f.PosX = F(0x04); f.PosY = F(0x08); f.PosZ = F(0x0C);
             f.SpeedMs = F(0x4C);
-            f.BrakePct = Pedal(_p[0x92]);
+            f.BrakePct = Pedal(_packet[0x92]);
             f.LapCount = I16(0x74);
             // GT7 sends -1 for a lap time it does not have yet; SimHub shows that as zero.
             f.BestLapMs = Math.Max(0, I32(0x78));
             f.LastLapMs = Math.Max(0, I32(0x7C));
 
-            int flags = BitConverter.ToUInt16(_p, 0x8E);
+            int flags = BitConverter.ToUInt16(_packet, 0x8E);
             f.RawFlags = flags;
             f.OnTrack = (flags & 1) != 0;
             f.Loading = (flags & 4) != 0;
@@ -54,12 +54,12 @@ namespace SyvoNor.Plugin
             f.VelX = F(0x10); f.VelY = F(0x14); f.VelZ = F(0x18);
             f.QuatX = F(0x1C); f.QuatY = F(0x20); f.QuatZ = F(0x24); f.QuatW = F(0x28);
             f.AngVelX = F(0x2C); f.AngVelY = F(0x30); f.AngVelZ = F(0x34);
-            f.ThrottlePct = Pedal(_p[0x91]);
+            f.ThrottlePct = Pedal(_packet[0x91]);
             f.Rpm = F(0x3C);
             f.GearboxRpm = F(0xFC);
 
             // Low nibble: current gear (0 reverse, 15 neutral); high nibble: suggested (15 none).
-            int gear = _p[0x90] & 0xF, suggested = (_p[0x90] >> 4) & 0xF;
+            int gear = _packet[0x90] & 0xF, suggested = (_packet[0x90] >> 4) & 0xF;
             f.Gear = gear == 15 ? 0 : (gear == 0 ? -1 : gear);
             f.SuggestedGear = suggested == 15 ? 0 : suggested;
 
@@ -93,9 +93,9 @@ namespace SyvoNor.Plugin
             return true;
         }
 
-        private double F(int offset) { return BitConverter.ToSingle(_p, offset); }
-        private int I32(int offset) { return BitConverter.ToInt32(_p, offset); }
-        private int I16(int offset) { return BitConverter.ToInt16(_p, offset); }
+        private double F(int offset) { return BitConverter.ToSingle(_packet, offset); }
+        private int I32(int offset) { return BitConverter.ToInt32(_packet, offset); }
+        private int I16(int offset) { return BitConverter.ToInt16(_packet, offset); }
 
         /// <summary>Raw 0-255 to 0-100.</summary>
         private static double Pedal(byte raw) { return raw * 100.0 / 255.0; }

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using SyvoNor.Core;
 using GameReaderCommon;
-using FeedbackTopicValue = SyvoNor.Core.FeedbackTopic;
 
 namespace SyvoNor.Plugin
 {
@@ -74,19 +73,19 @@ namespace SyvoNor.Plugin
             var speech=new Button{Content="Test speech",HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(0,4,0,4)};
             speech.Click+=async delegate {
                 if(_moving){ outcome.Text="Stop driving before the speech test."; return; }
-                var person=ctx.Plugin.Modules.OfType<FeedbackModule>().FirstOrDefault()?.PersonaPlayer;
-                if(person==null){ outcome.Text="Speech requires the v2 pipeline."; return; }
+                var personaPlayer=ctx.Plugin.Modules.OfType<FeedbackModule>().FirstOrDefault()?.PersonaPlayer;
+                if(personaPlayer==null){ outcome.Text="Speech requires the v2 pipeline."; return; }
                 speech.IsEnabled=false;
                 try{
-                    var message=new FeedbackMessage("test:setup", FeedbackTopicValue.System, FeedbackPriority.Advice, false, -1, 0, "Turn 3: brake 10 metres earlier.", "Speech test", 0, 10000, FeedbackWindow.Any, Earcon.None, true, 0, "");
-                    person.Prepare(message);
+                    var message=new FeedbackMessage("test:setup", FeedbackTopic.System, FeedbackPriority.Advice, false, -1, 0, "Turn 3: brake 10 metres earlier.", "Speech test", 0, 10000, FeedbackWindow.Any, Earcon.None, true, 0, "");
+                    personaPlayer.Prepare(message);
                     // Wait off the dispatcher for the prepared message, then
                     // give up if the car started moving meanwhile.
                     bool prepared=await System.Threading.Tasks.Task.Run(delegate{
-                        for(int i=0;i<100;i++){ if(person.IsReady(message)) return true; Thread.Sleep(100); }
+                        for(int i=0;i<100;i++){ if(personaPlayer.IsReady(message)) return true; Thread.Sleep(100); }
                         return false; });
                     if(!prepared || _moving){ outcome.Text="Speech test did not become ready while stationary; retry or inspect Diagnostics."; return; }
-                    person.DurationMs(message); var receipt=person.PlayWithReceipt(message);
+                    personaPlayer.DurationMs(message); var receipt=personaPlayer.PlayWithReceipt(message);
                     if(!receipt.Submitted || receipt.Mode!=FeedbackDeliveryMode.Speech){ outcome.Text="Speech test did not submit spoken audio: "+receipt.Status; return; }
                     // Only a submitted spoken readback counts as a speech request.
                     _flow.Requested("speech", DateTime.UtcNow); outcome.Text="Speech submitted: "+receipt.Status+". Confirm only if you heard spoken words.";

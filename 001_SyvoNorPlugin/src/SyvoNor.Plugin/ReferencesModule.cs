@@ -76,11 +76,11 @@ namespace SyvoNor.Plugin
 
         public override void ConfigureServices(PluginContext ctx, CoachServices services)
         {
-            var cacheStore=ctx.Store;
-            var profileStore=services.Profiles ?? new ProfileStore(cacheStore);
+            var store=ctx.Store;
+            var profileStore=services.Profiles ?? new ProfileStore(store);
             _manager=new ReferenceManager(ctx.Settings,_pack,
-                new ReferenceStore(cacheStore),profileStore,
-                new FingerprintIndex(cacheStore),ctx.BrakePoints ?? new LegacyBrakePointSource(),ctx.Log,services);
+                new ReferenceStore(store),profileStore,
+                new FingerprintIndex(store),ctx.BrakePoints ?? new LegacyBrakePointSource(),ctx.Log,services);
             services.References=_manager;
             // A configured physics-era override wins over the current date.
             string era=(ctx.Settings.PhysicsEraOverride ?? "").Trim();
@@ -101,8 +101,8 @@ namespace SyvoNor.Plugin
             _cyclePickRequested = false;
             ctx.Settings.ReferencePick = Next(ctx.Settings.ReferencePick);
             Action save=delegate{ try{ ctx.SaveSettings(); }catch(Exception ex){ctx.Log.Warn("saving settings failed: "+ex.Message);} };
-            var owner=ctx.Engine;
-            if(owner!=null && owner.Services!=null)owner.Post(save);
+            var engine=ctx.Engine;
+            if(engine!=null && engine.Services!=null)engine.Post(save);
             else ThreadPool.QueueUserWorkItem(_=>save());
         }
 

@@ -270,9 +270,9 @@ namespace SyvoNor.Plugin
                         var device = AudioDevices.Resolve(_settings.OutputDeviceName, out var foundDevice);
                         inner = MixerSupport.Create(device, _soundsDir, _settings.Volume, _settings.SpeechVolume);
                         var name = ((IVoiceLane)inner).DeviceName;
-                        var autoName = !string.IsNullOrWhiteSpace(_settings.OutputDeviceName);
-                        AudioStatus = !autoName || foundDevice ? "WASAPI mixer: " + name : "'" + _settings.OutputDeviceName + "' not found, using default (mixer): " + name;
-                        if (autoName && !foundDevice) SimHubLogger.Warn("SyvoNor: " + AudioStatus);
+                        var deviceNamed = !string.IsNullOrWhiteSpace(_settings.OutputDeviceName);
+                        AudioStatus = !deviceNamed || foundDevice ? "WASAPI mixer: " + name : "'" + _settings.OutputDeviceName + "' not found, using default (mixer): " + name;
+                        if (deviceNamed && !foundDevice) SimHubLogger.Warn("SyvoNor: " + AudioStatus);
                     }
                     catch (Exception ex)
                     {
@@ -289,9 +289,9 @@ namespace SyvoNor.Plugin
                 var device = AudioDevices.Resolve(_settings.OutputDeviceName, out var foundDevice);
                 var wasapi = new NAudioBeepPlayer(device, _soundsDir, _settings.Volume);
                 inner = wasapi;
-                var autoName = !string.IsNullOrWhiteSpace(_settings.OutputDeviceName);
-                AudioStatus = !autoName || foundDevice ? "WASAPI: " + wasapi.DeviceName : "'" + _settings.OutputDeviceName + "' not found, using default: " + wasapi.DeviceName;
-                if (autoName && !foundDevice) SimHubLogger.Warn("SyvoNor: " + AudioStatus);
+                var deviceNamed = !string.IsNullOrWhiteSpace(_settings.OutputDeviceName);
+                AudioStatus = !deviceNamed || foundDevice ? "WASAPI: " + wasapi.DeviceName : "'" + _settings.OutputDeviceName + "' not found, using default: " + wasapi.DeviceName;
+                if (deviceNamed && !foundDevice) SimHubLogger.Warn("SyvoNor: " + AudioStatus);
             }
             catch (Exception ex)
             {

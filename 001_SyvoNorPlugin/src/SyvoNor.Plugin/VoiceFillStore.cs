@@ -114,19 +114,19 @@ namespace SyvoNor.Plugin
                 return;
             }
             State state = new State { Scope = scope, Settings = settingsText };
-            VoiceClipFiller created;
+            VoiceClipFiller discarded;
             try
             {
                 VoiceSynthesisSettings settings = VoiceSynthesisSettings.TryParse(settingsText);
                 string key = settings == null ? "" : ReadKey();
                 if (settings != null)
                 {
-                    var file = new DirectoryFileStore(Path.Combine(_cacheRoot, scope.Replace('/', '-')));
+                    var cacheStore = new DirectoryFileStore(Path.Combine(_cacheRoot, scope.Replace('/', '-')));
                     if (key.Length == 0) _budget.Disable("paid fill is off: no local key");
                     IClipSynthesizer synthesizer = key.Length > 0
                         ? _synthesizerFactory(key)
                         : new OfflineSynthesizer();
-                    state.Filler = new VoiceClipFiller(file, persona, settings,
+                    state.Filler = new VoiceClipFiller(cacheStore, persona, settings,
                         synthesizer, _log, _budget, 32L * 1024 * 1024,
                         new PersistentProviderBudget(new DirectoryFileStore(_cacheRoot)), _worker);
                     _log.Info("voice cache: offline reuse for " + scope +
@@ -139,8 +139,8 @@ namespace SyvoNor.Plugin
                 state.Status = "Clip cache could not start (" + ex.Message + ").";
                 _log.Warn(state.Status);
             }
-            lock (_lifecycle) { created = _disposed ? state.Filler : _state.Filler; if (!_disposed) _state = state; }
-            if (created != null) created.Dispose();
+            lock (_lifecycle) { discarded = _disposed ? state.Filler : _state.Filler; if (!_disposed) _state = state; }
+            if (discarded != null) discarded.Dispose();
             Interlocked.Exchange(ref _loading, 0);
         }
         private string ReadKey()

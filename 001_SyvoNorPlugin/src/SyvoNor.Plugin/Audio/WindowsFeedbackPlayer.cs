@@ -51,7 +51,7 @@ namespace SyvoNor.Plugin
                 return (_settings.SpeechEnabled ? 1 : 0) | (_settings.EarconsEnabled ? 2 : 0);
             }
         }
-        private readonly VoicePlaybackSelection _selected = new VoicePlaybackSelection(33554432L, 64);
+        private readonly VoicePlaybackSelection _selected = new VoicePlaybackSelection();
         private readonly object _submissionGate = new object();
         private volatile FeedbackPlaybackReceipt _lastSubmission = FeedbackPlaybackReceipt.Display("No voice playback submitted yet");
         /// <summary>The delivery mode of the player's last voice submission - speech or a
@@ -164,9 +164,7 @@ namespace SyvoNor.Plugin
         public override bool IsReady(FeedbackMessage message)
         {
             if (message == null) return false;
-            byte[] cached;
-            bool prompt;
-            if (_selected.TryGet(message.Id, _renderer.KeyFor(message.SpokenText), out cached, out prompt, SelectionOptions)) return true;
+            if (_selected.TryGet(message.Id, _renderer.KeyFor(message.SpokenText), out _, out _, SelectionOptions)) return true;
             int route = Route(message);
             if (route == RouteFallback) return true;          // nothing to wait for
             if (route == RouteStarting) return false;         // synthesising in the background
@@ -182,7 +180,7 @@ namespace SyvoNor.Plugin
             if (message == null) return double.NaN;
             byte[] clip;
 
-            if (_selected.TryGet(message.Id, _renderer.KeyFor(message.SpokenText), out clip, out bool cachedPromptOnly, SelectionOptions))
+            if (_selected.TryGet(message.Id, _renderer.KeyFor(message.SpokenText), out clip, out _, SelectionOptions))
                 return clip.Length / BytesPerMs;
             int route = Route(message);
             if (route == RouteStarting) return double.NaN; // synthesising in the background

@@ -113,8 +113,8 @@ namespace SyvoNor.Plugin
         public override void BeforeEngineUpdate(PluginContext ctx, GameData data)
         {
             if (!(_cycleRequested || _repeatRequested || _muteRequested || _personaRequested || _personalityRequested)) return;
-            var action = ctx.Plugin.ActiveFeedbackQueue ?? _queue;
-            if (action == null)
+            var queue = ctx.Plugin.ActiveFeedbackQueue ?? _queue;
+            if (queue == null)
             {
                 _cycleRequested = _repeatRequested = _muteRequested = _personaRequested = _personalityRequested = false;
                 if (!_loggedV1Action) (ctx.Log ?? CoachLog.Null).Info("feedback actions do nothing while EnableV2Pipeline is false");
@@ -143,8 +143,8 @@ namespace SyvoNor.Plugin
                 var engine = ctx.Engine;
                 if (engine != null) engine.Post(ctx.SaveSettings);
             }
-            if (_repeatRequested) { _repeatRequested = false; action.RepeatLast(); }
-            if (_muteRequested) { _muteRequested = false; action.Muted = !action.Muted; }
+            if (_repeatRequested) { _repeatRequested = false; queue.RepeatLast(); }
+            if (_muteRequested) { _muteRequested = false; queue.Muted = !queue.Muted; }
         }
 
         internal bool TalkTestRunning { get { return _talkTestRunning; } }

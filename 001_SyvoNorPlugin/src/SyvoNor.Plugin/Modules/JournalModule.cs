@@ -47,9 +47,8 @@ namespace SyvoNor.Plugin
             {
                 // Shows "Off" or "Waiting" before the analyzer has published a row.
                 var row = Status();
-                var state = (row == null ? null : row.State)
+                return (row == null ? null : row.State)
                     ?? (ctx.Settings.JournalEnabled ? "Waiting" : "Off");
-                return state;
             });
             ctx.AttachProperty("JournalSessionId", () => { var row = Status(); return row == null ? "" : row.SessionId ?? ""; });
             ctx.AttachProperty("JournalSessionLaps", () => { var row = Status(); return row == null ? 0 : row.Laps; });
@@ -83,22 +82,22 @@ namespace SyvoNor.Plugin
         public override void OnEngineCreated(PluginContext ctx, CoachEngine engine)
         {
             _board = engine.Board;
-            var journal = _analyzer;
-            if (journal == null || ctx.Plugin == null) return;
+            var analyzer = _analyzer;
+            if (analyzer == null || ctx.Plugin == null) return;
             foreach (var module in ctx.Plugin.Modules)
             {
                 if (module is BrakingModule braking && braking.Analyzer != null)
-                    braking.Analyzer.GradeObserved = journal.OnBrakeGrade;
+                    braking.Analyzer.GradeObserved = analyzer.OnBrakeGrade;
                 if (module is AdaptiveBrakingModule adaptive && adaptive.Analyzer != null)
-                    adaptive.Analyzer.DecisionRecorded += journal.OnAdaptiveDecision;
+                    adaptive.Analyzer.DecisionRecorded += analyzer.OnAdaptiveDecision;
             }
         }
 
         public override void BeforeEngineUpdate(PluginContext ctx, GameData data)
         {
             if (data.GameRunning && data.NewData != null) return;
-            var journal = _analyzer;
-            if (journal != null) journal.NoteGameStopped();
+            var analyzer = _analyzer;
+            if (analyzer != null) analyzer.NoteGameStopped();
         }
 
         public override UserControl CreatePanel(PluginContext ctx)
@@ -108,16 +107,16 @@ namespace SyvoNor.Plugin
 
         public void EndSession()
         {
-            var journal = _analyzer;
-            if (journal != null) journal.EndSession();
+            var analyzer = _analyzer;
+            if (analyzer != null) analyzer.EndSession();
         }
 
         public override void Dispose()
         {
             try
             {
-                var journal = _analyzer;
-                if (journal != null) journal.Shutdown();
+                var analyzer = _analyzer;
+                if (analyzer != null) analyzer.Shutdown();
             }
             catch (Exception e)
             {

@@ -121,10 +121,10 @@ namespace SyvoNor.Plugin
             CheckBox confirmed = new CheckBox { Content = "I am playing this challenge's in-game demonstration", Margin = new Thickness(0,4,0,4) };
             demo.Children.Add(confirmed);
             Add(demo, "Arm demonstration capture", () => {
-                string challengeName = name.Text.Trim(), context = conditions.Text.Trim(); bool origin = confirmed.IsChecked == true;
+                string challengeName = name.Text.Trim(), conditionsText = conditions.Text.Trim(); bool demonstrationConfirmed = confirmed.IsChecked == true;
                 LapRecord bounds = _challenge.CaptureBounds;
                 if (bounds == null) { MessageBox.Show("Select a retained personal challenge segment first."); return; }
-                ctx.Engine?.Post(() => _demonstration.Arm(challengeName, context, origin, bounds));
+                ctx.Engine?.Post(() => _demonstration.Arm(challengeName, conditionsText, demonstrationConfirmed, bounds));
             });
             Add(demo, "Cancel capture", _demonstration.Cancel);
             TextBlock captureStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };

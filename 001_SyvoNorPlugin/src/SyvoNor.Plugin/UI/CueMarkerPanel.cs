@@ -296,12 +296,12 @@ namespace SyvoNor.Plugin
             if (Store == null) return;
             var settings = _ctx.Settings;
             long bytes = _markers.Sum(m => Math.Max(0, m.Bytes));
-            int locked = _markers.Count(m => !m.Readable);
+            int unreadable = _markers.Count(m => !m.Readable);
             int pre = CueMarkerContract.PreSeconds(settings), post = CueMarkerContract.PostSeconds(settings);
-            double ringMb = (double)CueMarkerContract.RingCapacity(pre) * (double)CueMarkerContract.FrameBytes / 1048576.0;
-            double recordingMb = (double)CueMarkerContract.SegmentCapacity(pre, post) * (double)CueMarkerContract.FrameBytes / 1048576.0;
+            double ringMb = (double)CueMarkerContract.RingCapacity(pre) * CueMarkerContract.FrameBytes / 1048576.0;
+            double recordingMb = (double)CueMarkerContract.SegmentCapacity(pre, post) * CueMarkerContract.FrameBytes / 1048576.0;
             PolicyText.Text = _markers.Length.ToString(Inv) + " marker(s), " + (bytes / 1048576.0).ToString("0.0", Inv) + " MB"
-                + (locked > 0 ? ", " + locked.ToString(Inv) + " unreadable (never removed automatically)" : "")
+                + (unreadable > 0 ? ", " + unreadable.ToString(Inv) + " unreadable (never removed automatically)" : "")
                 + ". After each new marker the oldest unpinned ones beyond the limits are removed; pinned markers, exports, ordinary captures, the journal and references are never touched. Memory while the buffer is on: about "
                 + ringMb.ToString("0.0", Inv) + " MB, plus up to " + recordingMb.ToString("0.0", Inv) + " MB for each marker still recording (at most "
                 + 4.ToString(Inv) + "; one marker never exceeds "

@@ -31,10 +31,10 @@ public partial class DashboardPanel : UserControl
 
     private void Panel_Loaded(object sender, RoutedEventArgs e)
     {
-        bool imported = System.IO.File.Exists(_module.PackagePath);
-        ImportButton.IsEnabled = imported;
-        FolderButton.IsEnabled = imported;
-        ImportText.Text = imported
+        bool packagePresent = System.IO.File.Exists(_module.PackagePath);
+        ImportButton.IsEnabled = packagePresent;
+        FolderButton.IsEnabled = packagePresent;
+        ImportText.Text = packagePresent
             ? "The button opens the dashboard file with SimHub, which runs its own import. If you edit the dashboard in Dash Studio, work on a duplicate: a later import may replace the original."
             : "The dashboard file is missing from this install (" + _module.PackagePath +
                 "). Reinstall SyvoNor or take the file from the release zip.";

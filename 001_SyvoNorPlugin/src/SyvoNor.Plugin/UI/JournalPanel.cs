@@ -133,8 +133,8 @@ namespace SyvoNor.Plugin
             TrendPanel.Visibility = Visibility.Collapsed;
 
             bool anySelection = entry != null;
-            bool known = anySelection && entry.Readable;
-            PinButton.IsEnabled = ExportButton.IsEnabled = known;
+            bool readable = anySelection && entry.Readable;
+            PinButton.IsEnabled = ExportButton.IsEnabled = readable;
             DeleteButton.IsEnabled = anySelection && entry.State != JournalSessionState.Open;
             PinButton.Content = anySelection && entry.Pinned ? "Unpin" : "Pin";
             AssignButton.IsEnabled = anySelection && entry.Readable && entry.State != JournalSessionState.Open &&
@@ -218,9 +218,9 @@ namespace SyvoNor.Plugin
 
         /// <summary>Counted lap times in order, with the typical time as a dashed reference. No axis labels
         /// beyond the fastest and slowest, so the picture cannot promise precision it does not have.</summary>
-        private void DrawTrend(JournalSession s, SessionSummary sum)
+        private void DrawTrend(JournalSession s, SessionSummary summary)
         {
-            var times = s.Laps.Where(l => l.Clean && l.TimingClass == sum.Timing && sum.Timing != LapTimingClass.Unresolved)
+            var times = s.Laps.Where(l => l.Clean && l.TimingClass == summary.Timing && summary.Timing != LapTimingClass.Unresolved)
                 .Select(l => (double)l.LapTimeMs).ToList();
             if (times.Count < 3)
             {
@@ -237,7 +237,7 @@ namespace SyvoNor.Plugin
                 double y = pad + (height - 2 * pad) * (times[i] - min) / span;
                 line.Points.Add(new Point(x, y));
             }
-            double typicalY = pad + (height - 2 * pad) * (sum.TypicalMs - min) / span;
+            double typicalY = pad + (height - 2 * pad) * (summary.TypicalMs - min) / span;
             TrendCanvas.Children.Clear();
             TrendCanvas.Children.Add(new Line
             {
@@ -246,7 +246,7 @@ namespace SyvoNor.Plugin
                 StrokeDashArray = new DoubleCollection { 4, 4 },
             });
             TrendCanvas.Children.Add(line);
-            TrendLabel.Text = "Counted laps in order (" + JournalText.Timing(sum.Timing) + "): fastest " + JournalText.LapTime((int)min) +
+            TrendLabel.Text = "Counted laps in order (" + JournalText.Timing(summary.Timing) + "): fastest " + JournalText.LapTime((int)min) +
                 " at the top, slowest " + JournalText.LapTime((int)max) + " at the bottom; the dashed line is the typical lap. Excluded laps are not drawn.";
             TrendPanel.Visibility = Visibility.Visible;
         }

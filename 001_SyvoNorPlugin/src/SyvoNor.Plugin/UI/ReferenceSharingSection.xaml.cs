@@ -22,7 +22,7 @@ using UserControl = System.Windows.Controls.UserControl;
 namespace SyvoNor.Plugin
 {
     /// <summary>
-    /// Reference sharing (v2, Phase 8): export the lap for the car and track on screen and import a
+    /// Reference sharing: export the lap for the car and track on screen and import a
     /// friend's file. Every file crossing the section's boundary is decoded on a worker, you see
     /// exactly what importing will do, and nothing becomes a cue until you choose Use at the
     /// bottom.
@@ -203,8 +203,7 @@ namespace SyvoNor.Plugin
             try
             {
                 var catalog = Catalog;
-                var list = await Task.Run(() => catalog.List());
-                _imported = list;
+                _imported = await Task.Run(() => catalog.List());
             }
             catch (Exception e)
             {
@@ -261,8 +260,7 @@ namespace SyvoNor.Plugin
             {
                 var store = Ctx.Store;
                 var catalog = Catalog;
-                ShareExportItem item = null;
-                item = await OnWorker(() => choice.Own
+                ShareExportItem item = await OnWorker(() => choice.Own
                     ? ShareExportItem.FromStore(store, track, car, choice.Kind)
                     : catalog.ExportItem(choice.ImportedId));
 
@@ -598,22 +596,22 @@ namespace SyvoNor.Plugin
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                var text = new StackPanel();
-                text.Children.Add(new TextBlock
+                var textColumn = new StackPanel();
+                textColumn.Children.Add(new TextBlock
                 {
                     Text = info.DisplayLabel + (inUse ? "   IN USE" : "") + (r.IsReplaced ? "   (replaced)" : ""),
                     FontWeight = FontWeights.SemiBold,
                 });
-                text.Children.Add(Small(info.CarName + " on " + info.TrackName + ",  " + info.LapTimeText
+                textColumn.Children.Add(Small(info.CarName + " on " + info.TrackName + ",  " + info.LapTimeText
                     + (info.SharedBy.Length > 0 ? ",  from " + info.SharedBy : "")
                     + ",  imported " + r.ImportedUtc.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), false));
-                text.Children.Add(Small(compat.MatchesCurrent
+                textColumn.Children.Add(Small(compat.MatchesCurrent
                     ? "For the car and track you are on now."
                     : (compat.ContextKnown ? "For another car or track: it cannot be used right now." : "Car and track not known yet."), false));
                 var details = string.Join("\n", ShareCompatibility.Describe(info).Concat(compat.Warnings));
-                text.ToolTip = details;
-                Grid.SetColumn(text, 0);
-                row.Children.Add(text);
+                textColumn.ToolTip = details;
+                Grid.SetColumn(textColumn, 0);
+                row.Children.Add(textColumn);
 
                 var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Top };
                 if (r.IsReplaced)
@@ -656,12 +654,12 @@ namespace SyvoNor.Plugin
         private void UseClicked(ImportedReference r, ShareCompatibility compat)
         {
             if (!V2Ready || _busy) return;
-            var warnings = new StringBuilder();
-            warnings.Append("Follow \"").Append(r.Info.DisplayLabel).Append("\" (").Append(r.Info.LapTimeText).Append(") for your braking cues on this car and track?\n\n");
+            var question = new StringBuilder();
+            question.Append("Follow \"").Append(r.Info.DisplayLabel).Append("\" (").Append(r.Info.LapTimeText).Append(") for your braking cues on this car and track?\n\n");
             foreach (var w in compat.Warnings)
-                warnings.Append("- ").Append(w).Append('\n');
-            warnings.Append("\nA faster lap from someone else is a target to try, not proof that its braking points suit your car setup. Your own best, composite and captured laps are not changed, and Stop using brings your previous choice back.");
-            if (MessageBox.Show(warnings.ToString(), "SyvoNor", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+                question.Append("- ").Append(w).Append('\n');
+            question.Append("\nA faster lap from someone else is a target to try, not proof that its braking points suit your car setup. Your own best, composite and captured laps are not changed, and Stop using brings your previous choice back.");
+            if (MessageBox.Show(question.ToString(), "SyvoNor", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
             var manager = Manager;
             var id = r.Id;
             Engine.Post(() => manager.UseImported(id, ToUi((ok, message) =>

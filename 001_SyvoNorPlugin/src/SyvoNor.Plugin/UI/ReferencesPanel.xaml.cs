@@ -66,7 +66,7 @@ namespace SyvoNor.Plugin
             var board = _module.Board;
             var identity = board == null ? null : board.Get<IdentityStatus>();
             var car = board == null ? null : board.Get<CarLiveStatus>();
-            var store = board == null ? null : board.Get<ReferenceStatus>();
+            var reference = board == null ? null : board.Get<ReferenceStatus>();
 
             if (!V2Ready)
                 TrackText.Text = "Track: references need the v2 pipeline (setting EnableV2Pipeline).";
@@ -81,39 +81,39 @@ namespace SyvoNor.Plugin
             var readiness = board == null ? null : board.Get<ReferenceReadinessStatus>();
             if (readiness != null) CarText.Text += " · " + readiness.Reason;
 
-            bool loosePack = V2Ready && identity != null && identity.IsFingerprint;
-            PickTrackRow.Visibility = loosePack ? Visibility.Visible : Visibility.Collapsed;
+            bool fingerprintTrack = V2Ready && identity != null && identity.IsFingerprint;
+            PickTrackRow.Visibility = fingerprintTrack ? Visibility.Visible : Visibility.Collapsed;
             PickTrackHint.Visibility = PickTrackRow.Visibility;
 
-            OwnBestTime.Text = Lap(store == null ? -1 : store.OwnBestLapMs);
-            CompositeTime.Text = Lap(store == null ? -1 : store.CompositeLapMs);
-            CapturedTime.Text = Lap(store == null ? -1 : store.CapturedLapMs);
-            OwnBestSource.Text = store == null ? "" : store.OwnBestSource ?? "";
-            CompositeSource.Text = store == null ? "" : store.CompositeSource ?? "";
-            CapturedSource.Text = store == null ? "" : store.CapturedSource ?? "";
-            DeleteOwnBest.IsEnabled = V2Ready && store != null && store.OwnBestLapMs > 0;
-            DeleteComposite.IsEnabled = V2Ready && store != null && store.CompositeLapMs > 0;
-            DeleteCaptured.IsEnabled = V2Ready && store != null && store.CapturedLapMs > 0;
+            OwnBestTime.Text = Lap(reference == null ? -1 : reference.OwnBestLapMs);
+            CompositeTime.Text = Lap(reference == null ? -1 : reference.CompositeLapMs);
+            CapturedTime.Text = Lap(reference == null ? -1 : reference.CapturedLapMs);
+            OwnBestSource.Text = reference == null ? "" : reference.OwnBestSource ?? "";
+            CompositeSource.Text = reference == null ? "" : reference.CompositeSource ?? "";
+            CapturedSource.Text = reference == null ? "" : reference.CapturedSource ?? "";
+            DeleteOwnBest.IsEnabled = V2Ready && reference != null && reference.OwnBestLapMs > 0;
+            DeleteComposite.IsEnabled = V2Ready && reference != null && reference.CompositeLapMs > 0;
+            DeleteCaptured.IsEnabled = V2Ready && reference != null && reference.CapturedLapMs > 0;
 
-            ActiveText.Text = store == null || store.ActiveKind == "None"
+            ActiveText.Text = reference == null || reference.ActiveKind == "None"
                 ? "No reference yet: your first clean lap becomes one."
-                : "Cues follow: " + store.ActiveKind + (store.ActiveLapText.Length > 0 ? " " + store.ActiveLapText : "")
-                  + (store.Source.Length > 0 ? "  (" + store.Source + ")" : "");
-            CapturedNote.Text = store == null ? "" : store.CapturedNote ?? "";
+                : "Cues follow: " + reference.ActiveKind + (reference.ActiveLapText.Length > 0 ? " " + reference.ActiveLapText : "")
+                  + (reference.Source.Length > 0 ? "  (" + reference.Source + ")" : "");
+            CapturedNote.Text = reference == null ? "" : reference.CapturedNote ?? "";
             CapturedNote.Visibility = CapturedNote.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            StaleNote.Visibility = store != null && store.IsStale ? Visibility.Visible : Visibility.Collapsed;
-            SuppressedNote.Visibility = store != null && store.StoredSuppressed ? Visibility.Visible : Visibility.Collapsed;
+            StaleNote.Visibility = reference != null && reference.IsStale ? Visibility.Visible : Visibility.Collapsed;
+            SuppressedNote.Visibility = reference != null && reference.StoredSuppressed ? Visibility.Visible : Visibility.Collapsed;
 
             bool hasKey = V2Ready && identity != null && identity.TrackKey != "unknown";
             ApplyTargetButton.IsEnabled = hasKey;
-            ClearTargetButton.IsEnabled = hasKey && store != null && store.HasTarget;
-            if (store != null && store.HasTarget && !TargetBox.IsKeyboardFocusWithin && TargetBox.Text.Length == 0)
-                TargetBox.Text = Lap(store.TargetLapMs);
+            ClearTargetButton.IsEnabled = hasKey && reference != null && reference.HasTarget;
+            if (reference != null && reference.HasTarget && !TargetBox.IsKeyboardFocusWithin && TargetBox.Text.Length == 0)
+                TargetBox.Text = Lap(reference.TargetLapMs);
 
-            GapText.Text = GapLine(store);
-            EraText.Text = "Physics era: " + (store == null || store.PhysicsEra.Length == 0 ? _module.Pack.Eras.Current : store.PhysicsEra)
-                + (store != null && store.ActiveEra.Length > 0 ? "   reference recorded in " + store.ActiveEra : "");
-            PackText.Text = "Data pack: " + ((store == null ? null : store.DataPackText) ?? (_module.Pack.PackVersion.Length == 0
+            GapText.Text = GapLine(reference);
+            EraText.Text = "Physics era: " + (reference == null || reference.PhysicsEra.Length == 0 ? _module.Pack.Eras.Current : reference.PhysicsEra)
+                + (reference != null && reference.ActiveEra.Length > 0 ? "   reference recorded in " + reference.ActiveEra : "");
+            PackText.Text = "Data pack: " + ((reference == null ? null : reference.DataPackText) ?? (_module.Pack.PackVersion.Length == 0
                 ? "none" : _module.Pack.PackVersion + " (" + _module.Pack.SourceFolder + ")"));
             UpdateButton.IsEnabled = !_updating;
         }
@@ -229,8 +229,7 @@ namespace SyvoNor.Plugin
             try
             {
                 var updater = new DataPackUpdater(context.DataRoot, context.Log);
-                string result = await Task.Run(() => updater.CheckAndInstallAsync(url, loaded, token));
-                UpdateText.Text = result;
+                UpdateText.Text = await Task.Run(() => updater.CheckAndInstallAsync(url, loaded, token));
             }
             catch (Exception ex)
             {
