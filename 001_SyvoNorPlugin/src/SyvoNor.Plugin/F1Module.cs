@@ -76,12 +76,12 @@ namespace SyvoNor.Plugin
             _feedback = ctx.Plugin.Modules.OfType<FeedbackModule>().FirstOrDefault();
             _queue = new FeedbackQueue(ctx.Settings, _feedback?.PersonaPlayer ?? (FeedbackPlayer)new DisplayOnlyFeedbackPlayer(), ctx.Log);
             _runtime = new F1Runtime(ctx.Settings, ctx.Quick.Cues, ctx.Store, _worker);
-            _runtime.OutputInvalidated += () => ((FeedbackChannel)_queue).Clear();
+            _runtime.OutputInvalidated += () => _queue.Clear();
             _runtime.LapFeedback += message =>
             {
                 var sample = _sample;
                 if (sample == null) return;
-                ((FeedbackChannel)_queue).Enqueue(new FeedbackMessage("f1:lap:" + message.SourceLapId, FeedbackTopic.Reference,
+                _queue.Enqueue(new FeedbackMessage("f1:lap:" + message.SourceLapId, FeedbackTopic.Reference,
                     message.NewReference ? FeedbackPriority.Correction : FeedbackPriority.Advice,
                     message.NewReference, -1, message.Lap, message.Text, message.Text,
                     sample.ArrivalMs, ctx.Settings.MessageMaxAgeMs, FeedbackWindow.Any, Earcon.None, true, _runtime.Generation, message.SourceLapId));
@@ -121,7 +121,7 @@ namespace SyvoNor.Plugin
             if (!_active) return;
             StopProbe("game switch");
             _runtime.LeaveGame();
-            ((FeedbackChannel)_queue).Clear();
+            _queue.Clear();
             var oldQueue = _ctx.Feedback as FeedbackQueue;
             if (oldQueue != null) oldQueue.Muted = _queue.Muted;
             _ctx.Quick.AttachCoaching(oldQueue);
@@ -143,7 +143,7 @@ namespace SyvoNor.Plugin
             if (_queueGeneration != _runtime.Generation)
             {
                 var muted = _queue.Muted;
-                ((FeedbackChannel)_queue).Clear();
+                _queue.Clear();
                 var queue = new FeedbackQueue(_ctx.Settings, _feedback?.PersonaPlayer ?? (FeedbackPlayer)new DisplayOnlyFeedbackPlayer(), _ctx.Log);
                 queue.Muted = muted;
                 _queue = queue;
@@ -156,7 +156,7 @@ namespace SyvoNor.Plugin
             {
                 frame.Board = _board;
                 frame.Feedback = _queue;
-                ((FeedbackChannel)_queue).Update(frame);
+                _queue.Update(frame);
             }
             if (_startProbe)
             {
@@ -301,7 +301,7 @@ namespace SyvoNor.Plugin
         public override void Dispose()
         {
             StopProbe("plugin shutdown");
-            var queue = _queue; if (queue != null) ((FeedbackChannel)queue).Clear(); var worker = _worker; if (worker != null) worker.Drain(5000); var runtime = _runtime; if (runtime != null) runtime.LeaveGame();
+            var queue = _queue; if (queue != null) queue.Clear(); var worker = _worker; if (worker != null) worker.Drain(5000); var runtime = _runtime; if (runtime != null) runtime.LeaveGame();
             if (worker != null) worker.Dispose();
         }
 

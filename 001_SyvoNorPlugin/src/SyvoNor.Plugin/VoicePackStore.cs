@@ -90,7 +90,7 @@ namespace SyvoNor.Plugin
                                 8 * 1024 * 1024);
                             VoicePackManifest manifest = VoicePackManifest.Parse(
                                 Encoding.UTF8.GetString(manifestBytes),
-                                44100, 16,
+                                SpeechRenderer.SampleRate, 16,
                                 1);
                             if (!manifest.Usable
                                 || manifest.Persona + "/" + VoicePersonas.ResolveLocale(manifest.Locale) != scope)

@@ -81,7 +81,7 @@ namespace SyvoNor.Plugin
                 using (var reader = new WaveFileReader(path))
                 {
                     WaveFormat f = reader.WaveFormat;
-                    if (f.Encoding != WaveFormatEncoding.Pcm || f.SampleRate != 44100 ||
+                    if (f.Encoding != WaveFormatEncoding.Pcm || f.SampleRate != SpeechRenderer.SampleRate ||
                         f.BitsPerSample != 16 || f.Channels != 1)
                     {
                         log.Warn("earcon " + Path.GetFileName(path) +

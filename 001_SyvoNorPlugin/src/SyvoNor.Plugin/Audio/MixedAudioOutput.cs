@@ -12,7 +12,7 @@ namespace SyvoNor.Plugin
 {
     /// <summary>Mixing output for builds of the plugin that load NAudio.WasapiOut. It keeps the cue and the
     /// spoken voice on one WasapiOut, which is what lets the voice be audibly ducked against the beep; see
-    /// <see cref="SimHubAudioOutput"/> for why the plugin prefers this and falls back to it.</summary>
+    /// <see cref="MixerSupport"/> and <see cref="SyvoNorPlugin.ApplyAudioSettings"/> for when the plugin uses this and what it falls back to.</summary>
     public sealed class MixedAudioOutput : IBeepPlayer, IDisposable, IVoiceLane
     {
         private const int SampleRate = 44100;
@@ -53,8 +53,8 @@ namespace SyvoNor.Plugin
                     ReadFully = true,
                 };
                 // A whole phrase has to fit; up to 30 s of it buffered ahead of the playhead. The
-                // backlog watchdog in CoachController drops a voice submitted too long before it starts,
-                // so a backlog never plays minutes late.
+                // FeedbackQueue drops a message that waits past its deadline, and TrySubmitVoice takes no
+                // phrase while one is still buffered, so a backlog never plays minutes late.
                 _voiceBuffer = new BufferedWaveProvider(Pcm16Mono)
                 {
                     BufferDuration = TimeSpan.FromSeconds(30),

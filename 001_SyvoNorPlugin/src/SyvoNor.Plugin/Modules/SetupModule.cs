@@ -164,8 +164,7 @@ namespace SyvoNor.Plugin
             CoachEngine engine = _engine;
             if (engine == null || engine.Services == null || string.IsNullOrEmpty(adviceId))
                 return;
-            string id = adviceId;
-            engine.Post(() => work(id));
+            engine.Post(() => work(adviceId));
         }
 
         private string EffectiveRegulation()

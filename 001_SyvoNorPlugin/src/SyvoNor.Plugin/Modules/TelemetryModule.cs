@@ -13,7 +13,7 @@ namespace SyvoNor.Plugin
 {
     /// <summary>
     /// Raw-channel and coaching-spine diagnostics: the Diagnostics tab, plain-text
-    /// probe output, the optional CSV capture recorder, and the v2 engine host.
+    /// probe output, the optional capture recorder, and the v2 engine host.
     /// </summary>
     public sealed class TelemetryModule : PluginModule
     {
@@ -103,7 +103,7 @@ namespace SyvoNor.Plugin
             ctx.AttachProperty<bool>("CaptureRecording", () => _capture.Recording);
             ctx.AttachProperty<string>("CaptureFile", () => _capture.CurrentFile ?? "");
             ctx.AttachProperty<int>("CaptureFramesDropped",
-                () => (int)Math.Min((long)int.MaxValue, _capture.FramesDropped));
+                () => (int)Math.Min(int.MaxValue, _capture.FramesDropped));
             ctx.AttachProperty<bool>("DiagnosticsMode",
                 () => { if (settings.DiagnosticsMode) _probe.NoteThread("property getter"); return settings.DiagnosticsMode; });
             ctx.AddAction("ToggleCaptureRecording",

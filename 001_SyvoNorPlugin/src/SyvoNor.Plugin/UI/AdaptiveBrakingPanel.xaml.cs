@@ -30,7 +30,7 @@ namespace SyvoNor.Plugin
             InitializeComponent();
 
             _loading = true;
-            ModeCombo.SelectedIndex = Math.Max(0, Math.Min(2, (int)ctx.Settings.AdaptiveBrakingMode));
+            ModeCombo.SelectedIndex = Math.Max((int)AdaptiveBrakingMode.Off, Math.Min((int)AdaptiveBrakingMode.Adapt, (int)ctx.Settings.AdaptiveBrakingMode));
             TagBox.Text = ctx.Settings.AdaptiveContextTag ?? "";
             _loading = false;
             RevertButton.IsEnabled = ResetButton.IsEnabled = module.Analyzer != null;

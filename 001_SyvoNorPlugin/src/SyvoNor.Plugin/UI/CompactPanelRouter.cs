@@ -69,8 +69,7 @@ namespace SyvoNor.Plugin
                 foreach (FrameworkElement child in children)
                 {
                     FilterNested(child, page);
-                    object taggedObject = child.Tag;
-                    string tag = taggedObject as string;
+                    string tag = child.Tag as string;
                     bool known = tag != null && new[] { "Settings", "Coaching", "Stats", "System" }.Any(p => tag.Split(';').Contains(p));
                     if (known)
                     {
