@@ -81,7 +81,7 @@ namespace SyvoNor.Tests
                 "no reference on a known track: " + h.Prop("Status") + " " + h.Prop("TrackKey"));
         }
 
-        // ---- job 15: replay capture ----
+        // ---- replay capture ----
 
         [Fact]
         public void ReplayFramesFromSimHubGiveACapturedReference()
@@ -167,7 +167,7 @@ namespace SyvoNor.Tests
             using var rebind = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));   // the listener let the port go
         }
 
-        // ---- job 19: session journal ----
+        // ---- session journal ----
 
         [Fact]
         public void LapsAreJournaledAndEndSessionClosesTheSessionFile()
@@ -188,7 +188,7 @@ namespace SyvoNor.Tests
             Assert.NotEmpty(session.Laps);
         }
 
-        // ---- job 21: focused practice ----
+        // ---- focused practice ----
 
         [Fact]
         public void AcceptedRecommendationStartsAndStopsPractice()
@@ -210,7 +210,7 @@ namespace SyvoNor.Tests
             Assert.True(File.Exists(Path.Combine(PluginHarness.DataRoot, "practice", "current.bin")));
         }
 
-        // ---- job 31: experimental F1 ----
+        // ---- experimental F1 ----
 
         [Fact]
         public void EnabledF1TakesTheSharedPropertiesForItsGame()

@@ -45,7 +45,7 @@ namespace SyvoNor.Tests
             Laps = lapMs.Select((ms, i) => new JournalLap { LapNumber = i + 1, LapTimeMs = ms, TimeSource = LapTimeSource.Game, Clean = true, LapId = "l" + i }).ToList(),
         };
 
-        // Job 20: the history panel loads the journal's sessions and compares oldest with newest.
+        // The history panel loads the journal's sessions and compares oldest with newest.
         [Fact]
         public void HistoryReviewComparesTwoJournalSessionsOfTheOval()
         {
@@ -80,7 +80,7 @@ namespace SyvoNor.Tests
             Assert.Equal((6, 2), (cmp.Counted, cmp.Excluded));
         }
 
-        // Job 22: a short challenge: through the first braking zone, then the game pauses for its results.
+        // A short challenge: through the first braking zone, then the game pauses for its results.
         // Onset detection wants the brake released for 500 ms of wall time, which the fast harness does not take.
         static void ChallengeAttempt(PluginHarness h, Func<bool> done)
         {
@@ -90,7 +90,7 @@ namespace SyvoNor.Tests
             while (!done() && clock.Elapsed.TotalSeconds < 10) { h.Frame(0, 0, flags: 11); Thread.Sleep(5); }
         }
 
-        // Job 22: the practice panel selects a retained attempt as the fixed challenge comparison.
+        // The practice panel selects a retained attempt as the fixed challenge comparison.
         [Fact]
         public void ChallengeSelectionFixesARetainedAttemptAndRefusesBadGoals()
         {
@@ -123,7 +123,7 @@ namespace SyvoNor.Tests
             Assert.Equal(30, again.SelectedGoal.TargetSeconds);
         }
 
-        // Job 22: a GT7 replay of the selected segment, captured once armed, is kept and becomes the fixed comparison.
+        // A GT7 replay of the selected segment, captured once armed, is kept and becomes the fixed comparison.
         [Fact]
         public void ChallengeDemonstrationCaptureIsKeptAndSelected()
         {
@@ -148,7 +148,7 @@ namespace SyvoNor.Tests
             Assert.Contains("versus driver-confirmed demonstration " + demo.LastSourceId, (string)h.Prop("ChallengeDebrief"));
         }
 
-        // Job 26: the diagnostics panel writes a private zip of the selected files and an inventory.
+        // The diagnostics panel writes a private zip of the selected files and an inventory.
         [Fact]
         public void DiagnosticExportZipsSelectedFilesWithInventory()
         {
@@ -174,7 +174,7 @@ namespace SyvoNor.Tests
             Assert.Contains("outside.txt", inventory);
         }
 
-        // Job 27: the references panel's "Update data pack" runs DataPackUpdater.CheckAndInstallAsync.
+        // The references panel's "Update data pack" runs DataPackUpdater.CheckAndInstallAsync.
         // The zip must lie under a fixed https github prefix, so no test can serve a pack: only refusals are tested.
         [Fact]
         public void DataPackUpdaterRefusesPlainHttpAndZipsOutsideTheReleasePrefix()
@@ -208,7 +208,7 @@ namespace SyvoNor.Tests
             Assert.StartsWith("Rejected: bad packVersion", Check(prefix + "p.zip", version: "1.2"));
         }
 
-        // Job 27: a pack in the data root's datapack folder, where DataPackUpdater swaps it in, is loaded at Init.
+        // A pack in the data root's datapack folder, where DataPackUpdater swaps it in, is loaded at Init.
         [Fact]
         public void InstalledDataPackNamesTheCarAndIdentifiesTheOvalBySurveyedPath()
         {
@@ -243,7 +243,7 @@ namespace SyvoNor.Tests
             Assert.Contains(",Test Oval,c900,", File.ReadAllText(Path.Combine(PluginHarness.DataRoot, "tracks", "fingerprints.csv")));
         }
 
-        // Job 28: the sharing section exports the own best to .gtbshare, imports it, and Use makes the cues follow it.
+        // The sharing section exports the own best to .gtbshare, imports it, and Use makes the cues follow it.
         [Fact]
         public void SharedReferenceImportsAndIsUsedAsTheImportedReference()
         {
@@ -281,7 +281,7 @@ namespace SyvoNor.Tests
             Assert.False(OnWorker(h, () => { bool r = true; manager.UseImported("nope", (o, m) => r = o); return r; }));
         }
 
-        // Job 29: the readiness panel's hearing checks and Finish setup, on the module's own SetupReadiness.
+        // The readiness panel's hearing checks and Finish setup, on the module's own SetupReadiness.
         [Fact]
         public void ReadinessFinishesOnlyWithLiveReferenceAndAllHearingChecks()
         {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SyvoNor.Tests
 {
-    /// <summary>Plug-in jobs 2, 3, 5, 7, 18, 30 and the settings file, driven as SimHub drives them.</summary>
+    /// <summary>Plug-in jobs and the settings file, driven as SimHub drives them.</summary>
     [Collection("Plugin")]
     public class PluginJobTests
     {
